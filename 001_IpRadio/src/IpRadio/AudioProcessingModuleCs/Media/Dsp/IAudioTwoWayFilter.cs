@@ -1,0 +1,7 @@
+namespace AudioProcessingModuleCs.Media.Dsp {
+
+    public interface IAudioTwoWayFilter : IAudioFilter {
+
+        void RegisterFramePlayed(byte[] speakerSample);
+    }
+}

@@ -1,0 +1,8 @@
+namespace IpRadio.Services
+{
+    public interface IDispatcherService
+    {
+        void Init();
+        void Stop();
+    }
+}

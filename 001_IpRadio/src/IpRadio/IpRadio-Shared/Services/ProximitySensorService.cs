@@ -1,0 +1,8 @@
+namespace IpRadio.Services
+{
+    public interface IProximitySensorService
+    {
+        void Initialize();
+        bool Enabled { get; set; }
+    }
+}

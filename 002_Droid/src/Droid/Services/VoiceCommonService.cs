@@ -1,0 +1,16 @@
+using Dalbeza.Voice.Service;
+using Android.Media;
+
+namespace Dalbeza.Droid
+{
+	public class VoiceCommonService : IVoiceCommonService
+	{
+		public VoiceCommonService()
+		{
+		}
+
+		public void PrepareRecording()
+		{
+		}
+	}
+}
