@@ -7,13 +7,10 @@ using System.Runtime.CompilerServices;
 using System.Timers;
 using Xamarin.Forms.Xaml;
 using IpRadio;
-using IpRadio.Commands;
+using IpRadio.Dispatcher;
 using IpRadio.CustomControl;
-using IpRadio.Interfaces;
 
 
-using IpRadio.Util;
-using IpRadio.ViewModels;
 using Newtonsoft.Json;
 
 namespace IpRadio.Views
@@ -181,31 +178,31 @@ namespace IpRadio.Views
             Grid.SetRow(listGrid, 2);
 
             HistorySend = CreateHistoryList();
-            SetItemTemplate(HistorySend, listGrid, rootGrid, values => new SendLogTemplate { parentValues = values, root = this }.LoadDataTemplate);
+            SetItemTemplate(HistorySend, listGrid, rootGrid, values => LoadHistoryItemTemplate);
             listGrid.Children.Add(HistorySend);
 
             HistoryRecv = CreateHistoryList();
-            SetItemTemplate(HistoryRecv, listGrid, rootGrid, values => new RecvLogTemplate { parentValues = values, root = this }.LoadDataTemplate);
+            SetItemTemplate(HistoryRecv, listGrid, rootGrid, values => LoadHistoryItemTemplate);
             listGrid.Children.Add(HistoryRecv);
 
             HistorySendMsg = CreateHistoryList();
-            SetItemTemplate(HistorySendMsg, listGrid, rootGrid, values => new SendMsgTemplate { parentValues = values, root = this }.LoadDataTemplate);
+            SetItemTemplate(HistorySendMsg, listGrid, rootGrid, values => LoadHistoryItemTemplate);
             listGrid.Children.Add(HistorySendMsg);
 
             HistoryRecvMsg = CreateHistoryList();
-            SetItemTemplate(HistoryRecvMsg, listGrid, rootGrid, values => new RecvMsgTemplate { parentValues = values, root = this }.LoadDataTemplate);
+            SetItemTemplate(HistoryRecvMsg, listGrid, rootGrid, values => LoadHistoryItemTemplate);
             listGrid.Children.Add(HistoryRecvMsg);
 
             HistorySendTel = CreateHistoryList();
-            SetItemTemplate(HistorySendTel, listGrid, rootGrid, values => new SendTelTemplate { parentValues = values, root = this }.LoadDataTemplate);
+            SetItemTemplate(HistorySendTel, listGrid, rootGrid, values => LoadHistoryItemTemplate);
             listGrid.Children.Add(HistorySendTel);
 
             HistoryRecvTel = CreateHistoryList();
-            SetItemTemplate(HistoryRecvTel, listGrid, rootGrid, values => new RecvTelTemplate { parentValues = values, root = this }.LoadDataTemplate);
+            SetItemTemplate(HistoryRecvTel, listGrid, rootGrid, values => LoadHistoryItemTemplate);
             listGrid.Children.Add(HistoryRecvTel);
 
             HistoryRecord = CreateHistoryList();
-            SetItemTemplate(HistoryRecord, listGrid, rootGrid, values => new RecordTemplate { parentValues = values, root = this }.LoadDataTemplate);
+            SetItemTemplate(HistoryRecord, listGrid, rootGrid, values => LoadHistoryItemTemplate);
             listGrid.Children.Add(HistoryRecord);
 
             rootGrid.Children.Add(listGrid);
@@ -302,15 +299,7 @@ namespace IpRadio.Views
         /// <param name="sender">送信元オブジェクト</param>
         public async void OnMenuButtonClick(Object sender, EventArgs args)
         {
-            GC.Collect();
-            HomeViewModel vmRecBackup = MainPage.HomeInstance.vmData;
-            await MainPage.HomeInstance.SELECT_COMMAND_THEME.DoAction(MainPage.HomeInstance, (MainPage.HomeInstance.rtcontrol.Radioman.RAD_Status == StatRadioman.DISCONNECT));
-
-            if (vmRecBackup != MainPage.HomeInstance.vmData)
-            {
-                Navigation.InsertPageBefore(new HistoryPage(), this);
-                await Navigation.PopAsync();
-            }
+            App.ReturnTransitionPage();
         }
 
         /// <summary>
@@ -319,20 +308,20 @@ namespace IpRadio.Views
         /// <param name="sender">送信元オブジェクト</param>
         public async void OnsendButtonClicked(Object sender, EventArgs args)
         {
-            recvHistory.IsVisible = false;
-            sendHistory.IsVisible = true;
-            sendMsgHistory.IsVisible = false;
-            recvMsgHistory.IsVisible = false;
-            sendTelHistory.IsVisible = false;
-            recvTelHistory.IsVisible = false;
-            recordHistory.IsVisible = false;
+            HistoryRecv.IsVisible = false;
+            HistorySend.IsVisible = true;
+            HistorySendMsg.IsVisible = false;
+            HistoryRecvMsg.IsVisible = false;
+            HistorySendTel.IsVisible = false;
+            HistoryRecvTel.IsVisible = false;
+            HistoryRecord.IsVisible = false;
             HistoryTitle.Text = IpRadio.Properties.Resources.IDS_HISTORY_LABEL_LOG;
 
-            HistoryViewModel vmView = (HistoryViewModel)BindingContext;
-            vmView.OnGetTxLog();
-            if (vmView.LogCount > 0)
+            var vmView = App.DispatcherCtrl.AddHistory(HistoryTypes.Send);
+            HistorySend.ItemsSource = vmView.ToArray();
+            if (vmView.Count > 0)
             {
-                HistorySend.HeightRequest = 45 * (double)vmView.LogCount;
+                HistorySend.HeightRequest = 45 * (double)vmView.Count;
             }
         }
 
@@ -342,20 +331,20 @@ namespace IpRadio.Views
         /// <param name="sender">送信元オブジェクト</param>
         public async void OnrecvButtonClicked(Object sender, EventArgs args)
         {
-            recvHistory.IsVisible = true;
-            sendHistory.IsVisible = false;
-            sendMsgHistory.IsVisible = false;
-            recvMsgHistory.IsVisible = false;
-            sendTelHistory.IsVisible = false;
-            recvTelHistory.IsVisible = false;
-            recordHistory.IsVisible = false;
+            HistoryRecv.IsVisible = true;
+            HistorySend.IsVisible = false;
+            HistorySendMsg.IsVisible = false;
+            HistoryRecvMsg.IsVisible = false;
+            HistorySendTel.IsVisible = false;
+            HistoryRecvTel.IsVisible = false;
+            HistoryRecord.IsVisible = false;
             HistoryTitle.Text = IpRadio.Properties.Resources.IDS_HISTORY_LABEL_RX_LOG;
 
-            HistoryViewModel vmView = (HistoryViewModel)BindingContext;
-            vmView.OnGetRxLog();
-            if (vmView.LogCount > 0)
+            var vmView = App.DispatcherCtrl.AddHistory(HistoryTypes.Recv);
+            HistoryRecv.ItemsSource = vmView.ToArray();
+            if (vmView.Count > 0)
             {
-                HistoryRecv.HeightRequest = 45 * (double)vmView.LogCount;
+                HistoryRecv.HeightRequest = 45 * (double)vmView.Count;
             }
         }
 
@@ -365,20 +354,20 @@ namespace IpRadio.Views
         /// <param name="sender">送信元オブジェクト</param>
         public async void OnsendMsgButtonClicked(Object sender, EventArgs args)
         {
-            recvHistory.IsVisible = false;
-            sendHistory.IsVisible = false;
-            sendMsgHistory.IsVisible = true;
-            recvMsgHistory.IsVisible = false;
-            sendTelHistory.IsVisible = false;
-            recvTelHistory.IsVisible = false;
-            recordHistory.IsVisible = false;
+            HistoryRecv.IsVisible = false;
+            HistorySend.IsVisible = false;
+            HistorySendMsg.IsVisible = true;
+            HistoryRecvMsg.IsVisible = false;
+            HistorySendTel.IsVisible = false;
+            HistoryRecvTel.IsVisible = false;
+            HistoryRecord.IsVisible = false;
             HistoryTitle.Text = IpRadio.Properties.Resources.IDS_HISTORY_LABEL_TX_MSG_LOG;
 
-            HistoryViewModel vmView = (HistoryViewModel)BindingContext;
-            vmView.OnGetTxMsg();
-            if (vmView.LogCount > 0)
+            var vmView = App.DispatcherCtrl.AddHistory(HistoryTypes.SendMsg);
+            HistorySendMsg.ItemsSource = vmView.ToArray();
+            if (vmView.Count > 0)
             {
-                HistorySendMsg.HeightRequest = 45 * (double)vmView.LogCount;
+                HistorySendMsg.HeightRequest = 45 * (double)vmView.Count;
             }
         }
 
@@ -388,20 +377,20 @@ namespace IpRadio.Views
         /// <param name="sender">送信元オブジェクト</param>
         public async void OnrecvMsgButtonClicked(Object sender, EventArgs args)
         {
-            recvHistory.IsVisible = false;
-            sendHistory.IsVisible = false;
-            sendMsgHistory.IsVisible = false;
-            recvMsgHistory.IsVisible = true;
-            sendTelHistory.IsVisible = false;
-            recvTelHistory.IsVisible = false;
-            recordHistory.IsVisible = false;
+            HistoryRecv.IsVisible = false;
+            HistorySend.IsVisible = false;
+            HistorySendMsg.IsVisible = false;
+            HistoryRecvMsg.IsVisible = true;
+            HistorySendTel.IsVisible = false;
+            HistoryRecvTel.IsVisible = false;
+            HistoryRecord.IsVisible = false;
             HistoryTitle.Text = IpRadio.Properties.Resources.IDS_HISTORY_LABEL_RX_MSG_LOG;
 
-            HistoryViewModel vmView = (HistoryViewModel)BindingContext;
-            vmView.OnGetRxMsg();
-            if (vmView.LogCount > 0)
+            var vmView = App.DispatcherCtrl.AddHistory(HistoryTypes.RecvMsg);
+            HistoryRecvMsg.ItemsSource = vmView.ToArray();
+            if (vmView.Count > 0)
             {
-                HistoryRecvMsg.HeightRequest = 45 * (double)vmView.LogCount;
+                HistoryRecvMsg.HeightRequest = 45 * (double)vmView.Count;
             }
         }
 
@@ -411,20 +400,20 @@ namespace IpRadio.Views
         /// <param name="sender">送信元オブジェクト</param>
         public async void OnsendTelButtonClicked(Object sender, EventArgs args)
         {
-            recvHistory.IsVisible = false;
-            sendHistory.IsVisible = false;
-            sendMsgHistory.IsVisible = false;
-            recvMsgHistory.IsVisible = false;
-            sendTelHistory.IsVisible = true;
-            recvTelHistory.IsVisible = false;
-            recordHistory.IsVisible = false;
+            HistoryRecv.IsVisible = false;
+            HistorySend.IsVisible = false;
+            HistorySendMsg.IsVisible = false;
+            HistoryRecvMsg.IsVisible = false;
+            HistorySendTel.IsVisible = true;
+            HistoryRecvTel.IsVisible = false;
+            HistoryRecord.IsVisible = false;
             HistoryTitle.Text = IpRadio.Properties.Resources.IDS_HISTORY_LABEL_TX_CALL_LOG;
 
-            HistoryViewModel vmView = (HistoryViewModel)BindingContext;
-            vmView.OnGetTxTel();
-            if (vmView.LogCount > 0)
+            var vmView = App.DispatcherCtrl.AddHistory(HistoryTypes.SendTel);
+            HistorySendTel.ItemsSource = vmView.ToArray();
+            if (vmView.Count > 0)
             {
-                HistorySendTel.HeightRequest = 45 * (double)vmView.LogCount;
+                HistorySendTel.HeightRequest = 45 * (double)vmView.Count;
             }
         }
 
@@ -434,20 +423,20 @@ namespace IpRadio.Views
         /// <param name="sender">送信元オブジェクト</param>
         public async void OnrecvTelButtonClicked(Object sender, EventArgs args)
         {
-            recvHistory.IsVisible = false;
-            sendHistory.IsVisible = false;
-            sendMsgHistory.IsVisible = false;
-            recvMsgHistory.IsVisible = false;
-            sendTelHistory.IsVisible = false;
-            recvTelHistory.IsVisible = true;
-            recordHistory.IsVisible = false;
+            HistoryRecv.IsVisible = false;
+            HistorySend.IsVisible = false;
+            HistorySendMsg.IsVisible = false;
+            HistoryRecvMsg.IsVisible = false;
+            HistorySendTel.IsVisible = false;
+            HistoryRecvTel.IsVisible = true;
+            HistoryRecord.IsVisible = false;
             HistoryTitle.Text = IpRadio.Properties.Resources.IDS_HISTORY_LABEL_RX_CALL_LOG;
 
-            HistoryViewModel vmView = (HistoryViewModel)BindingContext;
-            vmView.OnGetRxTel();
-            if (vmView.LogCount > 0)
+            var vmView = App.DispatcherCtrl.AddHistory(HistoryTypes.RecvTel);
+            HistoryRecvTel.ItemsSource = vmView.ToArray();
+            if (vmView.Count > 0)
             {
-                HistoryRecvTel.HeightRequest = 45 * (double)vmView.LogCount;
+                HistoryRecvTel.HeightRequest = 45 * (double)vmView.Count;
             }
         }
 
@@ -457,20 +446,20 @@ namespace IpRadio.Views
         /// <param name="sender">送信元オブジェクト</param>
         public async void OnrecordButtonClicked(Object sender, EventArgs args)
         {
-            recvHistory.IsVisible = false;
-            sendHistory.IsVisible = false;
-            sendMsgHistory.IsVisible = false;
-            recvMsgHistory.IsVisible = false;
-            sendTelHistory.IsVisible = false;
-            recvTelHistory.IsVisible = false;
-            recordHistory.IsVisible = true;
+            HistoryRecv.IsVisible = false;
+            HistorySend.IsVisible = false;
+            HistorySendMsg.IsVisible = false;
+            HistoryRecvMsg.IsVisible = false;
+            HistorySendTel.IsVisible = false;
+            HistoryRecvTel.IsVisible = false;
+            HistoryRecord.IsVisible = true;
             HistoryTitle.Text = IpRadio.Properties.Resources.IDS_HISTORY_LABEL_RECORDING_LOG;
 
-            HistoryViewModel vmView = (HistoryViewModel)BindingContext;
-            vmView.OnGetRecordingLog();
-            if (vmView.LogCount > 0)
+            var vmView = App.DispatcherCtrl.AddHistory(HistoryTypes.Record);
+            HistoryRecord.ItemsSource = vmView.ToArray();
+            if (vmView.Count > 0)
             {
-                HistoryRecord.HeightRequest = 45 * (double)vmView.LogCount;
+                HistoryRecord.HeightRequest = 45 * (double)vmView.Count;
             }
         }
 

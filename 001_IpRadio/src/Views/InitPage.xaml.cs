@@ -48,7 +48,7 @@ namespace IpRadio.Views
             switch (e.EventType)
             {
                 /* Dispatcher初期化完了イベント */
-                case DispatcherEventType.COMPLETED_INITIALIZE:
+                case CDispatcherEvent.Type.Initialized:
                     Device.BeginInvokeOnMainThread(() =>
                     {
                         GotoNextPage();

@@ -6,6 +6,17 @@ namespace IpRadio.Views
 {
     public partial class MessagePage : ContentPage
     {
+        private AbsoluteLayout absoluteLayout;
+        private StackLayout ReturnButton, upperlabel, LabelSize, Display, ButtonFrame, lowerlabel;
+        private CustomLabel MessageTitle, displaySend, displayRecv, displayMute, IdlistText, HistoryText, voiceLabel, messageLabel;
+        private TintImage SpeakerPhoneButton, displayImage, sendImage, sendGaugeImage, recvImage, IdlistButtonImage, HistoryButtonImage;
+        private BoxView dalbezaBoxView;
+        private MarqueeLabel displayMessage;
+        private Image recvGaugeImage;
+        private Frame IdlistButton, HistoryButton;
+        private CustomPicker MessagePicker;
+        private PttButton msgButton;
+
         private void InitializeComponent()
         {
             // page resources

@@ -282,7 +282,8 @@ namespace CyviLix
                 keepAlive.AddRange(BitConverter.GetBytes((interval * 1000)));
                 keepAlive.AddRange(BitConverter.GetBytes((1000)));
 
-                tcpSocket.IOControl(IOControlCode.KeepAliveValues, keepAlive.ToArray(), null);
+                tcpSocket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime, interval);
+                tcpSocket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval, 1);
             }
         }
     }

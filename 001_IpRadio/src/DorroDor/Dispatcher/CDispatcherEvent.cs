@@ -47,7 +47,7 @@ namespace IpRadio.Dispatcher
         private Type eventType;
         private object val;
 
-        public CDispatcherEvent(Type type, object val)
+        public CDispatcherEvent(Type type, object val = null)
         {
             eventType = type;
             this.val = val;

@@ -9,12 +9,16 @@ namespace IpRadio.Dispatcher
         public enum States
         {
             None,
+            Idle = None,
+            Ready = None,
             Send,
             Recv,
+            ManualSet,
             MsgSend,
             MsgRecv,
             SendandRecv,
             RecvandSend,
+            Max,
             Error,
             Error_TacOk,
             Error_NoResponse,

@@ -86,7 +86,7 @@ namespace Dalbeza.Voice.Service {
 
     public enum DalbezaVoiceRecorderState
     {
-        Ok,
+        OK,
         CannnotRecord,
         Error
     }

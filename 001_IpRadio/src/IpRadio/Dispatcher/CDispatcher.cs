@@ -8,7 +8,6 @@ using System.Diagnostics;
 using Xamarin.Forms;
 
 using CyviLix;
-using IpRadio.CyviLix;
 using AudioProcessingModuleCs.Media.Dsp.WebRtc;
 using AudioProcessingModuleCs.Media;
 using IpRadio.Services;
@@ -1111,7 +1110,7 @@ namespace IpRadio.Dispatcher
             }
 
             provIdList.GetIdList(CCallInfo.CallTypes.Group, true, out var idList);
-            if (!idList.Get(talkgroup.ToString(), CProvIdListItem.Item.ID, out var _))
+            if (!idList.Get(talkgroup.ToString(), CProvIdListItem.Item.ID, out string _))
             {
                 clear = true;
             }
@@ -3564,7 +3563,6 @@ namespace IpRadio.Dispatcher
             Queue<CVoice> delayVoiceQueue = new Queue<CVoice>();
             Queue<CVoice> micVoiceQueue = new Queue<CVoice>();
 
-            KFilter kFilter = new KFilter();
 
             WaitHandle[] waitHandles = new WaitHandle[2] { this.taskStopEvent, this.micTaskEvent };
 

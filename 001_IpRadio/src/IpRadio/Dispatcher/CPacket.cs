@@ -586,7 +586,7 @@ namespace IpRadio.Dispatcher
 				UInt32 magic = KBytes.GetByteUInt32B(remineBytes, 0);
 				if (magic == CPacketHeader.MAGIC)
 				{
-					wrkPacket = FetchPacket(byteQueue, 8 + KBytes.GetByteInt32B(remineBytes, 4), ref remineBytes);
+					wrkPacket = FetchPacket(byteQueue, 8 + KBytes.GetByteInt32L(remineBytes, 4), ref remineBytes);
 				}
 				else
 				{

@@ -7,7 +7,6 @@ using IpRadio.CustomControl;
 
 namespace IpRadio.Views
 {
-    [XamlCompilation (XamlCompilationOptions.Compile)]
     public partial class IdlistPage : ContentPage
     {
         private AbsoluteLayout absoluteLayout;
@@ -52,6 +51,7 @@ namespace IpRadio.Views
             };
             rootGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             rootGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            rootGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Star });
 
             absoluteLayout = new AbsoluteLayout();
             rootGrid.Children.Add(absoluteLayout);
@@ -161,35 +161,19 @@ namespace IpRadio.Views
             Grid.SetRow(listGrid, 2);
 
             AllList = CreateIdList();
-            AllList.ItemTemplate = new DataTemplate(new AllListTemplate
-            {
-                parentValues = new object[] { AllList, listGrid, rootGrid, this },
-                root = this
-            }.LoadDataTemplate);
+            AllList.ItemTemplate = new DataTemplate(CreateIdlistCell);
             listGrid.Children.Add(AllList);
 
             IndiList = CreateIdList();
-            IndiList.ItemTemplate = new DataTemplate(new IndiListTemplate
-            {
-                parentValues = new object[] { IndiList, listGrid, rootGrid, this },
-                root = this
-            }.LoadDataTemplate);
+            IndiList.ItemTemplate = new DataTemplate(CreateIdlistCell);
             listGrid.Children.Add(IndiList);
 
             GroupList = CreateIdList();
-            GroupList.ItemTemplate = new DataTemplate(new GroupListTemplate
-            {
-                parentValues = new object[] { GroupList, listGrid, rootGrid, this },
-                root = this
-            }.LoadDataTemplate);
+            GroupList.ItemTemplate = new DataTemplate(CreateIdlistCell);
             listGrid.Children.Add(GroupList);
 
             TelList = CreateIdList();
-            TelList.ItemTemplate = new DataTemplate(new TelListTemplate
-            {
-                parentValues = new object[] { TelList, listGrid, rootGrid, this },
-                root = this
-            }.LoadDataTemplate);
+            TelList.ItemTemplate = new DataTemplate(CreateIdlistCell);
             listGrid.Children.Add(TelList);
 
             rootGrid.Children.Add(listGrid);

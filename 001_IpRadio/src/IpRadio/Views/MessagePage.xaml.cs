@@ -135,7 +135,7 @@ namespace IpRadio.Views
 			DBG.MSG("MessagePage.OnSizeAllocated({0}, {1})\n", width, height);
 			base.OnSizeAllocated(width, height);
 
-			DalbezaBoxView.WidthRequest = width;
+			dalbezaBoxView.WidthRequest = width;
 			recvGaugeImage.WidthRequest = Width * 0.8;
 			SetDisplaySize();
 
@@ -757,7 +757,7 @@ namespace IpRadio.Views
 
 		public void OnMessageDisplayRefresh(object sender, CDisplay.DisplayArgs e)
 		{
-			if( e.Display.State > CDisplay.States.MsgSend )
+			if( e.Display.State > CDisplay.States.Max )
 			{
 				UpdateDisplayMessage(e.Display.strMessageText);
 				return;

@@ -19,6 +19,7 @@ using IpRadio.Services;
 using CyviLix;
 
 
+[assembly: Xamarin.Forms.Dependency(typeof(Dalbeza.Droid.ActivityRecognitionService))]
 namespace Dalbeza.Droid
 {
 internal class ActivityUtils

@@ -7,6 +7,7 @@ using IpRadio.Droid;
 using AndroidX.Core.App;
 
 
+[assembly: Xamarin.Forms.Dependency(typeof(Dalbeza.Droid.NotificationService))]
 namespace Dalbeza.Droid
 {
     class NotificationService : IpRadio.Services.INotificationService

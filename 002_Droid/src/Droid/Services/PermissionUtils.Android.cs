@@ -9,6 +9,7 @@ using IpRadio.Services;
 using System.Threading.Tasks;
 
 
+[assembly: Xamarin.Forms.Dependency(typeof(Dalbeza.Droid.PermissionUtils))]
 namespace Dalbeza.Droid
 {
     class PermissionUtils : IPermissionUtils

@@ -14,6 +14,7 @@ using CyviLix;
 using DalbezaPhoneState = Dalbeza.Voice.Service.DalbezaPhoneState;
 
 
+[assembly: Xamarin.Forms.Dependency(typeof(Dalbeza.Droid.PhoneStateService))]
 namespace Dalbeza.Droid
 {
 	public class PhoneStateService : IPhoneStateService
@@ -57,7 +58,7 @@ namespace Dalbeza.Droid
                             result = DalbezaPhoneState.Ringing;
                             break;
                         case Android.Telephony.CallState.Offhook:
-                            result = DalbezaPhoneState.Offhook;
+                            result = DalbezaPhoneState.OffHook;
                             break;
                             default:
                             break;
@@ -69,7 +70,7 @@ namespace Dalbeza.Droid
 
                     if (manager.IsInCall)
                     {
-                        result = DalbezaPhoneState.Offhook;
+                        result = DalbezaPhoneState.OffHook;
                     }
                     else
                     {
@@ -98,7 +99,7 @@ namespace Dalbeza.Droid
             if (intent.Action == "android.intent.action.PHONE_STATE")
             {
                 var s = intent.GetStringExtra("state");
-                DalbezaPhoneState state = DalbezaPhoneState.NONE;
+                DalbezaPhoneState state = DalbezaPhoneState.Unknown;
 
                 DBG.MSG("{0}, state={1}\n", intent, s);
 
@@ -112,7 +113,7 @@ namespace Dalbeza.Droid
                 }
                 else if (s == TelephonyManager.ExtraStateOffhook)
                 {
-                    state = DalbezaPhoneState.Offhook;
+                    state = DalbezaPhoneState.OffHook;
                 }
                 OnStateChange?.Invoke(this, state);
             }

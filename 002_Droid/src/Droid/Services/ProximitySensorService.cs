@@ -7,6 +7,7 @@ using Android.Widget;
 using Android.OS;
 using Android.Util;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Dalbeza.Droid.ProximitySensorService))]
 namespace Dalbeza.Droid
 {
     class ProximitySensorService : IpRadio.Services.IProximitySensorService

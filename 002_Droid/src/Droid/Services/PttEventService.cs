@@ -10,6 +10,7 @@ using IpRadio.Services;
 using PttEventArgs = IpRadio.Services.PttEventArgs;
 
 
+[assembly: Xamarin.Forms.Dependency(typeof(Dalbeza.Droid.PttEventService))]
 namespace Dalbeza.Droid
 {
     public class PttEventService : IPttEventService

@@ -14,6 +14,7 @@ using Android.Net;
 using Android.Net.Wifi;
 using CyviLix;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Dalbeza.Droid.SharedApi))]
 namespace Dalbeza.Droid
 {
 	public class SharedApi : ISharedApi
@@ -25,7 +26,7 @@ namespace Dalbeza.Droid
             Int64 cellRssi = 0;
             Int64 wifiAnt = 4;
             Int64 cellAnt = 4;
-            var cellNetworkType = RssiNetworkType.Lte;
+            var cellNetworkType = RssiNetworkType.lte;
             var flag = false;
             var flagCell = false;
             try
@@ -80,7 +81,7 @@ namespace Dalbeza.Droid
                         {
                             cellRssi = cellLte.CellSignalStrength.Dbm;
                             cellAnt = cellLte.CellSignalStrength.Level;
-                            cellNetworkType = RssiNetworkType.Lte;
+                            cellNetworkType = RssiNetworkType.lte;
                             continue;
                         }
 
@@ -89,7 +90,7 @@ namespace Dalbeza.Droid
                         {
                             cellRssi = cellCdma.CellSignalStrength.Dbm;
                             cellAnt = cellCdma.CellSignalStrength.Level;
-                            cellNetworkType = RssiNetworkType.Cdma;
+                            cellNetworkType = RssiNetworkType.cdma;
                             continue;
                         }
 
@@ -98,7 +99,7 @@ namespace Dalbeza.Droid
                         {
                             cellRssi = cellGsm.CellSignalStrength.Dbm;
                             cellAnt = cellGsm.CellSignalStrength.Level;
-                            cellNetworkType = RssiNetworkType.Gsm;
+                            cellNetworkType = RssiNetworkType.gsm;
                             continue;
                         }
 
@@ -107,7 +108,7 @@ namespace Dalbeza.Droid
                         {
                             cellRssi = cellWcdma.CellSignalStrength.Dbm;
                             cellAnt = cellWcdma.CellSignalStrength.Level;
-                            cellNetworkType = RssiNetworkType.Wcdma;
+                            cellNetworkType = RssiNetworkType.wcdma;
                             continue;
                         }
 
@@ -137,7 +138,7 @@ namespace Dalbeza.Droid
                     if( flag)
                     {
                         rssi = wifiRssi;
-                        networkType = RssiNetworkType.Wifi;
+                        networkType = RssiNetworkType.wlan;
                         ant = wifiAnt;
                         ant = Math.Min(ant, 3); // max==3(黒四つ)
                         ant = Math.Max(ant, 1);
@@ -166,7 +167,7 @@ namespace Dalbeza.Droid
                     if (networkCapabilities.HasTransport(TransportType.Wifi))
                     {
                         rssi = wifiRssi;
-                        networkType = RssiNetworkType.Wifi;
+                        networkType = RssiNetworkType.wlan;
                         ant = wifiAnt;
                         ant = Math.Min(ant, 3); // max==3(黒四つ)
                         ant = Math.Max(ant, 1);

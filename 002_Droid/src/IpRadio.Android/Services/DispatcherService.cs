@@ -8,6 +8,7 @@ using AndroidX.LocalBroadcastManager.Content;
 using IpRadio.Properties;
 using Java.Lang;
 
+[assembly: Xamarin.Forms.Dependency(typeof(IpRadio.Services.DispatcherService))]
 namespace IpRadio.Services
 {
     class DispatcherService : IDispatcherService

@@ -10,6 +10,8 @@ using AndroidX.Core.App;
 using AndroidX.LocalBroadcastManager.Content;
 
 using Java.Lang;
+using Android.Runtime;
+using IpRadio.Droid;
 
 namespace IpRadio.Services
 {
@@ -178,7 +180,7 @@ namespace IpRadio.Services
                 copyCancelToken.Token.WaitHandle.WaitOne();
                 this.Dispatcher.Close();
                 StopSelf();
-            }, priority: System.Threading.ThreadPriority.Normal);
+            }, threadPriority: System.Threading.ThreadPriority.Normal);
 
             return StartCommandResult.Sticky;
         }

@@ -15,6 +15,8 @@ namespace IpRadio.Dispatcher
         public enum Event
         {
             DisconTimerExpired,      // エラーを扱う
+            EventRefreshScreen = DisconTimerExpired,
+            PowerChanged = DisconTimerExpired,
         }
         #pragma warning restore 67
 

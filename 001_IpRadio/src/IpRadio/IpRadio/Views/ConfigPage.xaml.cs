@@ -151,6 +151,7 @@ namespace IpRadio.Views
             CyviLix.DBG.MSG("ConfigPage.OnUpdateProvisioning\n");
             Device.BeginInvokeOnMainThread(() =>
             {
+                RecordingConfigScreen();
             });
         }
         private void DispatcherEventHandler(object sender, CDispatcherEvent e)

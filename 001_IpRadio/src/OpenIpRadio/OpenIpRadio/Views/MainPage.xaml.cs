@@ -303,7 +303,7 @@ namespace IpRadio.Views
             }
         }
 
-        public void OnConfigChanged(CFG_CHANGE cfg, EventArgs e)
+        public void OnConfigChanged(CFG_CHANGE cfg, EventArgs e = null)
         {
             switch (cfg)
             {

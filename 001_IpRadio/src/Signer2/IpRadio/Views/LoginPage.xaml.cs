@@ -72,8 +72,8 @@ namespace IpRadio.Views
 				}
 
 				await DisplayAlert(
-					Resources.IDS_STRING_LOGIN_RESTRICTION,
-					Resources.IDS_STRING_LOGIN_RESTRICTION_MESSAGE,
+					Properties.Resources.IDS_STRING_LOGIN_RESTRICTION,
+					Properties.Resources.IDS_STRING_LOGIN_RESTRICTION_MESSAGE,
 					"OK"
 				);
 				return;
@@ -104,7 +104,7 @@ namespace IpRadio.Views
 			//
 			if (ret == true) {
 				// ログインに成功した
-				await DisplayAlert(Resources.IDS_LOGIN_LOGIN, Resources.IDS_STRING_LOGIN_SUCCESS, Resources.IDS_STRING_CLOSE);
+				await DisplayAlert(Properties.Resources.IDS_LOGIN_LOGIN, Properties.Resources.IDS_STRING_LOGIN_SUCCESS, Properties.Resources.IDS_STRING_CLOSE);
 
 				password.Text = "";
 
@@ -159,8 +159,8 @@ namespace IpRadio.Views
 							dtNew.ToString(), false)) 
 					{
 						await DisplayAlert(
-							Resources.IDS_STRING_LOGIN_RESTRICTION,
-							Resources.IDS_STRING_LOGIN_RESTRICTION_MESSAGE,
+							Properties.Resources.IDS_STRING_LOGIN_RESTRICTION,
+							Properties.Resources.IDS_STRING_LOGIN_RESTRICTION_MESSAGE,
 							"OK"
 						);
 

@@ -16,5 +16,17 @@ namespace IpRadio.Droid
         {
             global::Android.Runtime.ResourceIdManager.UpdateIdValues();
         }
+
+        public partial class Drawable
+        {
+            public const int notification = 0x7f020000;
+            public const int outline_minimize_white_24d = 0x7f020001;
+        }
+
+        public partial class Layout
+        {
+            public const int Tabbar = 0x7f030000;
+            public const int Toolbar = 0x7f030001;
+        }
     }
 }

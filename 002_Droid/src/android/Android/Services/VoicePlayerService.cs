@@ -9,6 +9,7 @@ using Dalbeza.Voice.Service;
 using CyviLix;
 using Xamarin.Forms;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Dalbeza.Droid.VoicePlayerService))]
 namespace Dalbeza.Droid
 {
     public class VoicePlayerService : IVoicePlayerService

@@ -8,6 +8,7 @@ using CyviLix;
 using Xamarin.Forms;
 using Dalbeza.Voice.Service;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Dalbeza.Droid.VoiceRecorderService))]
 namespace Dalbeza.Droid
 {
     public class VoiceRecorderService : IVoiceRecorderService
@@ -92,7 +93,7 @@ namespace Dalbeza.Droid
         public Dalbeza.Voice.Service.DalbezaVoiceRecorderState Start()
         {
             bool isStart = false;
-            DalbezaVoiceRecorderState result = DalbezaVoiceRecorderState.UnknownError;
+            DalbezaVoiceRecorderState result = DalbezaVoiceRecorderState.Error;
  
             CyviLix.DBG.MSG("VoiceRecorderService.Start\n");
 

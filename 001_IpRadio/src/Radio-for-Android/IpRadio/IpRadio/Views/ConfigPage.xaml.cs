@@ -7,7 +7,6 @@ using Xamarin.Forms.Xaml;
 
 namespace IpRadio.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ConfigPage : ContentPage
     {
         /* Streaming output config */

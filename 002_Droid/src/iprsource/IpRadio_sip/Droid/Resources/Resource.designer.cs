@@ -8,6 +8,7 @@ namespace IpRadio.Droid {
             }
             private Style() {
             }
+            public const int MainTheme = 0x7f0b0000;
         }
     }
 }
