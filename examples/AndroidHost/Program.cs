@@ -19,7 +19,7 @@ namespace AndroidHost
     {
         const string Usage = "usage: AndroidHost [--data DIR] [--mic FILE.wav] [--speaker FILE.wav]";
         const string Help = "commands: show | tap <name|text> | type <name> <text> | select <name> <index|text> | toggle <name> | press <name> | release <name>"
-            + " | back | alert yes|no | key down|up | call ring|offhook|idle | pause | resume | wait <seconds> | quit";
+            + " | slide <name> <value> | back | alert yes|no | key down|up | call ring|offhook|idle | headset on|off | proximity <cm> | pause | resume | wait <seconds> | quit";
 
         static Activity activity;
         static int shownActivities;
@@ -80,19 +80,22 @@ namespace AndroidHost
             switch (cmd)
             {
                 case "show": break;
-                case "wait": Thread.Sleep(TimeSpan.FromSeconds(double.Parse(arg))); break;
+                case "wait": Thread.Sleep(TimeSpan.FromSeconds(double.Parse(arg, System.Globalization.CultureInfo.InvariantCulture))); break;
                 case "key": Host.PttKey(arg == "down"); break;
+                case "headset": Host.WiredHeadset = arg == "on"; break;
+                case "proximity": Host.Proximity = float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture); break;
                 case "call": Host.PhoneCall(arg == "ring" ? CallState.Ringing : arg == "offhook" ? CallState.Offhook : CallState.Idle); break;
                 case "pause": activity.PerformPause(); break;
                 case "resume": activity.PerformResume(); break;
                 case "alert": Answer(arg == "yes"); break;
-                case "back": Ui(() => Application.Current.MainPage.SendBackButtonPressed()); break;
+                case "back": Ui(() => { if (!Application.Current.MainPage.SendBackButtonPressed()) Console.WriteLine("(the page did not handle back)"); }); break;
                 case "tap": arg = string.Join(" ", words.Skip(1)); Ui(() => Tap(Find(arg))); break;
                 case "type": Ui(() => { var entry = (Entry)Find(arg); entry.Text = rest ?? ""; entry.SendCompleted(); }); break;
                 case "toggle": Ui(() => { var sw = (Switch)Find(arg); sw.IsToggled = !sw.IsToggled; }); break;
                 case "press": Ui(() => Invoke(Find(arg), "SendPressed")); break;
                 case "release": Ui(() => Invoke(Find(arg), "SendReleased")); break;
                 case "select": Ui(() => Select(Find(arg), rest)); break;
+                case "slide": Ui(() => { var slider = (Slider)Find(arg); slider.Value = double.Parse(rest, System.Globalization.CultureInfo.InvariantCulture); slider.SendDragCompleted(); }); break;
                 default: Console.WriteLine(Help); break;
             }
         }
@@ -225,6 +228,7 @@ namespace AndroidHost
             lock (Host.Dialogs) foreach (var d in Host.Dialogs) Console.WriteLine("DIALOG \"" + d.Title + "\" " + d.Message?.Replace(Environment.NewLine, " ") + " [" + d.PositiveButton + "] (alert yes|no)");
             foreach (var a in Application.PendingAlerts) Console.WriteLine("ALERT \"" + a.Title + "\" " + a.Message + " [" + a.Accept + "] [" + a.Cancel + "] (alert yes|no)");
             foreach (var n in Host.Notifications) Console.WriteLine("notification " + n.Key + ": " + n.Value);
+            if (!Host.ScreenOn) Console.WriteLine("screen off (proximity)");
         }
     }
 }

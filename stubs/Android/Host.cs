@@ -83,6 +83,9 @@ namespace Android.App
         public static float Proximity { get; set; } = 5f;
         public static bool ScreenOn => !(Proximity < 5f && Power.ProximityLockHeld);
 
+        /// <summary>有線ヘッドセットが挿さっているか（VOX はこれがある時だけ動く）</summary>
+        public static bool WiredHeadset { get; set; }
+
         /// <summary>GPS の位置</summary>
         public static void Location(double latitude, double longitude) => Geolocation.Source = () => new Xamarin.Essentials.Location(latitude, longitude);
 

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Android.App;
 
@@ -47,7 +48,8 @@ namespace Android.Media
         public void StartBluetoothSco() { }
         public void StopBluetoothSco() { }
         public AudioDeviceInfo[] GetDevices(GetDevicesTargets flags) =>
-            new[] { new AudioDeviceInfo(AudioDeviceType.BuiltinEarpiece, "earpiece"), new AudioDeviceInfo(AudioDeviceType.BuiltinSpeaker, "speaker") };
+            new[] { new AudioDeviceInfo(AudioDeviceType.BuiltinEarpiece, "earpiece"), new AudioDeviceInfo(AudioDeviceType.BuiltinSpeaker, "speaker"),
+                    new AudioDeviceInfo(AudioDeviceType.WiredHeadset, "headset") }.Where(d => Host.WiredHeadset || d.Type != AudioDeviceType.WiredHeadset).ToArray();
         public int GetStreamMinVolume(Stream streamType) => streamType == Stream.VoiceCall ? 1 : 0;
         public int GetStreamMaxVolume(Stream streamType) => maxVolumes[streamType];
         public int GetStreamVolume(Stream streamType) { lock (volumes) return volumes[streamType]; }

@@ -16,43 +16,18 @@ using Xunit;
 
 namespace IpRadio.Tests
 {
-    public class DroidFixture : IDisposable
+    [Collection("App")]
+    public class DroidServiceTests
     {
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), "ipradio-droid-" + Guid.NewGuid().ToString("N"));
-        public readonly CDispatcher Dispatcher;
+        readonly AppFixture fx;
+        static CDispatcher Dispatcher => App.cDispatcher;
 
-        public DroidFixture()
+        // 無線サーバーにつながったアプリ (音声処理のタスクが動いている)
+        public DroidServiceTests(AppFixture fx)
         {
-            Host.DataFolder = Folder;
-            ThreadPool.SetMinThreads(32, 32); // CDispatcher.Open は長く走るタスクを幾つもスレッドプールに置く
-            _ = typeof(Dalbeza.Droid.VoiceRecorderService).Assembly; // 002_Droid を読み込み、Dependency 属性を見つけられるようにする
-            Xamarin.Forms.Application.Current ??= new Xamarin.Forms.Application();
-            App.Settings ??= new CSettings();
-            Dispatcher = new CDispatcher();
-            Dispatcher.Initialize().Wait();
-            // 無線サーバーの居ないループバックのポートへ (音声処理のタスクが動き出す)
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            Assert.Equal(CDispatcher.DpResult.Ok, Dispatcher.Open("127.0.0.1", 0, "127.0.0.1", port));
-            Dispatcher.MicCaptureVolumeChange(1.0);
+            this.fx = fx;
+            fx.LoginAs("radio1", "pass1");
         }
-
-        public void Dispose()
-        {
-            Dispatcher.MicCaptureStop();
-            Dispatcher.Close();
-            Host.MicWav = null;
-            Host.SpeakerWav = null;
-            try { Directory.Delete(Folder, true); } catch (IOException) { }
-        }
-    }
-
-    public class DroidServiceTests : IClassFixture<DroidFixture>
-    {
-        readonly DroidFixture fx;
-        public DroidServiceTests(DroidFixture fx) { this.fx = fx; }
 
         // 振幅 1/4 の 440 Hz
         static byte[] Pcm(int samples) => Enumerable.Range(0, samples).SelectMany(i => BitConverter.GetBytes((short)(8191 * Math.Sin(2 * Math.PI * 440 * i / 8000)))).ToArray();
@@ -67,19 +42,14 @@ namespace IpRadio.Tests
             return path;
         }
 
-        static void WaitFor(Func<bool> condition)
-        {
-            var until = DateTime.UtcNow.AddSeconds(5);
-            while (!condition() && DateTime.UtcNow < until) Thread.Sleep(20);
-            Assert.True(condition());
-        }
+        static void WaitFor(Func<bool> condition) => AppFixture.WaitFor(condition, 20);
 
         // CDispatcher が 200 ms ごとに知らせるマイクのレベル
         BlockingCollection<double> MicLevels(out EventHandler<CDispatcherEvent> handler)
         {
             var levels = new BlockingCollection<double>();
             handler = (s, e) => { if (e.EventType == CDispatcherEvent.Type.UpdateMicLevel) levels.Add(e.GetDouble()); };
-            fx.Dispatcher.DispatcherEventHandler += handler;
+            Dispatcher.DispatcherEventHandler += handler;
             return levels;
         }
 
@@ -94,8 +64,9 @@ namespace IpRadio.Tests
             var levels = MicLevels(out var onEvent);
             try
             {
+                Dispatcher.MicCaptureVolumeChange(1.0);
                 Host.MicWav = Wav(pcm);
-                Assert.True(fx.Dispatcher.MicCaptureStart());
+                Assert.True(Dispatcher.MicCaptureStart());
                 // 最初の 3 ブロックは VoiceRecorderService が捨てる
                 for (int i = 0; i < 5; i++)
                 {
@@ -109,8 +80,9 @@ namespace IpRadio.Tests
             finally
             {
                 recorder.OnVoiceInput -= onInput;
-                fx.Dispatcher.DispatcherEventHandler -= onEvent;
-                fx.Dispatcher.MicCaptureStop();
+                Dispatcher.DispatcherEventHandler -= onEvent;
+                Dispatcher.MicCaptureStop();
+                App.DispatcherCtrl.VoiceRecorderVolumeChange(); // 設定のマイク音量に戻す
             }
         }
 
@@ -123,13 +95,13 @@ namespace IpRadio.Tests
             EventHandler<DalbezaPhoneState> onState = (s, e) => states.Add(e);
             EventHandler<CDispatcherEvent> onCall = (s, e) => events.Add(e.EventType);
             phone.OnStateChange += onState;
-            fx.Dispatcher.DispatcherEventHandler += onCall;
+            Dispatcher.DispatcherEventHandler += onCall;
             var levels = MicLevels(out var onLevel);
             try
             {
                 Host.MicWav = Wav(Pcm(8000 * 10));
-                Assert.True(fx.Dispatcher.MicCaptureStart());
-                WaitFor(() => fx.Dispatcher.GetMicLevelPercent() > 0);
+                Assert.True(Dispatcher.MicCaptureStart());
+                WaitFor(() => Dispatcher.GetMicLevelPercent() > 0);
 
                 Host.PhoneCall(CallState.Ringing);
                 Assert.True(states.TryTake(out var state, 2000));
@@ -146,19 +118,19 @@ namespace IpRadio.Tests
                 Thread.Sleep(300);
                 while (levels.TryTake(out _)) { }
                 Thread.Sleep(500);
-                Assert.Equal(0, fx.Dispatcher.GetMicLevelPercent());
+                Assert.Equal(0, Dispatcher.GetMicLevelPercent());
                 Assert.DoesNotContain(levels, l => l > 0);
 
                 Host.PhoneCall(CallState.Idle);
-                WaitFor(() => fx.Dispatcher.GetMicLevelPercent() > 0);
+                WaitFor(() => Dispatcher.GetMicLevelPercent() > 0);
             }
             finally
             {
                 Host.PhoneCall(CallState.Idle);
                 phone.OnStateChange -= onState;
-                fx.Dispatcher.DispatcherEventHandler -= onCall;
-                fx.Dispatcher.DispatcherEventHandler -= onLevel;
-                fx.Dispatcher.MicCaptureStop();
+                Dispatcher.DispatcherEventHandler -= onCall;
+                Dispatcher.DispatcherEventHandler -= onLevel;
+                Dispatcher.MicCaptureStop();
             }
         }
 
@@ -170,16 +142,16 @@ namespace IpRadio.Tests
             try
             {
                 Host.SpeakerWav = speaker;
-                Assert.True(fx.Dispatcher.VoicePlayerStart(false, false));
+                Assert.True(Dispatcher.VoicePlayerStart(false, false));
                 Thread.Sleep(1100); // 出力切替直後の無音時間
-                fx.Dispatcher.MessageBeepVolume(1.0);
-                fx.Dispatcher.MessageBeepType(CBeep.Type.Tone1, true);
+                Dispatcher.MessageBeepVolume(1.0);
+                Dispatcher.MessageBeepType(CBeep.Type.Tone1, true);
                 WaitFor(() => File.Exists(speaker) && Contains(File.ReadAllBytes(speaker), tone));
             }
             finally
             {
-                fx.Dispatcher.VoicePlayerStop();
                 Host.SpeakerWav = null;
+                App.DispatcherCtrl.VoicePlayerStart(null); // アプリの出力に戻す
             }
             var wav = File.ReadAllBytes(speaker);
             Assert.Equal(wav.Length - 8, BitConverter.ToInt32(wav, 4));
@@ -205,12 +177,12 @@ namespace IpRadio.Tests
             {
                 Host.PttKey(true);
                 Assert.True(keys.TryTake(out var down, 2000));
-                Assert.Equal(PttEventArgs.KeyType.SpKey, down.keyType);
-                Assert.Equal(PttEventArgs.State.Sendable, down.state);
+                Assert.Equal(PttEventArgs.KeyType.Ptt, down.keyType);
+                Assert.Equal(PttEventArgs.State.Down, down.state);
 
                 Host.PttKey(false);
                 Assert.True(keys.TryTake(out var up, 2000));
-                Assert.Equal(PttEventArgs.State.ReceiveOnly, up.state);
+                Assert.Equal(PttEventArgs.State.Up, up.state);
             }
             finally
             {

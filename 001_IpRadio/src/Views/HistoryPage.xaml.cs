@@ -3,6 +3,7 @@ using Xamarin.Forms.PlatformConfiguration;
 using SkiaSharp;
 using SkiaSharp.Views.Forms;
 using System;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Timers;
 using Xamarin.Forms.Xaml;
@@ -318,7 +319,7 @@ namespace IpRadio.Views
             HistoryTitle.Text = IpRadio.Properties.Resources.IDS_HISTORY_LABEL_LOG;
 
             var vmView = App.DispatcherCtrl.AddHistory(HistoryTypes.Send);
-            HistorySend.ItemsSource = vmView.ToArray();
+            HistorySend.ItemsSource = vmView.OrderByDescending(item => item.Time).ToArray();
             if (vmView.Count > 0)
             {
                 HistorySend.HeightRequest = 45 * (double)vmView.Count;
@@ -341,7 +342,7 @@ namespace IpRadio.Views
             HistoryTitle.Text = IpRadio.Properties.Resources.IDS_HISTORY_LABEL_RX_LOG;
 
             var vmView = App.DispatcherCtrl.AddHistory(HistoryTypes.Recv);
-            HistoryRecv.ItemsSource = vmView.ToArray();
+            HistoryRecv.ItemsSource = vmView.OrderByDescending(item => item.Time).ToArray();
             if (vmView.Count > 0)
             {
                 HistoryRecv.HeightRequest = 45 * (double)vmView.Count;
@@ -364,7 +365,7 @@ namespace IpRadio.Views
             HistoryTitle.Text = IpRadio.Properties.Resources.IDS_HISTORY_LABEL_TX_MSG_LOG;
 
             var vmView = App.DispatcherCtrl.AddHistory(HistoryTypes.SendMsg);
-            HistorySendMsg.ItemsSource = vmView.ToArray();
+            HistorySendMsg.ItemsSource = vmView.OrderByDescending(item => item.Time).ToArray();
             if (vmView.Count > 0)
             {
                 HistorySendMsg.HeightRequest = 45 * (double)vmView.Count;
@@ -387,7 +388,7 @@ namespace IpRadio.Views
             HistoryTitle.Text = IpRadio.Properties.Resources.IDS_HISTORY_LABEL_RX_MSG_LOG;
 
             var vmView = App.DispatcherCtrl.AddHistory(HistoryTypes.RecvMsg);
-            HistoryRecvMsg.ItemsSource = vmView.ToArray();
+            HistoryRecvMsg.ItemsSource = vmView.OrderByDescending(item => item.Time).ToArray();
             if (vmView.Count > 0)
             {
                 HistoryRecvMsg.HeightRequest = 45 * (double)vmView.Count;
@@ -410,7 +411,7 @@ namespace IpRadio.Views
             HistoryTitle.Text = IpRadio.Properties.Resources.IDS_HISTORY_LABEL_TX_CALL_LOG;
 
             var vmView = App.DispatcherCtrl.AddHistory(HistoryTypes.SendTel);
-            HistorySendTel.ItemsSource = vmView.ToArray();
+            HistorySendTel.ItemsSource = vmView.OrderByDescending(item => item.Time).ToArray();
             if (vmView.Count > 0)
             {
                 HistorySendTel.HeightRequest = 45 * (double)vmView.Count;
@@ -433,7 +434,7 @@ namespace IpRadio.Views
             HistoryTitle.Text = IpRadio.Properties.Resources.IDS_HISTORY_LABEL_RX_CALL_LOG;
 
             var vmView = App.DispatcherCtrl.AddHistory(HistoryTypes.RecvTel);
-            HistoryRecvTel.ItemsSource = vmView.ToArray();
+            HistoryRecvTel.ItemsSource = vmView.OrderByDescending(item => item.Time).ToArray();
             if (vmView.Count > 0)
             {
                 HistoryRecvTel.HeightRequest = 45 * (double)vmView.Count;
@@ -456,7 +457,7 @@ namespace IpRadio.Views
             HistoryTitle.Text = IpRadio.Properties.Resources.IDS_HISTORY_LABEL_RECORDING_LOG;
 
             var vmView = App.DispatcherCtrl.AddHistory(HistoryTypes.Record);
-            HistoryRecord.ItemsSource = vmView.ToArray();
+            HistoryRecord.ItemsSource = vmView.OrderByDescending(item => item.Time).ToArray();
             if (vmView.Count > 0)
             {
                 HistoryRecord.HeightRequest = 45 * (double)vmView.Count;
@@ -469,6 +470,15 @@ namespace IpRadio.Views
         /// <param name="sender">送信元オブジェクト</param>
         public async void OnTurnbackButtonClicked(Object sender, EventArgs args)
         {
+            // 録音履歴はタップで再生する (再タップで再生し直せるよう選択を外す)
+            if (((SelectedItemChangedEventArgs)args).SelectedItem is HistoryItem item)
+            {
+                ((ListView)sender).SelectedItem = null;
+                if (item.HistoryType == HistoryTypes.Record)
+                {
+                    App.cDispatcher.GetVoiceRecorder().PlayStart(item.HistoryEntry);
+                }
+            }
             await Navigation.PopAsync();
         }
 

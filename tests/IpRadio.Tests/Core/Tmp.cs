@@ -2,9 +2,6 @@ using System;
 using System.IO;
 using CyviLix;
 
-// The app's data folder, Application.Current and the devices are one per process: tests run one at a time.
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
-
 namespace IpRadio.Tests.Core
 {
     // One temporary data folder for the run; each test works in its own sub folder of it.

@@ -59,8 +59,8 @@ namespace Dalbeza.Droid
                                 if((ev.KeyCode==Keycode.Refresh) || (ev.KeyCode==Keycode.ThumbsUp) || ((int)ev.KeyCode==1078)
                                     || ((int)ev.KeyCode==10000))
                                     {
-                                    var value = new PttEventArgs { keyType = PttEventArgs.KeyType.SpKey };
-                                    value.state = ev.Action == KeyEventActions.Down ? PttEventArgs.State.Sendable : PttEventArgs.State.ReceiveOnly;
+                                    var value = new PttEventArgs { keyType = PttEventArgs.KeyType.Ptt };
+                                    value.state = ev.Action == KeyEventActions.Down ? PttEventArgs.State.Down : PttEventArgs.State.Up;
                                     PttEventService.OnKeyEvent2?.Invoke(null, value);
                                     }
 								}
