@@ -19,7 +19,7 @@ namespace AndroidHost
     {
         const string Usage = "usage: AndroidHost [--data DIR] [--mic FILE.wav] [--speaker FILE.wav]";
         const string Help = "commands: show | tap <name|text> | type <name> <text> | select <name> <index|text> | toggle <name> | press <name> | release <name>"
-            + " | slide <name> <value> | back | alert yes|no | key down|up | call ring|offhook|idle | headset on|off | proximity <cm> | pause | resume | wait <seconds> | quit";
+            + " | slide <name> <value> | back | alert yes|no | key down|up | call ring|offhook|idle | headset on|off | proximity <cm> | location <lat> <lon> | pause | resume | wait <seconds> | quit";
 
         static Activity activity;
         static int shownActivities;
@@ -84,6 +84,7 @@ namespace AndroidHost
                 case "key": Host.PttKey(arg == "down"); break;
                 case "headset": Host.WiredHeadset = arg == "on"; break;
                 case "proximity": Host.Proximity = float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture); break;
+                case "location": Host.Location(double.Parse(arg, System.Globalization.CultureInfo.InvariantCulture), double.Parse(rest, System.Globalization.CultureInfo.InvariantCulture)); break;
                 case "call": Host.PhoneCall(arg == "ring" ? CallState.Ringing : arg == "offhook" ? CallState.Offhook : CallState.Idle); break;
                 case "pause": activity.PerformPause(); break;
                 case "resume": activity.PerformResume(); break;

@@ -139,7 +139,8 @@ namespace IpRadio.Tests
             other?.Dispose();
             try { Activity.PerformDestroy(); } catch (Exception) { }
             Server.Stop();
-            try { Directory.Delete(Folder, true); } catch (Exception) { }
+            // 止まりかけのアプリがまだ書くので、少し待ってもう一度消す
+            for (int i = 0; i < 2; i++, Thread.Sleep(1000)) try { Directory.Delete(Folder, true); } catch (Exception) { }
         }
     }
 

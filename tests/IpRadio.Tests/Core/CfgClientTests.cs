@@ -5,12 +5,11 @@ using Xunit;
 
 namespace IpRadio.Tests.Core
 {
-    public class CfgClientTests
+    public class CfgClientTests : Tmp
     {
         [Fact]
         public async System.Threading.Tasks.Task TokenIsKeptAcrossRestoreAndClearedByAnEmptyScrambleToken()
         {
-            _ = Tmp.Dir();
             var client = new CCfgClient { authToken = "tok-radio1" };
             Assert.NotEqual("tok-radio1", client.ScrambleToken);
             await client.SaveToken();

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace IpRadio.Tests.Core
 {
-    public class HistoryTests
+    public class HistoryTests : Tmp
     {
         static CCallInfo Msg(ushort src, string text)
         {

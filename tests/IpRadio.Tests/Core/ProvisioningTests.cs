@@ -9,7 +9,7 @@ using Xunit;
 
 namespace IpRadio.Tests.Core
 {
-    public class ProvisioningTests
+    public class ProvisioningTests : Tmp
     {
         // The server's encoding (protocol.md 1.5): BOM + UTF-16LE text, XOR with MD5("iptrx"), CRC-32 of the plain bytes appended.
         static byte[] Encode(string text)

@@ -68,6 +68,7 @@ namespace CyviLix
             if (subChunk2 != null)
             {
                 KBytes.SetByteInt32L(subChunk2, offsetSize, length);
+                KBytes.SetByteInt32L(chunk, offsetSize, 36 + length);
             }
         }
 
