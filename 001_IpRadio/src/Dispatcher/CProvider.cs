@@ -548,8 +548,8 @@ namespace IpRadio.Dispatcher
                                         group.Add(id.ToString(), tmpItem);
                                     else
                                         talkgroup.Add(id.ToString(), tmpItem);
-                                    // set prority flag
-                                    groupPriority.Add(id, priority != 0 ? true : false);
+                                    // set prority flag (the first entry of an ID wins, as in the lists)
+                                    groupPriority.TryAdd(id, priority != 0 ? true : false);
                                 }                                
                                 break;
                             case CCallInfo.CallTypes.Individual:

@@ -470,14 +470,20 @@ namespace IpRadio.Views
         /// <param name="sender">送信元オブジェクト</param>
         public async void OnTurnbackButtonClicked(Object sender, EventArgs args)
         {
-            // 録音履歴はタップで再生する (再タップで再生し直せるよう選択を外す)
+            // 録音履歴はタップで再生し、ページに留まる (再タップで再生し直せるよう選択を外す)
             if (((SelectedItemChangedEventArgs)args).SelectedItem is HistoryItem item)
             {
                 ((ListView)sender).SelectedItem = null;
                 if (item.HistoryType == HistoryTypes.Record)
                 {
                     App.cDispatcher.GetVoiceRecorder().PlayStart(item.HistoryEntry);
+                    return;
                 }
+            }
+            else
+            {
+                // 選択を外したことによる再通知
+                return;
             }
             await Navigation.PopAsync();
         }

@@ -67,5 +67,19 @@ namespace IpRadio.Tests.Core
             Assert.True(p.Parse());
             Assert.Equal("Hi", p.GetMessage());
         }
+
+        [Fact]
+        public void FramerDropsAHeaderWithANegativeSizeAndGoesOn()
+        {
+            byte[] broken = Message("Oops").Take(8).ToArray();
+            System.BitConverter.GetBytes(-4).CopyTo(broken, 4);
+            var bytes = new Queue<byte[]>(new[] { broken, Message("Hi") });
+            var packets = new Queue<CPacket>();
+            CPacket.BufferQueueToPacketQueue(bytes, packets);
+            Assert.Single(packets);
+            CPacket p = packets.Dequeue();
+            Assert.True(p.Parse());
+            Assert.Equal("Hi", p.GetMessage());
+        }
     }
 }

@@ -61,6 +61,19 @@ namespace IpRadio.Tests.Core
         }
 
         [Fact]
+        public void IdListWithARepeatedGroupIdKeepsTheFirstEntry()
+        {
+            string dir = Tmp.Dir();
+            KFile.CreateDirectory(dir);
+            var ids = new CProvIdList();
+            string csv = "1,0,TeamA,teama,1,1000,0,0,0,1,1\r\n2,0,TeamA2,teama2,1,1000,0,0,0,1,0\r\n3,0,radio2,radio2,2,102,0,0,0,0,0\r\n";
+            Assert.True(ids.Load(Write(dir, "iptrxidlist.csv", Encode(csv)), "iptrx"));
+            Assert.True(ids.IsPriority(1000));
+            Assert.True(ids.Get("102", CCallInfo.CallTypes.Individual, CProvIdListItem.Item.Name, out string name));
+            Assert.Equal("radio2", name);
+        }
+
+        [Fact]
         public void BadCrcAndOutOfRangeValueAreRefused()
         {
             string dir = Tmp.Dir();

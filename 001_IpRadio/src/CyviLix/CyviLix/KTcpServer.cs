@@ -44,6 +44,9 @@ namespace CyviLix
 
         static X509Certificate serverCertificate = null;
 
+        // Certificate file of the server (with its private key), loaded by Open
+        public string CertificateFile;
+
         // Receive buffer for messages from the client
         private byte[] recvBuffer;
 
@@ -114,20 +117,21 @@ namespace CyviLix
             // Create a receive buffer
             recvBuffer = new byte[recvBuffSize];
 
-            serverCertificate = X509Certificate.CreateFromCertFile(null);
-
             TcpListener listener = new TcpListener(IPAddress.Any,  srcPort);
 
             try
             {
+                serverCertificate = X509Certificate.CreateFromCertFile(CertificateFile);
+
                 listener.Start();
-                TcpClient client = listener.AcceptTcpClient();
+                tcpServerSocket = listener.Server;
                 DBG.MSG("Waiting for a connection...\n");
-                listener.BeginAcceptTcpClient(AcceptCallback, client);
+                tcpServerSocket.BeginAccept(new AsyncCallback(AcceptCallback), tcpServerSocket);
             }
             catch (Exception       ex)
             {
                 DBG.MSG("KTcpServer.Open - Exception, {0}\n", ex.Message);
+                Result = false;
             }
 
             return Result;
@@ -155,10 +159,20 @@ namespace CyviLix
         {
             // Get the socket that handles the client request.
             Socket listener = (Socket)ar.AsyncState;
-            Socket handler = listener.EndAccept(ar);
+            Socket handler;
+            try
+            {
+                handler = listener.EndAccept(ar);
+            }
+            catch (Exception ex)
+            {
+                // The listener was closed
+                DBG.MSG("KTcpServer.AcceptCallback - Exception, {0}\n", ex.Message);
+                return;
+            }
 
-            // Get the TCP client from the IAsyncResult object.
-            TcpClient client = (TcpClient)ar.AsyncState;
+            // Get the TCP client of the accepted socket.
+            TcpClient client = new TcpClient { Client = handler };
 
             // Create a SslStream object.
             SslStream sslStream = new SslStream(client.GetStream(), false);
@@ -201,12 +215,13 @@ namespace CyviLix
                 client.Close();
                 return;
             }
-            finally
+            catch (Exception ex)
             {
-                // The client is closed using a finally block regardless
-                // of whether authentication succeeds or fails.
+                // Any other failure also closes the connection; a connection that succeeds stays open.
+                DBG.MSG("KTcpServer.AcceptCallback - Exception, {0}\n", ex.Message);
                 sslStream.Close();
                 client.Close();
+                return;
             }
 
             // Only keep the new connection if none is active.
@@ -269,9 +284,9 @@ namespace CyviLix
                 // Fetch the socket and data
                 Socket? socket = (Socket?) ar.AsyncState;
 
-                // Get the number bytes received
-                int bytesRead = socket.EndReceive(ar);
-                DBG.MSG("onReceive - {0}\n", bytesRead);
+                // Get the number bytes received (0 when the client closed or reset the connection)
+                int bytesRead = socket.EndReceive(ar, out SocketError error);
+                DBG.MSG("onReceive - {0} {1}\n", bytesRead, error);
 
                 if (bytesRead > 0)
                 {

@@ -66,6 +66,7 @@ namespace CyviLix
             catch (Exception         ex)
             {
                 DBG.MSG("KTcpServerSocket.Open - Exception, {0}\n", ex.Message);
+                Result = false;
             }
 
             return Result;
@@ -93,7 +94,17 @@ namespace CyviLix
         {
             // Get the socket that handles the client request.
             Socket? listener = (Socket?)ar.AsyncState;
-            Socket? handler = listener.EndAccept(ar);
+            Socket? handler;
+            try
+            {
+                handler = listener.EndAccept(ar);
+            }
+            catch (Exception ex)
+            {
+                // The listener was closed
+                DBG.MSG("KTcpServerSocket.AcceptCallback - Exception, {0}\n", ex.Message);
+                return;
+            }
 
             // Only keep the new connection if none is active.
             if (tcpClientSocket == null)
@@ -155,9 +166,9 @@ namespace CyviLix
                 // Fetch the socket and data
                 Socket? socket = (Socket?) ar.AsyncState;
 
-                // Get the number bytes received
-                int bytesRead = socket.EndReceive(ar);
-                DBG.MSG("onReceive - {0}\n", bytesRead);
+                // Get the number bytes received (0 when the client closed or reset the connection)
+                int bytesRead = socket.EndReceive(ar, out SocketError error);
+                DBG.MSG("onReceive - {0} {1}\n", bytesRead, error);
 
                 if (bytesRead > 0)
                 {

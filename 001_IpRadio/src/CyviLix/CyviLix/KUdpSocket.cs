@@ -36,7 +36,7 @@ namespace CyviLix
                 udpEndPoint = (EndPoint)srcEndPoint;
 
                 // Enable TTL for multicast addresses
-                udpSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+                udpSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 1);
 
                 // Bind to local port
                 udpSocket.Bind(srcEndPoint);
@@ -106,6 +106,12 @@ namespace CyviLix
                 // Wait for more data
                 socket.BeginReceiveFrom(recvBuffer, 0, recvBuffSize, 0, ref udpEndPoint, new AsyncCallback(onReceive), socket);
 
+            }
+            catch (SocketException ex) when (ex.SocketErrorCode != SocketError.OperationAborted)
+            {
+                // A transient error (e.g. a reset from an unreachable peer): keep receiving
+                DBG.MSG("UdpSocket.onReceive - Exception, {0}\n", ex.Message);
+                socket.BeginReceiveFrom(recvBuffer, 0, recvBuffSize, 0, ref udpEndPoint, new AsyncCallback(onReceive), socket);
             }
             catch(Exception         ex)
             {

@@ -65,7 +65,14 @@ namespace CyviLix
             long TimerLast;
             long l;
 
-            Thread.CurrentThread.Name = name;
+            try
+            {
+                Thread.CurrentThread.Name = name;
+            }
+            catch (InvalidOperationException)
+            {
+                // プールのスレッドには既に名前が付いていることがある (一度しか付けられない実行環境)
+            }
 
             TimerLast = timer_sw.ElapsedMilliseconds;
 

@@ -23,12 +23,28 @@ namespace CyviLix
 
             ct.Task = Task.Run(() =>
             {
-                Thread.CurrentThread.Name = name;
+                try
+                {
+                    Thread.CurrentThread.Name = name;
+                }
+                catch (InvalidOperationException)
+                {
+                    // プールのスレッドには既に名前が付いていることがある (一度しか付けられない実行環境)
+                }
+                ThreadPriority poolPriority = Thread.CurrentThread.Priority;
                 Thread.CurrentThread.Priority = threadPriority;
 
-                if (!copyToken.IsCancellationRequested)
+                try
                 {
-                    action(copyToken);
+                    if (!copyToken.IsCancellationRequested)
+                    {
+                        action(copyToken);
+                    }
+                }
+                finally
+                {
+                    // プールのスレッドの優先度を戻す
+                    Thread.CurrentThread.Priority = poolPriority;
                 }
             });
 
@@ -49,12 +65,28 @@ namespace CyviLix
 
             ct.Task = Task.Run(() =>
             {
-                Thread.CurrentThread.Name = name;
+                try
+                {
+                    Thread.CurrentThread.Name = name;
+                }
+                catch (InvalidOperationException)
+                {
+                    // プールのスレッドには既に名前が付いていることがある (一度しか付けられない実行環境)
+                }
+                ThreadPriority poolPriority = Thread.CurrentThread.Priority;
                 Thread.CurrentThread.Priority = threadPriority;
 
-                if (!copyToken.IsCancellationRequested)
+                try
                 {
-                    action();
+                    if (!copyToken.IsCancellationRequested)
+                    {
+                        action();
+                    }
+                }
+                finally
+                {
+                    // プールのスレッドの優先度を戻す
+                    Thread.CurrentThread.Priority = poolPriority;
                 }
             });
 

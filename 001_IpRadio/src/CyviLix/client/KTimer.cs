@@ -21,6 +21,8 @@ namespace CyviLix
 
         public void Dispose()
         {
+            // 動いているタイマーを止めてから解放する
+            cancellation.Cancel();
             cancellation.Dispose();
         }
 

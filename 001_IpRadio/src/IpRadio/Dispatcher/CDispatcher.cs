@@ -2961,228 +2961,236 @@ namespace IpRadio.Dispatcher
 
                     while (voicePacketProcQueue.Count > 0)
                     {
-                        CPacket packet;
-                        packet = voicePacketProcQueue.Dequeue();
-                        // ADSからのデータを解析
-                        packet.Parse();
-
-                        if (ExcuteRemoteControl(packet.remoteControlType))
+                        try
                         {
-                            // リモートコントロールは、通常受信オーバーレイ表示と受信音声処理をしない
-                        }
-                        else
-                        {
-                            byte[] voice = packet.GetVoice();
-                            string text = packet.GetMessage();
+                            CPacket packet;
+                            packet = voicePacketProcQueue.Dequeue();
+                            // ADSからのデータを解析
+                            packet.Parse();
 
-                            if (packet.authResp != "")
+                            if (ExcuteRemoteControl(packet.remoteControlType))
                             {
-                                DBG.INFO("CDispatcher.PacketReceiveTask - authResp = " + packet.authResp);
-                                // 登録済みでログイン失敗となった場合は初期化
-                                if (cfgClient.authToken != "" && !packet.authSuccessed)
-                                {
-                                    cfgClient.ScrambleToken = "";
-                                    this.registManager.Reset();
-                                    this.cfgClient.RaiseLoginFailure();
-                                }
-                                this.registManager.SetAuthorized(packet.authSuccessed);
-                                this.registManager.StopRequestSendTimer();
-                            }
-
-                            if (packet.RegistResp)
-                            {
-                                // 登録済みになった場合 前回と一緒だったことをUIに出す
-                                this.registManager.Registered();
-                            }
-
-                            packet.GetCallInfo().CopyTo(recvCallInfo);
-                            if (recvCallInfo.CallType == CCallInfo.CallTypes.Group)
-                            {
-                                recvCallInfo.GroupPrio = GetProvIdList().IsPriority(recvCallInfo.DstID);
-                            }
-
-                            if (recvCallInfo.TacResp == CCallInfo.RespInfos.None && recvCallInfo.DataResp != CCallInfo.RespInfos.None)
-                            {
-                                recvCallInfo.TacResp = recvCallInfo.DataResp;
-                            }
-
-                            if (IsUnknownTacResp(recvCallInfo))
-                            {
-                                recvCallInfo.TacResp = CCallInfo.RespInfos.None;
-                            }
-                            else if (recvCallInfo.TacResp != CCallInfo.RespInfos.None && GetTacRespCallInfo().IsSameCall(recvCallInfo) && recvCallInfo.TacResp == GetTacRespCallInfo().TacResp && GetTacRespCallInfo().GetElapsedTime() < 5000)
-                            {
-                                recvCallInfo.TacResp = CCallInfo.RespInfos.None;
+                                // リモートコントロールは、通常受信オーバーレイ表示と受信音声処理をしない
                             }
                             else
                             {
-                                recvCallInfo.CopyTo(GetTacRespCallInfo());
-                            }
-                            GetTacRespCallInfo().UpdateLastTime();
+                                byte[] voice = packet.GetVoice();
+                                string text = packet.GetMessage();
 
-                            if (outputMode == CSettings.OutputMode.auto)
-                            {
-                                delayMs = outputDelay;
-                            }
-
-                            if (recvCallInfo.TacResp == CCallInfo.RespInfos.Ok)
-                            {
-                                if (sessionManager.IsMsgReq())
+                                if (packet.authResp != "")
                                 {
-                                    BeepOutput(TacOkBeep, otherBeepLevel, delayMs);
-                                    DispatcherEventHandler?.Invoke(this, new CDispatcherEvent(CDispatcherEvent.Type.MsgOk));
-                                }
-                                else if (sessionManager.IsTacReq())
-                                {
-                                    // TAC応答
-                                    DBG.MSG("TAC REQ OFF1\n");
-                                    if (!sessionManager.IsTacResp())
+                                    DBG.INFO("CDispatcher.PacketReceiveTask - authResp = " + packet.authResp);
+                                    // 登録済みでログイン失敗となった場合は初期化
+                                    if (cfgClient.authToken != "" && !packet.authSuccessed)
                                     {
-                                        BeepOutput(TacOkBeep, otherBeepLevel, delayMs);
-                                        DispatcherEventHandler?.Invoke(this, new CDispatcherEvent(CDispatcherEvent.Type.TacOk));
+                                        cfgClient.ScrambleToken = "";
+                                        this.registManager.Reset();
+                                        this.cfgClient.RaiseLoginFailure();
                                     }
+                                    this.registManager.SetAuthorized(packet.authSuccessed);
+                                    this.registManager.StopRequestSendTimer();
                                 }
-                                sessionManager.SetTacResp(true);
-                                sessionManager.SetTacReq(false);
-                                sessionManager.SetMsgReq(false);
-                            }
-                            else if (recvCallInfo.TacResp == CCallInfo.RespInfos.Busy)
-                            {
-                                DBG.MSG("TAC REQ BUSY\n");
-                                if (sessionManager.IsTacReq() || sessionManager.IsMsgReq())
+
+                                if (packet.RegistResp)
                                 {
-                                    // TAC BUSY
-                                    DBG.MSG("TAC REQ OFF1-1\n");
-                                    BeepOutput(TacNgBeep, otherBeepLevel, delayMs);
+                                    // 登録済みになった場合 前回と一緒だったことをUIに出す
+                                    this.registManager.Registered();
+                                }
+
+                                packet.GetCallInfo().CopyTo(recvCallInfo);
+                                if (recvCallInfo.CallType == CCallInfo.CallTypes.Group)
+                                {
+                                    recvCallInfo.GroupPrio = GetProvIdList().IsPriority(recvCallInfo.DstID);
+                                }
+
+                                if (recvCallInfo.TacResp == CCallInfo.RespInfos.None && recvCallInfo.DataResp != CCallInfo.RespInfos.None)
+                                {
+                                    recvCallInfo.TacResp = recvCallInfo.DataResp;
+                                }
+
+                                if (IsUnknownTacResp(recvCallInfo))
+                                {
+                                    recvCallInfo.TacResp = CCallInfo.RespInfos.None;
+                                }
+                                else if (recvCallInfo.TacResp != CCallInfo.RespInfos.None && GetTacRespCallInfo().IsSameCall(recvCallInfo) && recvCallInfo.TacResp == GetTacRespCallInfo().TacResp && GetTacRespCallInfo().GetElapsedTime() < 5000)
+                                {
+                                    recvCallInfo.TacResp = CCallInfo.RespInfos.None;
+                                }
+                                else
+                                {
+                                    recvCallInfo.CopyTo(GetTacRespCallInfo());
+                                }
+                                GetTacRespCallInfo().UpdateLastTime();
+
+                                if (outputMode == CSettings.OutputMode.auto)
+                                {
+                                    delayMs = outputDelay;
+                                }
+
+                                if (recvCallInfo.TacResp == CCallInfo.RespInfos.Ok)
+                                {
                                     if (sessionManager.IsMsgReq())
                                     {
-                                        DispatcherEventHandler?.Invoke(this, new CDispatcherEvent(CDispatcherEvent.Type.MsgBusy));
+                                        BeepOutput(TacOkBeep, otherBeepLevel, delayMs);
+                                        DispatcherEventHandler?.Invoke(this, new CDispatcherEvent(CDispatcherEvent.Type.MsgOk));
                                     }
-                                    else
+                                    else if (sessionManager.IsTacReq())
                                     {
-                                        DispatcherEventHandler?.Invoke(this, new CDispatcherEvent(CDispatcherEvent.Type.TacBusy));
+                                        // TAC応答
+                                        DBG.MSG("TAC REQ OFF1\n");
+                                        if (!sessionManager.IsTacResp())
+                                        {
+                                            BeepOutput(TacOkBeep, otherBeepLevel, delayMs);
+                                            DispatcherEventHandler?.Invoke(this, new CDispatcherEvent(CDispatcherEvent.Type.TacOk));
+                                        }
                                     }
-                                    sessionManager.SetTacResp(false);
+                                    sessionManager.SetTacResp(true);
                                     sessionManager.SetTacReq(false);
                                     sessionManager.SetMsgReq(false);
                                 }
-                            }
-
-                            if (recvCallInfo.TacReq)
-                            {
-                                IPhoneStateService phoneStateService = DependencyService.Get<IPhoneStateService>();
-                                DalbezaPhoneState state = phoneStateService.GetCurrentState();
-                                if (state == DalbezaPhoneState.Idle && IsPttPush() && sessionManager.IsSending() && sessionManager.GetSendCallInfo().IsSameCall(recvCallInfo))
+                                else if (recvCallInfo.TacResp == CCallInfo.RespInfos.Busy)
                                 {
-                                    if (text != null)
+                                    DBG.MSG("TAC REQ BUSY\n");
+                                    if (sessionManager.IsTacReq() || sessionManager.IsMsgReq())
                                     {
-                                        this.dataRespVoiceSend++;
+                                        // TAC BUSY
+                                        DBG.MSG("TAC REQ OFF1-1\n");
+                                        BeepOutput(TacNgBeep, otherBeepLevel, delayMs);
+                                        if (sessionManager.IsMsgReq())
+                                        {
+                                            DispatcherEventHandler?.Invoke(this, new CDispatcherEvent(CDispatcherEvent.Type.MsgBusy));
+                                        }
+                                        else
+                                        {
+                                            DispatcherEventHandler?.Invoke(this, new CDispatcherEvent(CDispatcherEvent.Type.TacBusy));
+                                        }
+                                        sessionManager.SetTacResp(false);
+                                        sessionManager.SetTacReq(false);
+                                        sessionManager.SetMsgReq(false);
+                                    }
+                                }
+
+                                if (recvCallInfo.TacReq)
+                                {
+                                    IPhoneStateService phoneStateService = DependencyService.Get<IPhoneStateService>();
+                                    DalbezaPhoneState state = phoneStateService.GetCurrentState();
+                                    if (state == DalbezaPhoneState.Idle && IsPttPush() && sessionManager.IsSending() && sessionManager.GetSendCallInfo().IsSameCall(recvCallInfo))
+                                    {
+                                        if (text != null)
+                                        {
+                                            this.dataRespVoiceSend++;
+                                        }
+                                        else
+                                        {
+                                            this.tacRespVoiceSend++;
+                                        }
                                     }
                                     else
                                     {
-                                        this.tacRespVoiceSend++;
+                                        var replyPacket = new CPacket();
+                                        var reply = new CCallInfo();
+                                        GetDestCurrentCallInfo().CopyTo(reply);
+                                        if (state != DalbezaPhoneState.Idle)
+                                        {
+                                            reply.TacResp = CCallInfo.RespInfos.Busy;
+                                        }
+                                        else if (sessionManager.IsTalkbackCallingReject(recvCallInfo))
+                                        {
+                                            reply.TacResp = CCallInfo.RespInfos.Busy;
+                                        }
+                                        else
+                                        {
+                                            reply.TacResp = CCallInfo.RespInfos.Ok;
+                                        }
+                                        DBG.MSG("CDispatcher.PacketReceiveTask - tacResp={0} \n", reply.TacResp);
+                                        reply.CallType = recvCallInfo.CallType;
+                                        reply.DstID = recvCallInfo.SrcID;
+                                        reply.TelNumber = recvCallInfo.TelNumber;
+                                        reply.TacReq = false;
+
+                                        replyPacket.SetCallInfo(reply);
+                                        if (text != null)
+                                        {
+                                            replyPacket.SetMessageHeader();
+                                        }
+                                        else
+                                        {
+                                            replyPacket.SetHeader();
+                                        }
+                                        lock (this.dataPacketQueueLock)
+                                        {
+                                            this.dataPacketQueue.Enqueue(replyPacket);
+                                        }
                                     }
                                 }
-                                else
-                                {
-                                    var replyPacket = new CPacket();
-                                    var reply = new CCallInfo();
-                                    GetDestCurrentCallInfo().CopyTo(reply);
-                                    if (state != DalbezaPhoneState.Idle)
-                                    {
-                                        reply.TacResp = CCallInfo.RespInfos.Busy;
-                                    }
-                                    else if (sessionManager.IsTalkbackCallingReject(recvCallInfo))
-                                    {
-                                        reply.TacResp = CCallInfo.RespInfos.Busy;
-                                    }
-                                    else
-                                    {
-                                        reply.TacResp = CCallInfo.RespInfos.Ok;
-                                    }
-                                    DBG.MSG("CDispatcher.PacketReceiveTask - tacResp={0} \n", reply.TacResp);
-                                    reply.CallType = recvCallInfo.CallType;
-                                    reply.DstID = recvCallInfo.SrcID;
-                                    reply.TelNumber = recvCallInfo.TelNumber;
-                                    reply.TacReq = false;
 
-                                    replyPacket.SetCallInfo(reply);
-                                    if (text != null)
+                                /* Clear down受信 */
+                                if (recvCallInfo.Clr)
+                                {
+                                    DispatcherEventHandler?.Invoke(this, new CDispatcherEvent(CDispatcherEvent.Type.ClearDown, recvCallInfo));
+                                    this.sessionManager.SetRecvClearDown(true);
+                                    if (IsVox())
                                     {
-                                        replyPacket.SetMessageHeader();
-                                    }
-                                    else
-                                    {
-                                        replyPacket.SetHeader();
-                                    }
-                                    lock (this.dataPacketQueueLock)
-                                    {
-                                        this.dataPacketQueue.Enqueue(replyPacket);
+                                        this.voxOperationProhibited = true;
                                     }
                                 }
-                            }
-
-                            /* Clear down受信 */
-                            if (recvCallInfo.Clr)
-                            {
-                                DispatcherEventHandler?.Invoke(this, new CDispatcherEvent(CDispatcherEvent.Type.ClearDown, recvCallInfo));
-                                this.sessionManager.SetRecvClearDown(true);
-                                if (IsVox())
+                                else if (voice != null)
                                 {
-                                    this.voxOperationProhibited = true;
-                                }
-                            }
-                            else if (voice != null)
-                            {
-                                if (voiceRecorder.IsPlaying())
-                                {
-                                    voiceRecorder.PlayStop();
-                                }
-                                if (this.sessionManager.SetRecvCallInfo(recvCallInfo))
-                                {
-                                    sessionManager.SetRecvClearDown(false);
-
-                                    /*音声データをCVoice配列に変換してスピーカーへ出力キュー。振幅ランキングもそのまま*/
-                                    CVoice newVoice = new CVoice();
-                                    newVoice.Set(voice, 0, voice.Length, voiceType);
-
-                                    /*受信中音声は全て記録*/
-                                    if (voiceRecorder.IsRecording())
+                                    if (voiceRecorder.IsPlaying())
                                     {
-                                        voiceRecorder.Record(newVoice);
+                                        voiceRecorder.PlayStop();
                                     }
-
-                                    recvCallInfo.CopyTo(GetRecvVoiceCallInfo());
-                                    GetRecvVoiceCallInfo().UpdateLastTime();
-
-                                    lock (this.speakerOutputQueueLock)
-                                    {
-                                        this.speakerOutputQueue.Enqueue(newVoice);
-                                    }
-                                }
-                            }
-                            else if (text != null)
-                            {
-                                if (recvCallInfo.IsSameCall(GetRecvMsgCallInfo()) && (text == GetRecvMsgCallInfo().GetMessage()) && GetRecvMsgCallInfo().GetElapsedTime() < 5000)
-                                {
-                                    DBG.MSG("CDispatcher.PacketReceiveTask - Reject Same Message\n");
-                                    GetRecvMsgCallInfo().UpdateLastTime();
-                                }
-                                else
-                                {
-                                    recvCallInfo.SetMessage(text);
                                     if (this.sessionManager.SetRecvCallInfo(recvCallInfo))
                                     {
                                         sessionManager.SetRecvClearDown(false);
-                                        recvCallInfo.CopyTo(GetRecvMsgCallInfo());
+
+                                        /*音声データをCVoice配列に変換してスピーカーへ出力キュー。振幅ランキングもそのまま*/
+                                        CVoice newVoice = new CVoice();
+                                        newVoice.Set(voice, 0, voice.Length, voiceType);
+
+                                        /*受信中音声は全て記録*/
+                                        if (voiceRecorder.IsRecording())
+                                        {
+                                            voiceRecorder.Record(newVoice);
+                                        }
+
+                                        recvCallInfo.CopyTo(GetRecvVoiceCallInfo());
+                                        GetRecvVoiceCallInfo().UpdateLastTime();
+
+                                        lock (this.speakerOutputQueueLock)
+                                        {
+                                            this.speakerOutputQueue.Enqueue(newVoice);
+                                        }
+                                    }
+                                }
+                                else if (text != null)
+                                {
+                                    if (recvCallInfo.IsSameCall(GetRecvMsgCallInfo()) && (text == GetRecvMsgCallInfo().GetMessage()) && GetRecvMsgCallInfo().GetElapsedTime() < 5000)
+                                    {
+                                        DBG.MSG("CDispatcher.PacketReceiveTask - Reject Same Message\n");
                                         GetRecvMsgCallInfo().UpdateLastTime();
-                                        recvMsgHistory.AddEntry(recvCallInfo);
-                                        MessageVibrateOutput();
-                                        BeepOutput(messageBeepType, messageBeepLevel);
-                                        DispatcherEventHandler?.Invoke(this, new CDispatcherEvent(CDispatcherEvent.Type.RecvMessage, recvCallInfo));
+                                    }
+                                    else
+                                    {
+                                        recvCallInfo.SetMessage(text);
+                                        if (this.sessionManager.SetRecvCallInfo(recvCallInfo))
+                                        {
+                                            sessionManager.SetRecvClearDown(false);
+                                            recvCallInfo.CopyTo(GetRecvMsgCallInfo());
+                                            GetRecvMsgCallInfo().UpdateLastTime();
+                                            recvMsgHistory.AddEntry(recvCallInfo);
+                                            MessageVibrateOutput();
+                                            BeepOutput(messageBeepType, messageBeepLevel);
+                                            DispatcherEventHandler?.Invoke(this, new CDispatcherEvent(CDispatcherEvent.Type.RecvMessage, recvCallInfo));
+                                        }
                                     }
                                 }
                             }
+                        }
+                        catch (Exception e)
+                        {
+                            // 1 パケットの処理に失敗しても、受信は続ける
+                            DBG.MSG("CDispatcher.PacketReceiveTask - Packet exception: {0}\n", e.Message);
                         }
                     }
                 }

@@ -584,7 +584,8 @@ namespace IpRadio.Dispatcher
 				}
 
 				UInt32 magic = KBytes.GetByteUInt32B(remineBytes, 0);
-				if (magic == CPacketHeader.MAGIC)
+				// サイズが負のヘッダーは壊れたパケット
+				if (magic == CPacketHeader.MAGIC && KBytes.GetByteInt32L(remineBytes, 4) >= 0)
 				{
 					wrkPacket = FetchPacket(byteQueue, 8 + KBytes.GetByteInt32L(remineBytes, 4), ref remineBytes);
 				}

@@ -44,7 +44,11 @@ namespace CyviLix {
         }
 
         private void TimerTask() {
-            Thread.CurrentThread.Name = name;
+            try {
+                Thread.CurrentThread.Name = name;
+            } catch (InvalidOperationException) {
+                // A pooled thread may already have a name (set once only on some runtimes)
+            }
             long start_tick = timer_sw.ElapsedMilliseconds;
 
             // Measure time for Sleep(1)

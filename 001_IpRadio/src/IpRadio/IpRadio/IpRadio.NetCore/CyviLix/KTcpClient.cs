@@ -254,9 +254,10 @@ namespace CyviLix
                 DBG.INFO($"Socket connected to {socket.RemoteEndPoint}");
                 KTcpSocket.SetKeepAlive(socket, true, 30);
 
-                onConnect(client.GetStream());
-
+                // 접속 핸들러에서 IsConnected / Send 를 쓸 수 있도록 먼저 보관한다
                 tcpClient = client;
+
+                onConnect(client.GetStream());
             }
             catch (Exception e)
             {
@@ -413,6 +414,9 @@ namespace CyviLix
             {
                 if (disposing)
                 {
+                    // 접속 태스크를 멈춘 뒤 해제한다
+                    Close();
+
                     try
                     {
                         if (this.ConnectTaskToken != null)
