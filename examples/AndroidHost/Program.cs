@@ -19,7 +19,7 @@ namespace AndroidHost
     {
         const string Usage = "usage: AndroidHost [--data DIR] [--mic FILE.wav] [--speaker FILE.wav]";
         const string Help = "commands: show | tap <name|text> | type <name> <text> | select <name> <index|text> | toggle <name> | press <name> | release <name>"
-            + " | slide <name> <value> | back | alert yes|no | key down|up | call ring|offhook|idle | headset on|off | proximity <cm> | location <lat> <lon> | pause | resume | wait <seconds> | quit";
+            + " | slide <name> <value> | back | alert yes|no | key down|up | call ring|offhook|idle | headset on|off | proximity <cm> | location <lat> <lon> | pause | resume | destroy | launch | wait <seconds> | quit";
 
         static Activity activity;
         static int shownActivities;
@@ -88,6 +88,8 @@ namespace AndroidHost
                 case "call": Host.PhoneCall(arg == "ring" ? CallState.Ringing : arg == "offhook" ? CallState.Offhook : CallState.Idle); break;
                 case "pause": activity.PerformPause(); break;
                 case "resume": activity.PerformResume(); break;
+                case "destroy": activity.PerformPause(); activity.PerformDestroy(); break;
+                case "launch": var launched = Host.Launch(typeof(MainActivity)); if (launched.IsFinishing) Console.WriteLine("(the new activity finished itself)"); else activity = launched; break;
                 case "alert": Answer(arg == "yes"); break;
                 case "back": Ui(() => { if (!Application.Current.MainPage.SendBackButtonPressed()) Console.WriteLine("(the page did not handle back)"); }); break;
                 case "tap": arg = string.Join(" ", words.Skip(1)); Ui(() => Tap(Find(arg))); break;

@@ -19,7 +19,8 @@ namespace Android.App
         static string micWav;
         internal static readonly PowerManager Power = new PowerManager();
         internal static readonly TelephonyManager Telephony = new TelephonyManager();
-        internal static readonly HashSet<string> Granted = new HashSet<string>();
+        /// <summary>アプリに許可された権限（設定画面で外すこともできる）</summary>
+        public static readonly HashSet<string> Granted = new HashSet<string>();
         static readonly Dictionary<string, Java.Lang.Object> services = new Dictionary<string, Java.Lang.Object>
         {
             [Context.AudioService] = new Media.AudioManager(),

@@ -21,6 +21,11 @@ namespace Java.Lang
         public Exception(string message = null) : base(message) { }
     }
 
+    public class IllegalStateException : Exception
+    {
+        public IllegalStateException(string message = null) : base(message) { }
+    }
+
     public interface ICharSequence { }
 
     public class String : Object, ICharSequence

@@ -18,6 +18,7 @@ namespace Android.Media
     public enum PlayState { Stopped = 1, Playing = 3 }
     public enum WriteMode { Blocking = 0 }
     public enum RecordState { Stopped = 1, Recording = 3 }
+    public enum State { Uninitialized = 0, Initialized = 1 }
     public enum ChannelIn { Mono = 16 }
     public enum ChannelOut { Mono = 4 }
     public enum Encoding { Pcm16bit = 2 }
@@ -164,7 +165,11 @@ namespace Android.Media
         public AudioRecord(AudioSource audioSource, int sampleRateInHz, ChannelIn channelConfig, Encoding audioFormat, int bufferSizeInBytes)
         {
             sampleRate = sampleRateInHz;
+            // RECORD_AUDIO の権限が無ければ初期化できない
+            lock (Host.Granted) State = Host.Granted.Contains(Manifest.Permission.RecordAudio) ? State.Initialized : State.Uninitialized;
         }
+
+        public State State { get; }
 
         // 40 ms 分
         public static int GetMinBufferSize(int sampleRateInHz, ChannelIn channelConfig, Encoding audioFormat) => sampleRateInHz * 2 * 40 / 1000;
@@ -177,6 +182,7 @@ namespace Android.Media
 
         public void StartRecording()
         {
+            if (State != State.Initialized) throw new Java.Lang.IllegalStateException("startRecording() called on an uninitialized AudioRecord.");
             int gen;
             lock (clock)
             {

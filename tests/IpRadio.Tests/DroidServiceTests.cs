@@ -157,6 +157,42 @@ namespace IpRadio.Tests
             Assert.Equal(wav.Length - 44, BitConverter.ToInt32(wav, 40));
         }
 
+        [Fact]
+        public void StoppedPlayerLeavesTheCallVolumeAloneAndRecorderWithoutTheMicrophoneReportsError()
+        {
+            var audio = (Android.Media.AudioManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.AudioService);
+            int music = audio.GetStreamVolume(Android.Media.Stream.Music), call = audio.GetStreamVolume(Android.Media.Stream.VoiceCall);
+            Dispatcher.VoicePlayerStop();
+            try
+            {
+                // 通常モードの再生は通話音量を音楽の音量に合わせる。止めた後は何も変えない
+                var player = new Dalbeza.Droid.VoicePlayerService();
+                player.EnableSpeakerphone(false, false);
+                player.Start();
+                player.Stop();
+                audio.SetStreamVolume(Android.Media.Stream.VoiceCall, 5, 0);
+                audio.SetStreamVolume(Android.Media.Stream.Music, 3, 0);
+                Thread.Sleep(2500);
+                Assert.Equal(5, audio.GetStreamVolume(Android.Media.Stream.VoiceCall));
+            }
+            finally
+            {
+                audio.SetStreamVolume(Android.Media.Stream.Music, music, 0);
+                audio.SetStreamVolume(Android.Media.Stream.VoiceCall, call, 0);
+                App.DispatcherCtrl.VoicePlayerStart(null);
+            }
+
+            lock (Host.Granted) Host.Granted.Remove(Android.Manifest.Permission.RecordAudio);
+            try
+            {
+                Assert.Equal(DalbezaVoiceRecorderState.Error, new Dalbeza.Droid.VoiceRecorderService().Start());
+            }
+            finally
+            {
+                lock (Host.Granted) Host.Granted.Add(Android.Manifest.Permission.RecordAudio);
+            }
+        }
+
         static bool Contains(byte[] data, byte[] part)
         {
             for (int i = 44; i + part.Length <= data.Length; i += 2)

@@ -1,5 +1,5 @@
 // The program's start: MainActivity launched on an empty data folder (recorded by AppFixture), and a restart of the second
-// radio's host process (examples/AndroidHost), whose quit runs MainActivity.OnDestroy.
+// radio's host process (examples/AndroidHost), whose quit runs MainActivity.OnDestroy; a launch after Android destroyed the activity.
 using Xamarin.Forms;
 using Xunit;
 
@@ -34,6 +34,17 @@ namespace IpRadio.Tests
             var screen = other.WaitScreen(s => s.Contains("PttOffButton"), 60);
             Assert.Contains("=== MainPage", screen);
             Assert.DoesNotContain("LoginPage", other.Output);
+            other.WaitRegistered();
+        }
+
+        [Fact]
+        public void LaunchAfterAndroidDestroyedTheActivityCreatesANewOne()
+        {
+            var other = fx.Other;
+            other.Send("destroy");
+            Assert.DoesNotContain("finished itself", other.Send("launch"));
+            other.Restart();
+            other.WaitScreen(s => s.Contains("PttOffButton"), 60);
             other.WaitRegistered();
         }
     }

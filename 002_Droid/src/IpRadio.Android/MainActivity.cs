@@ -75,6 +75,11 @@ namespace IpRadio.Droid
 
         protected override void OnDestroy()
         {
+            // 次の起動がこのアクティビティを生きているものと見ないように
+            if (ThisActivity == this)
+            {
+                ThisActivity = null;
+            }
             DependencyService.Get<IDispatcherService>()?.Stop();
             base.OnDestroy();
         }

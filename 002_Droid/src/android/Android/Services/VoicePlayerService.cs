@@ -345,6 +345,14 @@ namespace Dalbeza.Droid
                 listener = null;
             }
 
+            // 停止中は音量や Bluetooth の再設定をしない (Start で作り直す)
+            if (IntervalTimer != null)
+            {
+                IntervalTimer.OnTimer -= OnIntervalTimer;
+                IntervalTimer.Stop();
+                IntervalTimer = null;
+            }
+
             result = true;
 
             state = VoicePlayerState.Stopped;

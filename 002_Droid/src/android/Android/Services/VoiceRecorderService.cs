@@ -137,7 +137,11 @@ namespace Dalbeza.Droid
             }
 
             mCurrentFrame = 0;
-            recorder.StartRecording();
+            // 初期化できなかった録音 (マイクの権限が無い、使用中) は開始できない: Error を返す
+            if (recorder.State == State.Initialized)
+            {
+                recorder.StartRecording();
+            }
             var result_state = recorder.RecordingState;
             if (result_state == RecordState.Recording)
             {
