@@ -12,7 +12,7 @@ using Xunit;
 
 namespace IpRadio.Tests.Core
 {
-    // The CyviLix helpers the dispatcher's tasks and links rest on: timers, tasks and the TCP/TLS sockets, on loopback.
+    // The CyviLix helpers the dispatcher's links rest on: a timer and the TCP/TLS sockets, on loopback.
     public class CyviLixTests
     {
         static int FreePort()
@@ -24,15 +24,13 @@ namespace IpRadio.Tests.Core
             return port;
         }
 
-        static void WaitFor(Func<bool> cond) => AppFixture.WaitFor(cond, 10);
-
         [Fact]
         public void DisposedTimerStops()
         {
             int ticks = 0;
             var timer = new KTimer("test", TimeSpan.FromMilliseconds(20), () => { Interlocked.Increment(ref ticks); return true; });
             timer.Start();
-            WaitFor(() => ticks > 0);
+            AppFixture.WaitFor(() => ticks > 0);
             timer.Dispose();
             Thread.Sleep(100);
             int after = ticks;
