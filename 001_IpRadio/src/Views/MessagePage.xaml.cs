@@ -1,469 +1,947 @@
-using System;
-using IpRadio.CustomControl;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+using CyviLix;
+
+using IpRadio.Dispatcher;
+using IpRadio.Services;
+using System;
 
 namespace IpRadio.Views
 {
-    public partial class MessagePage : ContentPage
-    {
-        private AbsoluteLayout absoluteLayout;
-        private StackLayout ReturnButton, upperlabel, LabelSize, Display, ButtonFrame, lowerlabel;
-        private CustomLabel MessageTitle, displaySend, displayRecv, displayMute, IdlistText, HistoryText, voiceLabel, messageLabel;
-        private TintImage SpeakerPhoneButton, displayImage, sendImage, sendGaugeImage, recvImage, IdlistButtonImage, HistoryButtonImage;
-        private BoxView dalbezaBoxView;
-        private MarqueeLabel displayMessage;
-        private Image recvGaugeImage;
-        private Frame IdlistButton, HistoryButton;
-        private CustomPicker MessagePicker;
-        private PttButton msgButton;
+	[XamlCompilation(XamlCompilationOptions.Compile)]
+	public partial class MessagePage : ContentPage
+	{
+        private CDispatcher			cDispatcher;
+        private CDispatcherCtrl		DispatcherCtrl;
+        private CSettings			settings;
+		private bool				speakerPhoneButtonPressed;
 
-        private void InitializeComponent()
+        public MessagePage ()
+		{
+			DBG.MSG("MessagePage.MessagePage\n");
+			InitializeComponent();
+
+            cDispatcher			= App.cDispatcher;
+			DispatcherCtrl		= App.DispatcherCtrl;
+			settings			= App.Settings;
+		}
+
+		//----------------------------------------------------------------
+		//	[概要]
+		//		onCreate
+		//
+		//----------------------------------------------------------------
+		protected override void OnAppearing()
+		{
+			DBG.MSG("MessagePage.OnAppearing\n");
+			base.OnAppearing();
+
+			cDispatcher.OnEventUpdateProvisioning += new EventHandler<CProvConfig>(OnUpdateProvisioning);
+            cDispatcher.DispatcherEventHandler += new EventHandler<CDispatcherEvent>(DispatcherEventHandler);
+
+			((App)Xamarin.Forms.Application.Current).pttEventService.OnKeyEvent += OnPttEvent;
+			DispatcherCtrl.OnEventUpdateDispatcherCtrl += OnDispatcherCtrlEvent;
+
+			//-------- init ---------
+			// local
+			speakerPhoneButtonPressed = (bool)settings.Get(CSettings.Name.hands_free_sw);
+			SetSpeakerPhoneButton();
+
+			SetMuteLabel();
+
+			MessagePicker.ItemsSource = cDispatcher.GetProvMsgList().GetMsgArray();
+			cDispatcher.OnDisplayRefresh += new CDisplay.DisplayHandler(OnMessageDisplayRefresh);
+			cDispatcher.GetDisplay().Refresh();
+
+			SetIdlistHistoryButton();
+
+			if (!DispatcherCtrl.IsMsgEnable())
+			{
+				App.SetMainPage(((App)Xamarin.Forms.Application.Current).startPage);
+			}
+			UpdateSpeakerLevel(DispatcherCtrl.GetSpeakerLevelPercent());
+
+			if ((bool)settings.Get(CSettings.Name.account_sw))
+			{
+				MessageTitle.Text = (string)settings.Get(CSettings.Name.auth_username);
+			}
+			else
+			{
+				MessageTitle.Text = Properties.Resources.IDS_MESSAGE_LABEL_MESSAGE;
+			}
+		}
+
+		//----------------------------------------------------------------
+		//	[概要]
+		//		onDestroy
+		//
+		//----------------------------------------------------------------
+		protected override void OnDisappearing()
+		{
+			DBG.MSG("MessagePage.OnDisappearing\n");
+			base.OnDisappearing();
+
+			cDispatcher.OnEventUpdateProvisioning -= new EventHandler<CProvConfig>(OnUpdateProvisioning);
+            cDispatcher.DispatcherEventHandler -= new EventHandler<CDispatcherEvent>(DispatcherEventHandler);
+
+			// event
+			((App)Xamarin.Forms.Application.Current).pttEventService.OnKeyEvent -= OnPttEvent;
+			cDispatcher.OnDisplayRefresh -= new CDisplay.DisplayHandler(OnMessageDisplayRefresh);
+
+			DispatcherCtrl.OnEventUpdateDispatcherCtrl -= OnDispatcherCtrlEvent;
+
+			if (DispatcherCtrl != null)
+			{
+				DispatcherCtrl.ClearSendMessage();
+			}
+		}
+
+		//----------------------------------------------------------------
+		//	[概要]
+		//		onBackPressed
+		//
+		//----------------------------------------------------------------
+		protected override bool OnBackButtonPressed()
+		{
+			return true;
+		}
+
+		private void OnUpdateProvisioning(object sender, CProvConfig cfg)
         {
-            // page resources
-            var buttonStyle = new Style(typeof(ImageButton));
-            buttonStyle.Setters.Add(new Setter { Property = ImageButton.BorderColorProperty, Value = Color.Transparent });
-            buttonStyle.Setters.Add(new Setter { Property = ImageButton.BorderWidthProperty, Value = 0d });
-            buttonStyle.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = Color.Transparent });
-            Resources = new ResourceDictionary();
-            Resources.Add("buttonStyle", buttonStyle);
+			DBG.MSG("MessagePage.OnUpdateProvisioning\n");
 
-            SetValue(Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.UseSafeAreaProperty, true);
-            Visual = VisualMarker.Material;
-            Padding = Device.RuntimePlatform == Device.iOS ? new Thickness(0, 22, 0, 0) : default(Thickness);
+			Xamarin.Forms.Device.BeginInvokeOnMainThread(() => {
+				SetIdlistHistoryButton();
+				if (!DispatcherCtrl.IsMsgEnable())
+				{
+					App.SetMainPage(((App)Xamarin.Forms.Application.Current).startPage);
+				}
+			});
+		}
 
-            var rootGrid = new Grid
-            {
-                BackgroundColor = GetResourceColor("CmnBackBlack"),
-                RowSpacing = 0
-            };
-            rootGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            rootGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Star });
-            rootGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+		//----------------------------------------------------------------
+		//	[概要]
+		//		View幅が確定したときに呼び出されます。画面サイズの変更で呼び出されます。
+		//	[引数]
+		//		width	:	表示される幅(小数点あり)
+		//		height	:	表示される高さ(小数点あり)
+		//
+		//	[戻り値]
+		//		なし
+		//----------------------------------------------------------------
+		protected override void OnSizeAllocated(double width, double height)
+		{
+			DBG.MSG("MessagePage.OnSizeAllocated({0}, {1})\n", width, height);
+			base.OnSizeAllocated(width, height);
 
-            absoluteLayout = new AbsoluteLayout();
-            rootGrid.Children.Add(absoluteLayout);
+			dalbezaBoxView.WidthRequest = width;
+			recvGaugeImage.WidthRequest = Width * 0.8;
+			SetDisplaySize();
 
-            // header
-            var menuImage = new TintImage
-            {
-                Source = "menu.png",
-                TintColor = GetResourceColor("CmnSelect")
-            };
-            ReturnButton = new StackLayout
-            {
-                Padding = new Thickness(0, 10, 15, 10),
-                HorizontalOptions = LayoutOptions.Start
-            };
-            AddTapHandler(ReturnButton, OnMenuButtonClick);
-            ReturnButton.Children.Add(menuImage);
+			MessagePicker.WidthRequest = this.Width -40 - msgButton.Width;
+			SetTitleSize();
+			SetMuteLabel();
+		}
 
-            MessageTitle = new CustomLabel
-            {
-                Text = IpRadio.Properties.Resources.IDS_MESSAGE_LABEL_MESSAGE,
-                TextColor = GetResourceColor("CmnTitleText"),
-                HorizontalOptions = LayoutOptions.Center,
-                VerticalOptions = LayoutOptions.Center,
-                LineBreakMode = LineBreakMode.TailTruncation,
-                HorizontalTextAlignment = TextAlignment.Center,
-                Margin = new Thickness(0, 10)
-            };
-            MessageTitle.FontSize = Device.GetNamedSize(NamedSize.Large, MessageTitle);
-            var titleLayout = new StackLayout { HorizontalOptions = LayoutOptions.CenterAndExpand };
-            titleLayout.SizeChanged += TitleSize;
-            titleLayout.Children.Add(MessageTitle);
+		//----------------------------------------------------------------
+		//	[概要]
+		//		スリープ時の処理
+		//
+		//	[引数]
+		//
+		//	[戻り値]
+		//		なし
+		//----------------------------------------------------------------
+		void OnSleepHandler(object sender, EventArgs e)
+		{
+			DBG.MSG("MessagePage.OnSleepHandler\n");
+		}
 
-            SpeakerPhoneButton = new TintImage { Source = "speaker" };
-            var speakerLayout = new StackLayout
-            {
-                Padding = new Thickness(15, 10, 0, 10),
-                HorizontalOptions = LayoutOptions.End
-            };
-            AddTapHandler(speakerLayout, OnSpeakerPhoneButtonTapped);
-            speakerLayout.Children.Add(SpeakerPhoneButton);
+		//----------------------------------------------------------------
+		//	[概要]
+		//		レジューム時の処理
+		//
+		//	[引数]
+		//
+		//	[戻り値]
+		//		なし
+		//----------------------------------------------------------------
+		void OnResumeHandler(object sender, EventArgs e)
+		{
+			DBG.MSG("MessagePage.OnResumeHandler\n");
+		}
 
-            var headerGrid = new Grid
-            {
-                VerticalOptions = LayoutOptions.CenterAndExpand,
-                Padding = new Thickness(10, 0)
-            };
-            headerGrid.Children.Add(ReturnButton);
-            headerGrid.Children.Add(titleLayout);
-            headerGrid.Children.Add(speakerLayout);
+		//----------------------------------------------------------------
+		//	[概要]
+		//		ボタン押下時の処理
+		//
+		//	[引数]
+		//		sender	：	ハンドラを実行したｵﾌﾞｼﾞｪｸﾄ
+		//		e		：	ハンドラの実行条件
+		//	[戻り値]
+		//		なし
+		//----------------------------------------------------------------
+		private void OnMenuButtonClick(object sender, EventArgs e)
+		{
+			DispatcherCtrl.ResetDestSendCallInfo();
+			DispatcherCtrl.RefreshRecvMsg();
+			App.TransitionMenuPage(Xamarin.Forms.Application.Current.MainPage);
+		}
 
-            dalbezaBoxView = new BoxView
-            {
-                Color = GetResourceColor("CmnTitleLine"),
-                HeightRequest = 4
-            };
-            var titleLineLayout = new StackLayout { Padding = new Thickness(0, 5, 0, 0) };
-            titleLineLayout.Children.Add(dalbezaBoxView);
+		//----------------------------------------------------------------
+		//	[概要]
+		//		Voice FootボタンタップEvent発生時の処理
+		//
+		//	[引数]
+		//		sender	：	ハンドラを実行したｵﾌﾞｼﾞｪｸﾄ
+		//		args	：	イベント引数
+		//
+		//	[戻り値]
+		//		なし
+		//
+		//----------------------------------------------------------------
+		private void OnVoiceButtonClicked(object sender, EventArgs args)
+		{
+			DispatcherCtrl.RefreshRecvMsg();
+			App.SetMainPage(((App)Xamarin.Forms.Application.Current).startPage);
+		}
 
-            var headerLayout = new StackLayout { Spacing = 0 };
-            headerLayout.Children.Add(headerGrid);
-            headerLayout.Children.Add(titleLineLayout);
+		//----------------------------------------------------------------
+		//	[概要]
+		//		Message FootボタンタップEvent発生時の処理
+		//
+		//	[引数]
+		//		sender	：	ハンドラを実行したｵﾌﾞｼﾞｪｸﾄ
+		//		args	：	イベント引数
+		//
+		//	[戻り値]
+		//		なし
+		//
+		//----------------------------------------------------------------
+		private void OnMessageButtonClicked(object sender, EventArgs args)
+		{
+			DispatcherCtrl.ResetDestSendCallInfo();
+			DispatcherCtrl.RefreshRecvMsg();
+			App.SetMainPage(((App)Xamarin.Forms.Application.Current).messagePage);
+		}
 
-            upperlabel = new StackLayout();
-            Grid.SetRow(upperlabel, 0);
-            upperlabel.Children.Add(headerLayout);
-            rootGrid.Children.Add(upperlabel);
+		//----------------------------------------------------------------
+		//	[概要]
+		//		history画面に遷移
+		//	[引数]
+		//		sender		:ｾﾝﾀﾞｰ
+		//		args		:ｲﾍﾞﾝﾄﾊﾝﾄﾞﾗ
+		//	[戻り値]
+		//		なし
+		//----------------------------------------------------------------
+		private void OnHistoryButtonClicked(object sender, EventArgs args)
+		{
+			DispatcherCtrl.ResetDestSendCallInfo();
+			DispatcherCtrl.RefreshRecvMsg();
 
-            // display panel
-            displaySend = new CustomLabel
-            {
-                Text = " ",
-                TextColor = GetResourceColor("MainDisplayText"),
-                LineBreakMode = LineBreakMode.TailTruncation
-            };
-            displayImage = new TintImage
-            {
-                TintColor = GetResourceColor("MainCalltypeIcon"),
-                Source = " ",
-                HorizontalOptions = LayoutOptions.EndAndExpand
-            };
-            var sendRow = new StackLayout { Orientation = StackOrientation.Horizontal };
-            Grid.SetRow(sendRow, 0);
-            sendRow.Children.Add(displaySend);
-            sendRow.Children.Add(displayImage);
+			if (!cDispatcher.IsProvisioningApplyFailed)
+			{
+				App.TransitionHistoryPage(Xamarin.Forms.Application.Current.MainPage);
+			}
+		}
 
-            displayRecv = new CustomLabel
-            {
-                Text = " ",
-                TextColor = GetResourceColor("MainDisplayText"),
-                LineBreakMode = LineBreakMode.TailTruncation,
-                HorizontalOptions = LayoutOptions.StartAndExpand
-            };
-            displayMute = new CustomLabel
-            {
-                Text = IpRadio.Properties.Resources.IDS_MAIN_LABEL_MUTE,
-                TextColor = GetResourceColor("MainDisplayText"),
-                HorizontalTextAlignment = TextAlignment.End,
-                LineBreakMode = LineBreakMode.NoWrap,
-                Margin = new Thickness(0),
-                IsVisible = true,
-                HorizontalOptions = LayoutOptions.EndAndExpand
-            };
-            var recvRow = new Grid { VerticalOptions = LayoutOptions.Center };
-            Grid.SetRow(recvRow, 1);
-            recvRow.Children.Add(displayRecv);
-            recvRow.Children.Add(displayMute);
+		//----------------------------------------------------------------
+		//	[概要]
+		//		destination画面に遷移
+		//	[引数]
+		//		sender		:ｾﾝﾀﾞｰ
+		//		args		:ｲﾍﾞﾝﾄﾊﾝﾄﾞﾗ
+		//	[戻り値]
+		//		なし
+		//----------------------------------------------------------------
+		private void OndestinationButtonClicked(object sender, EventArgs args)
+		{
+			DispatcherCtrl.ResetDestSendCallInfo();
+			if (cDispatcher.idListSel && !cDispatcher.IsProvisioningApplyFailed)
+			{
+				DispatcherCtrl.RefreshRecvMsg();
+				App.TransitionIdlistPage(Xamarin.Forms.Application.Current.MainPage);
+			}
+		}
 
-            displayMessage = new MarqueeLabel
-            {
-                Text = " ",
-                TextColor = GetResourceColor("MainDisplayText"),
-                LineBreakMode = LineBreakMode.NoWrap,
-                HorizontalOptions = LayoutOptions.Start
-            };
-            displayMessage.SetValue(MarqueeLabel.SpeedProperty, 250);
-            displayMessage.SetValue(MarqueeLabel.PauseProperty, 6);
-            LabelSize = new StackLayout
-            {
-                Orientation = StackOrientation.Horizontal,
-                VerticalOptions = LayoutOptions.Center,
-                HorizontalOptions = LayoutOptions.FillAndExpand
-            };
-            Grid.SetRow(LabelSize, 2);
-            LabelSize.Children.Add(displayMessage);
+		//----------------------------------------------------------------
+		//	[概要]
+		//		pushボタンがpush or release時に実行される。
+		//	[引数]
+		//		Args:押下,解放,ｷｬﾝｾﾙの別
+		//	[戻り値]
+		//		なし
+		//----------------------------------------------------------------
+		private void OnPttEvent(object sender, PttEventArgs Args)
+		{
+			DBG.MSG("MessagePage.OnPttEvent(IsMain={0})\n", (Xamarin.Forms.Application.Current.MainPage == this));
 
-            sendImage = new TintImage
-            {
-                TintColor = Color.Transparent,
-                Source = "send.png",
-                HorizontalOptions = LayoutOptions.Start,
-                Scale = 0.8
-            };
-            sendGaugeImage = new TintImage
-            {
-                Source = "level0.png",
-                TintColor = Color.Transparent,
-                HorizontalOptions = LayoutOptions.StartAndExpand
-            };
-            sendGaugeImage.SizeChanged += sendLevelSize;
-            var sendLevelRow = new StackLayout
-            {
-                Orientation = StackOrientation.Horizontal,
-                VerticalOptions = LayoutOptions.Center,
-                HorizontalOptions = LayoutOptions.StartAndExpand
-            };
-            Grid.SetRow(sendLevelRow, 3);
-            sendLevelRow.Children.Add(sendImage);
-            sendLevelRow.Children.Add(sendGaugeImage);
+			if (Xamarin.Forms.Application.Current.MainPage != this)
+			{
+				return;
+			}
+			switch( Args.keyType )
+			{
+				case PttEventArgs.KeyType.Ptt:
+					if ( Args.state == PttEventArgs.State.Up )
+					{
+						OnSendButtonReleased(this, new EventArgs());
+					}
+					if ( Args.state == PttEventArgs.State.Down )
+					{
+						OnSendButtonPressed(this, new EventArgs());
+					}
+					break;
+				case PttEventArgs.KeyType.Media:
+				default:
+					DBG.MSG("OnPttEvent({0})\n",Args);
+					break;
+			}
+		}
 
-            recvImage = new TintImage
-            {
-                TintColor = GetResourceColor("MainVolIcon"),
-                Source = "recv.png",
-                HorizontalOptions = LayoutOptions.StartAndExpand,
-                Scale = 0.8
-            };
-            recvGaugeImage = new Image
-            {
-                Source = "level0.png",
-                HorizontalOptions = LayoutOptions.StartAndExpand
-            };
-            recvGaugeImage.SizeChanged += recvLevelSize;
-            var recvLevelRow = new StackLayout
-            {
-                Orientation = StackOrientation.Horizontal,
-                VerticalOptions = LayoutOptions.Center,
-                HorizontalOptions = LayoutOptions.StartAndExpand
-            };
-            Grid.SetRow(recvLevelRow, 4);
-            recvLevelRow.Children.Add(recvImage);
-            recvLevelRow.Children.Add(recvGaugeImage);
+		private void OnDispatcherCtrlEvent(object sender, CDispatcherCtrl.Event Args)
+		{
+			switch( Args )
+			{
+				default:
+					break;
+				case CDispatcherCtrl.Event.PowerChanged:
+				{
+					Xamarin.Forms.Device.BeginInvokeOnMainThread(() => {
+						MsgButtonImageChange( DispatcherCtrl.IsRegist_Disp() );
+	                });
+					break;
+				}
+			}
+		}
 
-            var displayGrid = new Grid
-            {
-                VerticalOptions = LayoutOptions.FillAndExpand,
-                HorizontalOptions = LayoutOptions.FillAndExpand
-            };
-            for (var row = 0; row < 5; row++)
-            {
-                displayGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-            }
-            displayGrid.Children.Add(sendRow);
-            displayGrid.Children.Add(recvRow);
-            displayGrid.Children.Add(LabelSize);
-            displayGrid.Children.Add(sendLevelRow);
-            displayGrid.Children.Add(recvLevelRow);
+		//----------------------------------------------------------------
+		//	[概要]
+		//		Messgae sendボタンがpush時に実行される。
+		//	[引数]
+		//		なし
+		//----------------------------------------------------------------
+		private void OnSendButtonPressed(object sender, EventArgs e)
+		{
+			bool isRegist				= DispatcherCtrl.IsRegist_Disp();
+			Picker MsgPicker			= this.MessagePicker;
 
-            var displayFrame = new Frame
-            {
-                BackgroundColor = Color.White,
-                Padding = new Thickness(20, 10, 20, 10),
-                Content = displayGrid
-            };
-            Display = new StackLayout { Padding = new Thickness(1, 1, 1, 5) };
-            Display.SizeChanged += DisplaySize;
-            Display.Children.Add(displayFrame);
+			DispatcherCtrl.RefreshRecvMsg();
 
-            // destination / history buttons
-            IdlistButtonImage = new TintImage
-            {
-                Source = "idlist.png",
-                HorizontalOptions = LayoutOptions.Center,
-                TintColor = GetResourceColor("MainBtnOn"),
-                Margin = new Thickness(0, 0)
-            };
-            IdlistButton = new Frame
-            {
-                BackgroundColor = GetResourceColor("CmnBody"),
-                BorderColor = GetResourceColor("MainBtnOn"),
-                HorizontalOptions = LayoutOptions.Start,
-                Content = IdlistButtonImage
-            };
-            IdlistText = new CustomLabel
-            {
-                Text = IpRadio.Properties.Resources.IDS_MAIN_LABEL_ID_LIST,
-                HorizontalOptions = LayoutOptions.Center,
-                TextColor = GetResourceColor("MainBtnText"),
-                Margin = new Thickness(0)
-            };
-            IdlistText.FontSize = Device.GetNamedSize(NamedSize.Micro, IdlistText);
-            var idlistLayout = new StackLayout
-            {
-                HorizontalOptions = LayoutOptions.Start,
-                Orientation = StackOrientation.Vertical,
-                Margin = new Thickness(0, 0, 15, 0),
-                Padding = new Thickness(0)
-            };
-            AddTapHandler(idlistLayout, OndestinationButtonClicked);
-            idlistLayout.Children.Add(IdlistButton);
-            idlistLayout.Children.Add(IdlistText);
+			// TX許否のみの場合
+			if( TxEnableCheck() == 0)
+			{
+				return;
+			}
 
-            HistoryButtonImage = new TintImage
-            {
-                Source = "history.png",
-                HorizontalOptions = LayoutOptions.StartAndExpand,
-                TintColor = GetResourceColor("MainBtnOn")
-            };
-            HistoryButton = new Frame
-            {
-                BackgroundColor = GetResourceColor("CmnBody"),
-                BorderColor = GetResourceColor("MainBtnOn"),
-                HorizontalOptions = LayoutOptions.Start,
-                Content = HistoryButtonImage
-            };
-            HistoryText = new CustomLabel
-            {
-                Text = IpRadio.Properties.Resources.IDS_HISTORY_LABEL_LOG,
-                HorizontalOptions = LayoutOptions.Center,
-                TextColor = GetResourceColor("MainBtnText"),
-                Margin = new Thickness(0)
-            };
-            HistoryText.FontSize = Device.GetNamedSize(NamedSize.Micro, HistoryText);
-            var historyLayout = new StackLayout
-            {
-                HorizontalOptions = LayoutOptions.StartAndExpand,
-                Orientation = StackOrientation.Vertical,
-                Margin = new Thickness(0),
-                Padding = new Thickness(0)
-            };
-            AddTapHandler(historyLayout, OnHistoryButtonClicked);
-            historyLayout.Children.Add(HistoryButton);
-            historyLayout.Children.Add(HistoryText);
+			if (!isRegist)
+			{
+				return;
+			}
+			msgButton.Source	= ImageSource.FromFile("MsgOnButton.png");
+			DispatcherCtrl.SetDispMsgButtonPressed(true);
+		}
 
-            ButtonFrame = new StackLayout
-            {
-                Padding = new Thickness(15, 0, 15, 5),
-                Orientation = StackOrientation.Horizontal,
-                HorizontalOptions = LayoutOptions.FillAndExpand
-            };
-            ButtonFrame.SizeChanged += ButtonFrameSize;
-            ButtonFrame.Children.Add(idlistLayout);
-            ButtonFrame.Children.Add(historyLayout);
-            ButtonFrame.Children.Add(new StackLayout { HorizontalOptions = LayoutOptions.StartAndExpand });
-            ButtonFrame.Children.Add(new StackLayout { HorizontalOptions = LayoutOptions.StartAndExpand });
+		//----------------------------------------------------------------
+		//	[概要]
+		//		Text ONが開いたときに行う作業
+		//	[引数]
+		//		なし
+		//----------------------------------------------------------------
+		private void OnSendButtonReleased(object sender, EventArgs e)
+		{
+			bool			isRegist	= DispatcherCtrl.IsRegist_Disp();
+			Picker			MsgPicker	= this.MessagePicker;
 
-            // message selection
-            var messageCaption = new CustomLabel
-            {
-                Text = IpRadio.Properties.Resources.IDS_MESSAGE_LABEL_MESSAGE,
-                TextColor = GetResourceColor("MsgMsgTitle"),
-                HorizontalOptions = LayoutOptions.StartAndExpand
-            };
-            var messageCaptionLayout = new StackLayout { Padding = new Thickness(15, 20, 15, 0) };
-            messageCaptionLayout.Children.Add(messageCaption);
+			DispatcherCtrl.SetDispMsgButtonPressed(false);
 
-            MessagePicker = new CustomPicker
-            {
-                HorizontalOptions = LayoutOptions.FillAndExpand,
-                VerticalOptions = LayoutOptions.FillAndExpand,
-                BackgroundColor = GetResourceColor("MsgTextBox"),
-                Title = IpRadio.Properties.Resources.IDS_MESSAGE_LABEL_SELECT_MESSAGE,
-                TitleColor = GetResourceColor("MsgTextNone"),
-                TextColor = GetResourceColor("MsgText"),
-                Visual = VisualMarker.Default,
-                Margin = new Thickness(0)
-            };
-            MessagePicker.SelectedIndexChanged += MsgPickerChanged;
-            MessagePicker.Focused += MessagePikerFocused;
+			if( DispatcherCtrl.IsDisconnectTimer() )
+			{
+				DispatcherCtrl.StopDisconnectTimer();
+				isRegist	= DispatcherCtrl.IsRegist_Disp();
 
-            msgButton = new PttButton
-            {
-                Source = "MsgNoregButton_disable.png",
-                IsVisible = true,
-                HorizontalOptions = LayoutOptions.Start,
-                Aspect = Aspect.AspectFit,
-                Margin = new Thickness(0)
-            };
-            msgButton.SetValue(PttButton.DisableScrollProperty, true);
-            msgButton.Pressed += OnSendButtonPressed;
-            msgButton.Released += OnSendButtonReleased;
-            msgButton.Canceled += OnSendButtonCanceled;
+				MsgButtonImageChange(isRegist);
+			}
 
-            var messageSendLayout = new StackLayout
-            {
-                Padding = new Thickness(15, 0, 15, 20),
-                Orientation = StackOrientation.Horizontal
-            };
-            messageSendLayout.SizeChanged += MessagePickerSize;
-            messageSendLayout.Children.Add(MessagePicker);
-            messageSendLayout.Children.Add(msgButton);
+			// TX許否のみの場合
+			if( TxEnableCheck() == 0)
+			{
+				return;
+			}
 
-            var bodyLayout = new StackLayout { BackgroundColor = GetResourceColor("CmnBody") };
-            bodyLayout.Children.Add(Display);
-            bodyLayout.Children.Add(ButtonFrame);
-            bodyLayout.Children.Add(messageCaptionLayout);
-            bodyLayout.Children.Add(messageSendLayout);
+			if (!isRegist)
+			{
+				DispatcherCtrl.MessageSend((String)MsgPicker.SelectedItem);
+				this.MessagePicker.SelectedIndex	= -1;
+				msgButton.Source					= ImageSource.FromFile("MsgNoregButton_disable.png");
+				return;
+			}
+			else
+			{
+				msgButton.Source	= ImageSource.FromFile("MsgOffButton_disable.png");
+				DispatcherCtrl.MessageSend((String)MsgPicker.SelectedItem);
+				this.MessagePicker.SelectedIndex = -1;
+			}
+		}
 
-            var bodyScroll = new ScrollView { Content = bodyLayout };
-            Grid.SetRow(bodyScroll, 1);
-            rootGrid.Children.Add(bodyScroll);
+		//----------------------------------------------------------------
+		//	[概要]
+		//		Text ONがキャンセルされたときに行う作業
+		//	[引数]
+		//		なし
+		//----------------------------------------------------------------
+		private void OnSendButtonCanceled(object sender, EventArgs e)
+		{
+			bool			isRegist	= DispatcherCtrl.IsRegist_Disp();
+			Picker			MsgPicker	= this.MessagePicker;
 
-            // footer tabs
-            var voiceImage = new TintImage
-            {
-                Source = "voice.png",
-                TintColor = GetResourceColor("CmnUnselected"),
-                IsEnabled = false,
-                HeightRequest = 23,
-                HorizontalOptions = LayoutOptions.Center
-            };
-            voiceLabel = new CustomLabel
-            {
-                Text = IpRadio.Properties.Resources.IDS_SELECT_LABEL_VOICE,
-                TextColor = GetResourceColor("CmnUnselected"),
-                HorizontalOptions = LayoutOptions.Center
-            };
-            voiceLabel.FontSize = Device.GetNamedSize(NamedSize.Micro, voiceLabel);
-            var voiceTab = new StackLayout
-            {
-                Padding = new Thickness(0),
-                Spacing = 0,
-                Orientation = StackOrientation.Vertical,
-                HorizontalOptions = LayoutOptions.FillAndExpand
-            };
-            AddTapHandler(voiceTab, OnVoiceButtonClicked);
-            voiceTab.Children.Add(voiceImage);
-            voiceTab.Children.Add(voiceLabel);
+			DispatcherCtrl.SetDispMsgButtonPressed(false);
 
-            var messageImage = new TintImage
-            {
-                Source = "message.png",
-                TintColor = GetResourceColor("CmnSelect"),
-                IsEnabled = true,
-                HeightRequest = 23,
-                HorizontalOptions = LayoutOptions.Center
-            };
-            messageLabel = new CustomLabel
-            {
-                Text = IpRadio.Properties.Resources.IDS_SELECT_LABEL_MESSAGE,
-                TextColor = GetResourceColor("CmnSelect"),
-                HorizontalOptions = LayoutOptions.Center
-            };
-            messageLabel.FontSize = Device.GetNamedSize(NamedSize.Micro, messageLabel);
-            var messageTab = new StackLayout
-            {
-                Spacing = 0,
-                Orientation = StackOrientation.Vertical,
-                HorizontalOptions = LayoutOptions.FillAndExpand
-            };
-            AddTapHandler(messageTab, OnMessageButtonClicked);
-            messageTab.Children.Add(messageImage);
-            messageTab.Children.Add(messageLabel);
+			if( DispatcherCtrl.IsDisconnectTimer() )
+			{
+				DispatcherCtrl.StopDisconnectTimer();
+				isRegist	= DispatcherCtrl.IsRegist_Disp();
 
-            var tabLayout = new StackLayout
-            {
-                Spacing = 20,
-                Padding = new Thickness(0, 5),
-                HorizontalOptions = LayoutOptions.FillAndExpand,
-                Orientation = StackOrientation.Horizontal
-            };
-            tabLayout.Children.Add(voiceTab);
-            tabLayout.Children.Add(messageTab);
+				MsgButtonImageChange(isRegist);
+			}
 
-            lowerlabel = new StackLayout
-            {
-                BackgroundColor = GetResourceColor("CmnBackBlack"),
-                HorizontalOptions = LayoutOptions.FillAndExpand
-            };
-            Grid.SetRow(lowerlabel, 2);
-            lowerlabel.Children.Add(tabLayout);
-            rootGrid.Children.Add(lowerlabel);
+			// TX許否のみの場合
+			if( TxEnableCheck() == 0)
+			{
+				return;
+			}
 
-            Content = rootGrid;
-        }
+			if (!isRegist)
+			{
+				return;
+			}
+			msgButton.Source = ImageSource.FromFile("MsgOffButton.png");
+			return;
+		}
 
-        /// <summary>
-        /// Gets a color from the application resources
-        /// </summary>
-        /// <param name="key">resource key</param>
-        private static Color GetResourceColor(string key)
-        {
-            return (Color)Application.Current.Resources[key];
-        }
+		private void MsgPickerChanged(object sender, EventArgs e)
+		{
+			bool isRegist						= DispatcherCtrl.IsRegist_Disp();
+			MsgButtonImageChange(isRegist);
+		}
 
-        /// <summary>
-        /// Adds a tap handler to a view
-        /// </summary>
-        /// <param name="view">target view</param>
-        /// <param name="handler">tap handler</param>
-        private static void AddTapHandler(View view, EventHandler handler)
-        {
-            var tap = new TapGestureRecognizer();
-            tap.Tapped += handler;
-            view.GestureRecognizers.Add(tap);
-        }
-    }
+		//----------------------------------------------------------------
+		//	[概要]
+		//		Event発生を通知されたときの処理
+		//
+		//	[引数]
+		//		sender		:ｾﾝﾀﾞｰ
+		//		CDispatcherEvent	:ｲﾍﾞﾝﾄ(Event種別)
+		//	[戻り値]
+		//		なし
+		//----------------------------------------------------------------
+		private void DispatcherEventHandler(object sender, CDispatcherEvent e)
+		{
+			switch( e.EventType )
+			{
+				case CDispatcherEvent.Type.RegistOK:
+					Xamarin.Forms.Device.BeginInvokeOnMainThread(() => {
+						MsgButtonImageChange(true);
+                    });
+					break;
+				case CDispatcherEvent.Type.RegistError:
+				case CDispatcherEvent.Type.AuthOK:
+				case CDispatcherEvent.Type.AuthError:
+				case CDispatcherEvent.Type.Logout:
+				case CDispatcherEvent.Type.NetworkConnect:
+				case CDispatcherEvent.Type.NetworkDisconnect:
+				case CDispatcherEvent.Type.TalkbackEnd:
+				{
+					break;
+				}
+				case CDispatcherEvent.Type.RecvVoiceNew:
+					Xamarin.Forms.Device.BeginInvokeOnMainThread(() => {
+						RecvTel();
+					});
+					break;
+				case CDispatcherEvent.Type.TelCalling:
+					Xamarin.Forms.Device.BeginInvokeOnMainThread(() => {
+						// stop send
+						App.DispatcherCtrl.SetPttState(CDispatcherCtrl.PttAction.Off);
+					});
+					break;
+				case CDispatcherEvent.Type.ClearDown:
+				case CDispatcherEvent.Type.UpdateMicLevel:
+				{
+					break;
+				}
+				case CDispatcherEvent.Type.UpdateSpeakerLevel:
+					//  speaker level changed
+					Xamarin.Forms.Device.BeginInvokeOnMainThread(() => {
+						UpdateSpeakerLevel(e.GetDouble());
+					});
+					break;
+				default:
+					break;
+			}
+		}
+
+		//----------------------------------------------------------------
+		//	[概要]
+		//		Image更新処理
+		//
+		//	[引数]
+		//		lv            :ボリューム値
+		//	[戻り値]
+		//		なし
+		//----------------------------------------------------------------
+		private bool UpdateSpeakerLevel(double lv)
+		{
+			if (this.Height > 0)
+			{
+				double img_level = 1.0;
+				if (lv > 0)
+				{
+					if (lv < img_level / 12)
+					{
+						recvGaugeImage.Source = ImageSource.FromFile("recv_level1.png");
+					}
+					else if (lv < img_level / 11)
+					{
+						recvGaugeImage.Source = ImageSource.FromFile("recv_level2.png");
+					}
+					else if (lv < img_level / 10)
+					{
+						recvGaugeImage.Source = ImageSource.FromFile("recv_level3.png");
+					}
+					else if (lv < img_level / 9)
+					{
+						recvGaugeImage.Source = ImageSource.FromFile("recv_level4.png");
+					}
+					else if (lv < img_level / 8)
+					{
+						recvGaugeImage.Source = ImageSource.FromFile("recv_level5.png");
+					}
+					else if (lv < img_level / 7)
+					{
+						recvGaugeImage.Source = ImageSource.FromFile("recv_level6.png");
+					}
+					else if (lv < img_level / 6)
+					{
+						recvGaugeImage.Source = ImageSource.FromFile("recv_level7.png");
+					}
+					else if (lv < img_level / 5)
+					{
+						recvGaugeImage.Source = ImageSource.FromFile("recv_level8.png");
+					}
+					else if (lv < img_level / 4)
+					{
+						recvGaugeImage.Source = ImageSource.FromFile("recv_level9.png");
+					}
+					else if (lv < img_level / 3)
+					{
+						recvGaugeImage.Source = ImageSource.FromFile("recv_level10.png");
+					}
+					else if (lv < img_level / 2)
+					{
+						recvGaugeImage.Source = ImageSource.FromFile("recv_level11.png");
+					}
+					else if (lv < img_level / 1)
+					{
+						recvGaugeImage.Source = ImageSource.FromFile("recv_level12.png");
+					}
+				}
+				else
+				{
+					recvGaugeImage.Source = ImageSource.FromFile("level0.png");
+				}
+			}
+			return true;
+		}
+
+		//----------------------------------------------------------------
+		//	[概要]
+		//		Message送信できるかを返す
+		//
+		//	[引数]
+		//	[戻り値]
+		//		送信可能な場合は1
+		//----------------------------------------------------------------
+		private int TxEnableCheck()
+		{
+			Picker			MsgPicker = this.MessagePicker;		
+			if( DispatcherCtrl.TxEnableCheck() == 0 )
+			{
+				// TX許否されている場合
+				return 0;
+			}
+			// 送信メッセージが未選択の場合
+			if( MsgPicker.SelectedIndex == -1 )
+			{
+				return 0;
+			}
+			return 1;
+		}
+
+		//----------------------------------------------------------------
+		//	[概要]
+		//		messageボタンの画像を設定
+		//
+		//	[引数]
+		//		isregist		:ﾚｼﾞｽﾄﾘ状態かどうか
+		//	[戻り値]
+		//		なし
+		//----------------------------------------------------------------
+		private void MsgButtonImageChange(bool isregist)
+		{
+			Picker			MsgPicker = this.MessagePicker;
+
+			if( TxEnableCheck() == 0 )
+			{
+				if( isregist )
+				{
+					msgButton.Source = ImageSource.FromFile("MsgOffButton_disable.png");
+				}
+				else
+				{
+					msgButton.Source = ImageSource.FromFile("MsgNoregButton_disable.png");
+				}
+			}
+			else
+			{
+				if (isregist)
+				{
+					if (!DispatcherCtrl.IsDispMsgButtonPressed())
+					{
+						msgButton.Source = ImageSource.FromFile("MsgOffButton.png");
+
+					}
+					else
+					{
+						msgButton.Source = ImageSource.FromFile("MsgOnButton.png");
+					}
+				}
+				else
+				{
+					msgButton.Source = ImageSource.FromFile("MsgNoregButton.png");
+				}
+			}
+		}
+
+		//----------------------------------------------------------------
+		//	[概要]
+		//		Displayの高さを調整する
+		//
+		//	[引数]
+		//		なし
+		//	[戻り値]
+		//		なし
+		//----------------------------------------------------------------
+		private void SetDisplaySize()
+		{
+			double displaymaxheight = (Height - upperlabel.Height - lowerlabel.Height - 35) * 0.31;
+
+			if (Display.Height > displaymaxheight)
+			{
+				Display.HeightRequest = displaymaxheight;
+			}
+		}
+
+		//----------------------------------------------------------------
+		//	[概要]
+		//		表示領域の高さを設定する
+		//
+		//	[引数]
+		//		なし
+		//	[戻り値]
+		//		なし
+		//----------------------------------------------------------------
+		private void DisplaySize(object sender, EventArgs e)
+		{
+			double displaymaxheight = (Height - upperlabel.Height - lowerlabel.Height - 35) * 0.31;
+
+			if (Display.Height > displaymaxheight)
+			{
+				Display.HeightRequest = displaymaxheight;
+			}
+		}
+
+		//----------------------------------------------------------------
+		//	[概要]
+		//		ボタンフレームの高さを設定する
+		//
+		//	[引数]
+		//		なし
+		//	[戻り値]
+		//		なし
+		//----------------------------------------------------------------
+		private void SetButtonFrameSize()
+		{
+			double buttonframemaxheight = (Height - upperlabel.Height - lowerlabel.Height - 35) * 0.15;
+
+			if (DispatcherCtrl.IsButtonFrameSize() != 0)
+			{
+				buttonframemaxheight = DispatcherCtrl.IsButtonFrameSize();
+			}
+
+			if (ButtonFrame.Height > buttonframemaxheight)
+			{
+				ButtonFrame.HeightRequest = buttonframemaxheight;
+
+				double padding = (buttonframemaxheight- HistoryButtonImage.Height- HistoryText.Height)/2;			
+				IdlistButton.Padding = padding;
+				IdlistButton.CornerRadius = (float)(IdlistButton.Height / 2);
+
+				HistoryButton.Padding = padding;
+				HistoryButton.CornerRadius = (float)(HistoryButton.Height / 2);
+				DispatcherCtrl.SetButtonFrameSize(buttonframemaxheight);
+			}
+			else
+			{
+				IdlistButton.CornerRadius = (float)(IdlistButton.Height / 2);
+				HistoryButton.CornerRadius = (float)(HistoryButton.Height / 2);
+				DispatcherCtrl.SetButtonFrameSize(buttonframemaxheight);
+			}
+		}
+		//----------------------------------------------------------------
+		//	[概要]
+		//		ボタンフレームの高さを設定する
+		//
+		//	[引数]
+		//		なし
+		//	[戻り値]
+		//		なし
+		//----------------------------------------------------------------
+		private void ButtonFrameSize(object sender, EventArgs e)
+		{
+			SetButtonFrameSize();
+		}
+
+		//----------------------------------------------------------------
+		//	[概要]
+		//		Recv Level画像の幅の設定
+		//
+		//	[引数]
+		//		なし
+		//	[戻り値]
+		//		なし
+		//----------------------------------------------------------------
+		private void recvLevelSize(object sender, EventArgs e)
+		{
+			recvGaugeImage.WidthRequest = Width * 0.8;
+		}
+
+		//----------------------------------------------------------------
+		//	[概要]
+		//		Send Level画像の幅の設定
+		//
+		//	[引数]
+		//		なし
+		//	[戻り値]
+		//		なし
+		//----------------------------------------------------------------
+		private void sendLevelSize(object sender, EventArgs e)
+		{
+			sendGaugeImage.WidthRequest = Width * 0.8;
+		}
+
+		//----------------------------------------------------------------
+		//	[概要]
+		//		MessagePickerのwidthを調整する
+		//
+		//	[引数]
+		//		なし
+		//	[戻り値]
+		//		なし
+		//----------------------------------------------------------------
+		private void MessagePickerSize(object sender, EventArgs e)
+		{
+			MessagePicker.WidthRequest = this.Width - 40 - msgButton.Width;
+		}
+
+		public void OnMessageDisplayRefresh(object sender, CDisplay.DisplayArgs e)
+		{
+			if( e.Display.State > CDisplay.States.Max )
+			{
+				UpdateDisplayMessage(e.Display.strMessageText);
+				return;
+			}
+
+			if( e.Display.State == CDisplay.States.MsgRecv)
+			{
+				CCallInfo recvCallInfo		= e.Display.MsgCallInfo;
+
+				DispatcherCtrl.SetRecvMsg(true);
+				displayMessage.Text = String.Format("<MSG>{0}", recvCallInfo.GetMessage());
+
+				if( displayMessage.Text == "<MSG>")
+				{
+					displayMessage.Text = " ";
+				}
+				else
+				{
+					UpdateDisplayRecvInfo(recvCallInfo, e.Display.State);
+				}
+			}
+			else if(e.Display.State == CDisplay.States.MsgSend)
+			{
+				DispatcherCtrl.SetRecvMsg(false);
+				DispatcherCtrl.SetSendMsg(true);
+				displayMessage.Text = e.Display.SendCallInfo.GetMessage();
+			}
+			else if(e.Display.State == CDisplay.States.Recv ||
+					e.Display.State == CDisplay.States.RecvandSend ||
+					e.Display.State == CDisplay.States.SendandRecv )
+			{
+				UpdateDisplayRecvInfo(e.Display.RecvCallInfo, e.Display.State);
+			}
+
+			if( e.Display.State == CDisplay.States.Idle )
+			{
+				ClearDisplayRecvInfo();
+			}
+
+			if (e.Display.State != CDisplay.States.MsgSend && e.Display.State != CDisplay.States.MsgRecv)
+			{
+				if( e.Display.State < CDisplay.States.MsgSend)
+				{
+					if( !DispatcherCtrl.IsRecvMsg() && !DispatcherCtrl.IsSendMsg() )
+					{
+						displayMessage.Text = " ";
+					}
+				}		
+			}
+
+			SetSendDisplayInfo(e.Display.SendCallInfo);
+		}
+
+		// ======================================
+		// ディスプレイ更新関数
+		// ======================================
+		//-------------------------------------------------------------------
+		//	関数名  : SetSendDisplayInfo
+		//	機能    : 送信先情報を表示
+		//	引数    : callInfo  :	宛先情報
+		//-------------------------------------------------------------------
+		private void SetSendDisplayInfo(CCallInfo callInfo)
+		{
+			string	dtmf_num	= " ";
+			string	idname;
+			string	num;
+			string	img			= null;
+
+			num = "";
+			if (callInfo.CallType == CCallInfo.CallTypes.Tel)
+			{
+				dtmf_num	= num + callInfo.TelNumber;
+				img			= "telephone.png";
+
+				CProvIdListItemList	List;
+
+				cDispatcher.GetProvIdList().GetIdList((CCallInfo.CallTypes)callInfo.CallType, false, out List);
+				if (List != null)
+				{
+					if (List.Get(callInfo.TelNumber, CProvIdListItem.Item.Name, out idname))
+					{
+						if (idname != "")
+						{
+							dtmf_num = num + idname;
+						}
+					}
+				}
+
+				if (DispatcherCtrl.isTelTalking())
+				{
+					displayRecv.Text = DispatcherCtrl.CreateRecvTelInfo(Properties.Resources.IDS_STRING_TEL_TALKING, callInfo.TelNumber);
+				}
+
+				App.SetMainPage(((App)Xamarin.Forms.Application.Current).startPage);
+			}
+			else if (callInfo.CallType == CCallInfo.CallTypes.All || callInfo.CallType == CCallInfo.CallTypes.Group)
+			{
+				img = "group.png";
+				dtmf_num = String.Format("{0} {1:D5}", num, callInfo.DstID);
+				if (callInfo.CallType == CCallInfo.CallTypes.All)
+				{
+					dtmf_num = num + CSettings.Cmd2String(CSettings.Name.call_type, callInfo.CallType);
+				}
+
+				if (callInfo.CallType == CCallInfo.CallTypes.Group)
+				{
+					CProvIdListItemList	List;
+					bool				found = false;
+
+					cDispatcher.GetProvIdList().GetIdList((CCallInfo.CallTypes)callInfo.CallType, false, out List);
+					if (List != null)
+					{
+						if (List.Get(callInfo.DstID.ToString(), CProvIdListItem.Item.Name, out idname))
+						{
+							found = true;
+							if (idname != "")
+							{
+								dtmf_num = num + idname;
+							}
+						}
+					}
+
+					if (!found)
+					{
+						cDispatcher.GetProvIdList().GetIdList((CCallInfo.CallTypes)callInfo.CallType, true, out List);
+						if (List != null)
+						{
+							if (List.Get(callInfo.DstID.ToString(), CProvIdListItem.Item.Name, out idname))
+							{
+								img = "talkgroup.png";
+								if (idname != "")
+								{
+									dtmf_num = num + idname;
+								}
+							}
+						}
+					}
+				}
+			}
+			else if (callInfo.CallType == CCallInfo.CallTypes.Individual)
+			{
+				dtmf_num	= String.Format("{0} {1:D5}", num, callInfo.DstID);
+				img			= "individual.png";
+
+				CProvIdListItemList	List;
+
+				cDispatcher.GetProvIdList().GetIdList((CCallInfo.CallTypes)callInfo.CallType, true, out List);
+				if (List != null)
+				{
+					if (List.Get(callInfo.DstID.ToString(), CProvIdListItem.Item.Name, out idname))
+					{
+						if (idname != "")
+						{
+							dtmf_num = num + idname;
+						}
+					}
+				}
+			}
+			else
+			{
+				dtmf_num	= String.Format("{0}", Properties.Resources.IDS_STRING_NO_DESTINATION);
+			}
+
+			if (DispatcherCtrl.IsTxInihibit())
+			{
+				dtmf_num	= String.Format("{0} {1}", Properties.Resources.IDS_STRING_TX_INHIBIT, dtmf_num);
+			}
+
+			if (cDispatcher.IsProvisioningApplyFailed)
+			{
+				dtmf_num	= Properties.Resources.IDS_STRING_PROVISIONING_ERROR_DISPLAY;
+				img			= null;
+			}
+
+			displaySend.Text			= dtmf_num;
+			displayImage.Source			= ImageSource.FromFile(img);
+			SetTxInihibit();
+
+			MsgButtonImageChange(DispatcherCtrl.IsRegist_Disp());
+		}
+
+		private void ClearDisplayRecvInfo()
+		{
+			displayRecv.Text = " ";
+		}
+	}
 }
