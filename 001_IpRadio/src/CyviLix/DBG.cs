@@ -29,17 +29,17 @@ namespace CyviLix
         {
         }
 
-        public static void DUMP(byte[] sender)
+        public static void DUMP(byte[] bytes)
         {
-            DUMP(sender, sender.Length, 0);
+            DUMP(bytes, bytes.Length, 0);
         }
 
-        public static void DUMP(byte[] sender, int len)
+        public static void DUMP(byte[] bytes, int len)
         {
-            DUMP(sender, len, 0);
+            DUMP(bytes, len, 0);
         }
 
-        public static void DUMP(byte[] sender, int len, int offset)
+        public static void DUMP(byte[] bytes, int len, int offset)
         {
         }
     }

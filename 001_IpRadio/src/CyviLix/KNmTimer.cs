@@ -63,7 +63,7 @@ namespace CyviLix
         private void TimerTask()
         {
             long TimerLast;
-            long l;
+            long tick;
 
             try
             {
@@ -80,9 +80,9 @@ namespace CyviLix
             {
                 Thread.Sleep(1);
             }
-            l = (timer_sw.ElapsedMilliseconds - TimerLast) / 10;
+            tick = (timer_sw.ElapsedMilliseconds - TimerLast) / 10;
 
-            l += 3;
+            tick += 3;
 
             TimerLast = timer_sw.ElapsedMilliseconds;
 
@@ -90,25 +90,25 @@ namespace CyviLix
             {
                 while (timerLoop)
                 {
-                    long l2;
+                    long remain;
 
-                    l2 = TimerLast - timer_sw.ElapsedMilliseconds;
-                    if (l2 > interval + 2000)
+                    remain = TimerLast - timer_sw.ElapsedMilliseconds;
+                    if (remain > interval + 2000)
                     {
                         TimerLast = timer_sw.ElapsedMilliseconds + interval;
                         continue;
                     }
 
-                    while (timerLoop && (l2 > 100))
+                    while (timerLoop && (remain > 100))
                     {
                         Thread.Sleep(100);
-                        l2 = TimerLast - timer_sw.ElapsedMilliseconds;
+                        remain = TimerLast - timer_sw.ElapsedMilliseconds;
                     }
 
-                    while (timerLoop && (l2 > l))
+                    while (timerLoop && (remain > tick))
                     {
                         Thread.Sleep(1);
-                        l2 = TimerLast - timer_sw.ElapsedMilliseconds;
+                        remain = TimerLast - timer_sw.ElapsedMilliseconds;
                     }
 
                     if (!timerLoop)
@@ -120,17 +120,17 @@ namespace CyviLix
                     {
                         OnTimer?.Invoke(this, null);
                     }
-                    catch (Exception ex1)
+                    catch (Exception ex)
                     {
-                        DBG.MSG("KNmTimer.TimerTask.OnTimer - Exception {0}, {1}\n", name, ex1.Message);
+                        DBG.MSG("KNmTimer.TimerTask.OnTimer - Exception {0}, {1}\n", name, ex.Message);
                     }
 
                     TimerLast += (long)interval;
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                DBG.MSG("KNmTimer.TimerTask - Exception {0}, {1}\n", name, ex2.Message);
+                DBG.MSG("KNmTimer.TimerTask - Exception {0}, {1}\n", name, ex.Message);
             }
         }
     }

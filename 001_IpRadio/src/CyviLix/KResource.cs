@@ -6,9 +6,9 @@ namespace CyviLix
 {
     public class KResource
     {
-        static public byte[] Load(Type Type, string name)
+        static public byte[] Load(Type type, string name)
         {
-            Stream stream = Type.GetTypeInfo().Assembly.GetManifestResourceStream(name);
+            Stream stream = type.GetTypeInfo().Assembly.GetManifestResourceStream(name);
             byte[] data = null;
 
             using (BinaryReader breader = new BinaryReader(stream))
@@ -28,9 +28,9 @@ namespace CyviLix
             return data;
         }
 
-        static public string[] EnumResource(Type Type)
+        static public string[] EnumResource(Type type)
         {
-            return Type.GetTypeInfo().Assembly.GetManifestResourceNames();
+            return type.GetTypeInfo().Assembly.GetManifestResourceNames();
         }
     }
 }

@@ -89,8 +89,7 @@ namespace CyviLix
 
             try
             {
-                var ssl = new SslStream(stream, false, new RemoteCertificateValidationCallback(ValidateServerCertificate), null);
-                sslStream = ssl;
+                sslStream = new SslStream(stream, false, new RemoteCertificateValidationCallback(ValidateServerCertificate), null);
                 sslStream.AuthenticateAsClient("appsvr");
 
                 DBG.INFO("KSslClient.onConnect - ssl handshake done.");

@@ -15,13 +15,13 @@ namespace CyviLix
             ThreadPriority threadPriority = ThreadPriority.Normal
             )
         {
-            KTask ct = new KTask();
+            KTask kTask = new KTask();
 
-            ct.Name = name;
+            kTask.Name = name;
 
-            var copyToken = ct.cancellationTokenSource;
+            var copyToken = kTask.cancellationTokenSource;
 
-            ct.Task = Task.Run(() =>
+            kTask.Task = Task.Run(() =>
             {
                 try
                 {
@@ -48,7 +48,7 @@ namespace CyviLix
                 }
             });
 
-            return ct;
+            return kTask;
         }
 
         public static KTask Run(
@@ -57,13 +57,13 @@ namespace CyviLix
             ThreadPriority threadPriority = ThreadPriority.Normal
             )
         {
-            KTask ct = new KTask();
+            KTask kTask = new KTask();
 
-            ct.Name = name;
+            kTask.Name = name;
 
-            var copyToken = ct.cancellationTokenSource;
+            var copyToken = kTask.cancellationTokenSource;
 
-            ct.Task = Task.Run(() =>
+            kTask.Task = Task.Run(() =>
             {
                 try
                 {
@@ -90,17 +90,17 @@ namespace CyviLix
                 }
             });
 
-            return ct;
+            return kTask;
         }
 
         public void Stop()
         {
             var cts = Interlocked.Exchange(ref cancellationTokenSource, new CancellationTokenSource());
-            var ta = Interlocked.Exchange(ref Task, null);
+            var task = Interlocked.Exchange(ref Task, null);
 
             cts?.Cancel();
-            ta?.Wait();
-            ta?.Dispose();
+            task?.Wait();
+            task?.Dispose();
         }
 
         protected CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();

@@ -10,7 +10,7 @@ namespace CyviLix
         readonly int offsetID;
         readonly int HeaderSize = 8;
         readonly int offsetSize = 4;
-        readonly int offsetData = 8;
+        readonly int offsetFormat = 8;
 
         public void Create(short numChannels, int SampleRate, short bitsPerSample, int dataLength)
         {
@@ -36,10 +36,10 @@ namespace CyviLix
             {
                 DBG.MSG("KWaveHeader.Parse - invalid ChunkID\n");
             }
-            else if ((bytes[offsetData] != Convert.ToByte('W')) &&
-                     (bytes[offsetData + 1] != Convert.ToByte('A')) &&
-                     (bytes[offsetData + 2] != Convert.ToByte('V')) &&
-                     (bytes[offsetData + 3] != Convert.ToByte('E')))
+            else if ((bytes[offsetFormat] != Convert.ToByte('W')) &&
+                     (bytes[offsetFormat + 1] != Convert.ToByte('A')) &&
+                     (bytes[offsetFormat + 2] != Convert.ToByte('V')) &&
+                     (bytes[offsetFormat + 3] != Convert.ToByte('E')))
             {
                 DBG.MSG("KWaveHeader.Parse - invalid Format\n");
             }
