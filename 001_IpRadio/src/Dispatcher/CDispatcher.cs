@@ -773,7 +773,7 @@ namespace IpRadio.Dispatcher
 
             standbyCall = (KEnum.ParseEx<CProvConfig.OffOn>(provConfig.GetStr(CProvConfig.Name.standby_call), CProvConfig.OffOn.on) == CProvConfig.OffOn.on);
 
-            speakerBufferingCount = provConfig.GetInt32(CProvConfig.Name.jitter_size) / 40;
+            speakerBufferingCount = provConfig.GetInt32(CProvConfig.Name.jitter_size) / hrTimerInterval;
             DBG.MSG("##### speakerBufferingCount={0}\n", speakerBufferingCount);
             if (speakerBufferingCount == 0) {
                 speakerBufferingCount = 1;
@@ -1054,7 +1054,7 @@ namespace IpRadio.Dispatcher
                     item.Get(CProvIdListItem.Item.CallType, out callType);
                     int tmpCallType = callType;
                     item.Get(CProvIdListItem.Item.Talkgroup, out callType);
-                    if (tmpCallType == 1 && callType == 1)
+                    if (tmpCallType == (int)CCallInfo.CallTypes.Group && callType == 1)
                     {
                         next_talkgrp = (ushort)id;
                         SetDestDefaultCallInfo(CCallInfo.CallTypes.Group, GetDestCurrentCallInfo().SrcID, next_talkgrp, null);
@@ -1346,11 +1346,11 @@ namespace IpRadio.Dispatcher
             voiceRecorder.RecordStop();
 
             /*タスク開放*/
-            ne(ref this.packetSendTaskToken, ref this.packetSendTask);
-            ne(ref this.packetRecvTaskToken, ref this.packetRecvTask);
-            ne(ref this.speakerTaskToken, ref this.speakerTask);
-            ne(ref this.micTaskToken, ref this.micTask);
-            ne(ref this.gpsTaskToken, ref this.gpsTask);
+            CancelAndWaitTask(ref this.packetSendTaskToken, ref this.packetSendTask);
+            CancelAndWaitTask(ref this.packetRecvTaskToken, ref this.packetRecvTask);
+            CancelAndWaitTask(ref this.speakerTaskToken, ref this.speakerTask);
+            CancelAndWaitTask(ref this.micTaskToken, ref this.micTask);
+            CancelAndWaitTask(ref this.gpsTaskToken, ref this.gpsTask);
 
             /*リストの開放*/
             lock (this.speakerOutputQueueLock)
@@ -1834,12 +1834,12 @@ namespace IpRadio.Dispatcher
 
         public void CallInitVibPatternChanged(CVibrate.Type type)
         {
-            callInitVibPatternType = (CVibrate.Type)type;
+            callInitVibPatternType = type;
         }
 
         public void MessageVibPatternChanged(CVibrate.Type type)
         {
-            messageVibPatternType = (CVibrate.Type)type;
+            messageVibPatternType = type;
         }
 
         public void CallInitBeepVolumeChanged(double volume)
@@ -2474,7 +2474,7 @@ namespace IpRadio.Dispatcher
                         {
                             int jitter = this.speakerBufferingCount;
                             if (delayMs > 0) {
-                                jitter = jitter + (delayMs / 40);
+                                jitter = jitter + (delayMs / hrTimerInterval);
                             }
                             /*リストの開放*/
                             this.speakerOutputQueue.Clear();
@@ -2691,25 +2691,25 @@ namespace IpRadio.Dispatcher
                     }
                 }
 
-                CPacket tmp;
+                CPacket dataPacket;
 
                 lock (dataPacketQueueLock)
                 {
                     if (dataPacketQueue.Count > 0)
                     {
-                        tmp = dataPacketQueue.Dequeue();
+                        dataPacket = dataPacketQueue.Dequeue();
                     }
                     else
                     {
-                        tmp = null;
+                        dataPacket = null;
                     }
                 }
 
-                if (tmp != null)
+                if (dataPacket != null)
                 {
                     lock (this.sendPacketQueueLock)
                     {
-                        this.sendPacketQueue.Enqueue(tmp);
+                        this.sendPacketQueue.Enqueue(dataPacket);
                     }
                     packetSendTaskEvent.Set();
                 }
@@ -3282,7 +3282,7 @@ namespace IpRadio.Dispatcher
             if (bytes != null)
             {
                 {
-                    int delayBlocks = delay / 40;
+                    int delayBlocks = delay / hrTimerInterval;
                     for (int i = 0; i < delayBlocks; i++)
                     {
                         CVoice newVoice = new CVoice();
@@ -3406,12 +3406,12 @@ namespace IpRadio.Dispatcher
             CVoice sndVoice;
             CVoice beepVoice;
             CVoice voxVoice;
-            CVoice silentVoice = new CVoice();
+            CVoice mixVoice = new CVoice();
             Queue<CVoice> voxProcQueue = new Queue<CVoice>();
             WaitHandle[] waitHandles = new WaitHandle[2] { this.taskStopEvent, speakerTaskEvent };
             bool retry = false;
 
-            silentVoice.Set(new byte[this.voiceSize], 0, this.voiceSize, CVoice.Type.Pcm);
+            mixVoice.Set(new byte[this.voiceSize], 0, this.voiceSize, CVoice.Type.Pcm);
             while (this.isRunning)
             {
                 try
@@ -3485,20 +3485,20 @@ namespace IpRadio.Dispatcher
                     if ((sndVoice != null) || (beepVoice != null) || (voxVoice != null))
                     {
                         double adjust = 1.0;
-                        silentVoice.Clear();
+                        mixVoice.Clear();
                         if(!isModeInCommunication && string.Compare(Xamarin.Essentials.DeviceInfo.Model, "KC-S702", true) == 0)
                         {
                             adjust = 2.0;
                         }
                         try
                         {
-                            silentVoice.Mix(sndVoice, this.voiceVolume*adjust, beepVoice, 1, voxVoice, 1.0, null, 1.0, null, 1.0);
+                            mixVoice.Mix(sndVoice, this.voiceVolume*adjust, beepVoice, 1, voxVoice, 1.0, null, 1.0, null, 1.0);
                         }
                         catch (Exception e)
                         {
                             DBG.MSG("CDispatcher.SpeakerOutputTask - mixVoice.Mix Exception: {0}\n", e.Message);
                         }
-                        if (this.AudioPlayerOutput(silentVoice) < 2)
+                        if (this.AudioPlayerOutput(mixVoice) < 2)
                         {
                             /*書き込み量に余裕がある時はすぐに処理を行う*/
                             speakerTaskEvent.Set();
@@ -3510,18 +3510,18 @@ namespace IpRadio.Dispatcher
                     {
                         if ((this.timerSw.ElapsedMilliseconds - this.LastSpeakerTime) < 1000)
                         {
-                            silentVoice.Clear();
-                            AudioPlayerOutput(silentVoice);
+                            mixVoice.Clear();
+                            AudioPlayerOutput(mixVoice);
                         }
                         else if (this.dummySpeakerOut > 0)
                         {
-                            silentVoice.Clear();
-                            AudioPlayerOutput(silentVoice);
+                            mixVoice.Clear();
+                            AudioPlayerOutput(mixVoice);
                         }
                         else if (DependencyService.Get<IVoicePlayerService>().IsBluetoothConnected())
                         {
-                            silentVoice.Clear();
-                            if (AudioPlayerOutput(silentVoice) > 0)
+                            mixVoice.Clear();
+                            if (AudioPlayerOutput(mixVoice) > 0)
                             {
                                 retry = true;
                             }
@@ -3975,7 +3975,7 @@ namespace IpRadio.Dispatcher
         /*****************************************
         * Provisioningの情報があること
         *****************************************/
-        public bool HasValidProvisioningFiles => KFile.FileExists("prov/appconfig.cfg");
+        public bool HasValidProvisioningFiles => KFile.FileExists(provCfgName);
 
         public CCallInfo GetSessionRecvCallInfo()
         {
@@ -4076,7 +4076,7 @@ namespace IpRadio.Dispatcher
 
         public double Db2Pow(double level)
         {
-            return 32768.0 * Math.Pow(10, (double)level / 20);
+            return 32768.0 * Math.Pow(10, level / 20);
         }
 
         public double Pow2Db(double level)
@@ -4176,7 +4176,7 @@ namespace IpRadio.Dispatcher
             this.voxOperationProhibited = set;
         }
 
-        internal static void ne(ref CancellationTokenSource tokenSource,ref Task task)
+        internal static void CancelAndWaitTask(ref CancellationTokenSource tokenSource,ref Task task)
         {
             if (tokenSource != null)
             {
