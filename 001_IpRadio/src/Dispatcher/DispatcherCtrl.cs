@@ -85,7 +85,7 @@ namespace IpRadio.Dispatcher
         private string strRecvInfo = string.Empty;
         private string strMsgInfo = string.Empty;
 
-        public IPttEventService OnKeyEvent = DependencyService.Get<IPttEventService>();
+        public IPttEventService pttEventService = DependencyService.Get<IPttEventService>();
 
         //-----------------------------------------------------------------------------
         // コンストラクタ
@@ -683,13 +683,11 @@ namespace IpRadio.Dispatcher
         //---------------------------------------------------------------------------
         private bool ApplyDefaultDestCallInfo()
         {
-            bool isUpdate = false;
             CCallInfo cinfo = new CCallInfo();
 
             Dispatcher.GetDestDefaultCallInfo().CopyTo(cinfo);
             SetDestSendCallInfo(cinfo.CallType, cinfo.SrcID, cinfo.DstID, cinfo.TelNumber, -1);
-            isUpdate = true;
-            return isUpdate;
+            return true;
         }
 
         //---------------------------------------------------------------------------
@@ -1134,24 +1132,24 @@ namespace IpRadio.Dispatcher
         {
             string iconname = null;
             string destid = " ";
-            ushort base1;
+            ushort displayId;
             if ((historyType == HistoryTypes.Recv) || (historyType == HistoryTypes.RecvMsg) || (historyType == HistoryTypes.Record))
             {
-                base1 = entry.SrcID;
+                displayId = entry.SrcID;
             }
             else
             {
-                base1 = entry.DstID;
+                displayId = entry.DstID;
             }
 
-            string jis = CSettings.Cmd2String(CSettings.Name.call_type, entry.CallType);
+            string callTypeName = CSettings.Cmd2String(CSettings.Name.call_type, entry.CallType);
             string callname;
             CProvIdListItemList provIdList;
             switch (entry.CallType)
             {
                 case CCallInfo.CallTypes.All:
                     iconname = "group.png";
-                    destid = jis;
+                    destid = callTypeName;
 
                     if ((historyType == HistoryTypes.Recv) || (historyType == HistoryTypes.RecvMsg) || (historyType == HistoryTypes.Record))
                     {
@@ -1187,11 +1185,11 @@ namespace IpRadio.Dispatcher
                     break;
 
                 case CCallInfo.CallTypes.Group:
-                    base1 = entry.DstID;
+                    displayId = entry.DstID;
                     iconname = "group.png";
-                    destid = String.Format("{0:D5}", base1);
+                    destid = String.Format("{0:D5}", displayId);
                     Dispatcher.GetProvIdList().GetIdList(CCallInfo.CallTypes.Group, true, out provIdList);
-                    if (provIdList.Get(base1.ToString(), CProvIdListItem.Item.ID, out string data) == true)
+                    if (provIdList.Get(displayId.ToString(), CProvIdListItem.Item.ID, out string data) == true)
                     {
                         iconname = "talkgroup.png";
                     }                    
@@ -1199,7 +1197,7 @@ namespace IpRadio.Dispatcher
                     {
                         Dispatcher.GetProvIdList().GetIdList(CCallInfo.CallTypes.Group, false, out provIdList);
                     }
-                    if ((provIdList.Get(base1.ToString(), CProvIdListItem.Item.Name, out callname)) && (callname != null) && (callname != ""))
+                    if ((provIdList.Get(displayId.ToString(), CProvIdListItem.Item.Name, out callname)) && (callname != null) && (callname != ""))
                     {
                         destid = String.Format("{0}", callname);
                     }
@@ -1237,9 +1235,9 @@ namespace IpRadio.Dispatcher
 
                 case CCallInfo.CallTypes.Individual:
                     iconname = "individual.png";
-                    destid = String.Format("{0:D5}", base1);
+                    destid = String.Format("{0:D5}", displayId);
                     Dispatcher.GetProvIdList().GetIdList(CCallInfo.CallTypes.Individual, true, out provIdList);
-                    if ((provIdList.Get(base1.ToString(), CProvIdListItem.Item.Name, out callname)) && (callname != null) && (callname != ""))
+                    if ((provIdList.Get(displayId.ToString(), CProvIdListItem.Item.Name, out callname)) && (callname != null) && (callname != ""))
                     {
                         destid = String.Format("{0}", callname);
                     }
@@ -1743,8 +1741,8 @@ namespace IpRadio.Dispatcher
         //---------------------------------------------------------------------------
         public void SilentModeChanged()
         {
-            bool flag = (bool)settings.Get(CSettings.Name.master_release);
-            Dispatcher.SilentModeChanged(flag);
+            bool silentMode = (bool)settings.Get(CSettings.Name.master_release);
+            Dispatcher.SilentModeChanged(silentMode);
         }
 
         //---------------------------------------------------------------------------
@@ -1778,7 +1776,6 @@ namespace IpRadio.Dispatcher
         //---------------------------------------------------------------------------
         public void SetRecvMsg(bool flag)
         {
-            CDisplay dspl = Dispatcher.GetDisplay();
             RecvMsgFrag = flag;
         }
 
@@ -1941,13 +1938,13 @@ namespace IpRadio.Dispatcher
             // Grupのバーチャル番号
             if (IDlistCallType == CCallInfo.CallTypes.Group)
             {
-                int num = 0;
+                int talkgroupCount = 0;
                 Dispatcher.GetProvIdList().GetIdList(IDlistCallType, true, out CProvIdListItemList provIdList);
                 foreach (CProvIdListItem item in provIdList.GetArray())
                 {
-                    num++;
+                    talkgroupCount++;
                 }
-                if (num != 0)
+                if (talkgroupCount != 0)
                 {
                     iconname = "";
                     TalkGroup = " ";
@@ -1957,15 +1954,15 @@ namespace IpRadio.Dispatcher
             }
 
             int destid = 0;
-            string groupname = "";
+            string telNumber = "";
 
             Dispatcher.GetProvIdList().GetIdList(IDlistCallType, false, out CProvIdListItemList provIdSettingList);
             foreach (CProvIdListItem item in provIdSettingList.GetArray())
             {
                 destid = 0;
-                groupname = "";
+                telNumber = "";
                 item.Get(CProvIdListItem.Item.Name, out Item);
-                item.Get(CProvIdListItem.Item.ID, out groupname);
+                item.Get(CProvIdListItem.Item.ID, out telNumber);
                 item.Get(CProvIdListItem.Item.ID, out destid);
 
                 if (IDlistCallType == CCallInfo.CallTypes.Tel)
@@ -1974,18 +1971,18 @@ namespace IpRadio.Dispatcher
                     iconname = "telephone.png";
                     if (string.IsNullOrEmpty(Item))
                     {
-                        Item = groupname;
+                        Item = telNumber;
                         TalkGroup = " ";
                     }
                     else
                     {
                         Item = String.Format("{0}", Item);
-                        TalkGroup = String.Format("{0}", groupname);
+                        TalkGroup = String.Format("{0}", telNumber);
                     }
                 }
                 else
                 {
-                    groupname = "";
+                    telNumber = "";
                     if (IDlistCallType == CCallInfo.CallTypes.Individual)
                     {
                         iconname = "individual.png";
@@ -2012,7 +2009,7 @@ namespace IpRadio.Dispatcher
                 {
                     continue;
                 }
-                idlist.Add(new IDListItem(Item, id++, TalkGroup, IDlistCallType, (ushort)destid, groupname, false, iconname));
+                idlist.Add(new IDListItem(Item, id++, TalkGroup, IDlistCallType, (ushort)destid, telNumber, false, iconname));
             }
 
             if (IDlistCallType == CCallInfo.CallTypes.Group)
@@ -2021,9 +2018,9 @@ namespace IpRadio.Dispatcher
                 foreach (CProvIdListItem item in provIdSettingList.GetArray())
                 {
                     destid = 0;
-                    groupname = "";
+                    telNumber = "";
                     item.Get(CProvIdListItem.Item.Name, out Item);
-                    item.Get(CProvIdListItem.Item.ID, out groupname);
+                    item.Get(CProvIdListItem.Item.ID, out telNumber);
                     item.Get(CProvIdListItem.Item.ID, out destid);
 
                     if (IDlistCallType == CCallInfo.CallTypes.Tel)
@@ -2032,18 +2029,18 @@ namespace IpRadio.Dispatcher
                         iconname = "telephone.png";
                         if (string.IsNullOrEmpty(Item))
                         {
-                            Item = groupname;
+                            Item = telNumber;
                             TalkGroup = " ";
                         }
                         else
                         {
                             Item = String.Format("{0}", Item);
-                            TalkGroup = groupname;
+                            TalkGroup = telNumber;
                         }
                     }
                     else
                     {
-                        groupname = "";
+                        telNumber = "";
                         if (IDlistCallType == CCallInfo.CallTypes.Individual)
                         {
                             iconname = "individual.png";
@@ -2063,7 +2060,7 @@ namespace IpRadio.Dispatcher
                             TalkGroup = String.Format("{0:D5}", destid);
                         }
                     }
-                    idlist.Add(new IDListItem(Item, id++, TalkGroup, IDlistCallType, (ushort)destid, groupname, true, iconname));
+                    idlist.Add(new IDListItem(Item, id++, TalkGroup, IDlistCallType, (ushort)destid, telNumber, true, iconname));
                 }
             }
         }
@@ -2256,7 +2253,7 @@ namespace IpRadio.Dispatcher
         //  引数： なし
         //  戻り値： ボタンサイズ
         //---------------------------------------------------------------------------
-        public double IsButtonFrameSize()
+        public double GetButtonFrameSize()
         {
             return ButtonFrameSize;
         }

@@ -296,9 +296,9 @@ namespace IpRadio.Views
             // 表示可能領域縦幅　－（Languageラベル＋表示欄ラベル＋間隔） 15% 
             var framesize = (this.Height - this.upperlabel.Height - this.lowerlabel.Height - 35) * 0.15;
             // Configの値があければ、それを優先
-            if (DispatcherCtrl.IsButtonFrameSize() != 0)
+            if (DispatcherCtrl.GetButtonFrameSize() != 0)
             {
-                framesize = DispatcherCtrl.IsButtonFrameSize();
+                framesize = DispatcherCtrl.GetButtonFrameSize();
             }
 
             if (this.ButtonFrame.Height > framesize)

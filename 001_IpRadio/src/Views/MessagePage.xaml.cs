@@ -675,9 +675,9 @@ namespace IpRadio.Views
 		{
 			double buttonframemaxheight = (Height - upperlabel.Height - lowerlabel.Height - 35) * 0.15;
 
-			if (DispatcherCtrl.IsButtonFrameSize() != 0)
+			if (DispatcherCtrl.GetButtonFrameSize() != 0)
 			{
-				buttonframemaxheight = DispatcherCtrl.IsButtonFrameSize();
+				buttonframemaxheight = DispatcherCtrl.GetButtonFrameSize();
 			}
 
 			if (ButtonFrame.Height > buttonframemaxheight)
