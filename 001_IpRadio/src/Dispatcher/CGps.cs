@@ -45,13 +45,11 @@ namespace IpRadio.Dispatcher
         }
         public static double ToRadian(double degree)
         {
-            double ret = degree * Math.PI / 180;
-            return ret;
+            return degree * Math.PI / 180;
         }
         public static double ToDegree(double radian)
         {
-            double ret = (radian * 180) / Math.PI;
-            return ret;
+            return (radian * 180) / Math.PI;
         }
         public static double GetMeridionalPartLatRad(double latDeg, double latRad)
         {
@@ -77,7 +75,7 @@ namespace IpRadio.Dispatcher
             double bear = 0;
             double slat = latitude1;
             double dlat = latitude2;
-            double dlat2 = Math.Abs(latitude2 - latitude1);
+            double latDiff = Math.Abs(latitude2 - latitude1);
             double dlon = longitude2 - longitude1;
             if (dlon > 180)
             {
@@ -87,11 +85,11 @@ namespace IpRadio.Dispatcher
             {
                 dlon = dlon + 360;
             }
-            if (CmpZeroD(dlat2) && CmpZeroD(dlon))
+            if (CmpZeroD(latDiff) && CmpZeroD(dlon))
             {
                 bear = 0;
             }
-            else if (CmpZeroD(dlat2))
+            else if (CmpZeroD(latDiff))
             {
                 if (CmpZeroD(dlon) || dlon > 0)
                 {
@@ -107,22 +105,22 @@ namespace IpRadio.Dispatcher
                 double mw = GetMeridionalPartLatRad(slat, ToRadian(slat));
 
                 double mp = GetMeridionalPartLatRad(dlat, ToRadian(dlat));
-                double dlat3 = mp - mw;
-                double thx = ToDegree(Math.Atan(ToRadian(dlon) / ToRadian(dlat3)));
+                double meridionalDiff = mp - mw;
+                double thx = ToDegree(Math.Atan(ToRadian(dlon) / ToRadian(meridionalDiff)));
 
-                if ((dlat3 > 0 || CmpZeroD(dlat3)) && (dlon > 0 || CmpZeroD(dlon)))
+                if ((meridionalDiff > 0 || CmpZeroD(meridionalDiff)) && (dlon > 0 || CmpZeroD(dlon)))
                 {
                     bear = Math.Abs(thx);
                 }
-                else if ((dlat3 > 0 || CmpZeroD(dlat3)) && dlon < 0)
+                else if ((meridionalDiff > 0 || CmpZeroD(meridionalDiff)) && dlon < 0)
                 {
                     bear = 360.0 - Math.Abs(thx);
                 }
-                else if (dlat3 < 0 && (dlon > 0 || CmpZeroD(dlon)))
+                else if (meridionalDiff < 0 && (dlon > 0 || CmpZeroD(dlon)))
                 {
                     bear = 180.0 - Math.Abs(thx);
                 }
-                else if (dlat3 < 0 && dlon < 0)
+                else if (meridionalDiff < 0 && dlon < 0)
                 {
                     bear = 180.0 + Math.Abs(thx);
                 }
@@ -172,17 +170,17 @@ namespace IpRadio.Dispatcher
                     sentenceElements.Add(location.Longitude < 0 ? "W" : "E");
 
                     // speed
-                    double latitudeSpeed;
+                    double speed;
                     double knotSpeed = (location.Speed ?? 0) * 3600 / 1852;
                     if (knotSpeed < 0)
                     {
-                        latitudeSpeed = 0.0;
-                        sentenceElements.Add(latitudeSpeed.ToString("000.0", CultureInfo.InvariantCulture));
+                        speed = 0.0;
+                        sentenceElements.Add(speed.ToString("000.0", CultureInfo.InvariantCulture));
                     }
                     else
                     {
-                        latitudeSpeed = knotSpeed;
-                        sentenceElements.Add(latitudeSpeed.ToString("000.0", CultureInfo.InvariantCulture));
+                        speed = knotSpeed;
+                        sentenceElements.Add(speed.ToString("000.0", CultureInfo.InvariantCulture));
                     }
 
                     // bearing

@@ -530,7 +530,7 @@ namespace IpRadio.Dispatcher
                         if (calltype < 1 || calltype > 3)
                             throw new Exception($"calltype out of range. (calltype={calltype}, range=1-3");
                         if (calltype == 3) {
-                            calltype = 4; // for calltype == 3.
+                            calltype = (int)CCallInfo.CallTypes.Tel; // for calltype == 3.
                             tmpItem.items[(int)CProvIdListItem.Item.CallType] = calltype.ToString();
                         }
                         switch ((CCallInfo.CallTypes)calltype) {

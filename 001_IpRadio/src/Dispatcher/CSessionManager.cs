@@ -456,34 +456,34 @@ namespace IpRadio.Dispatcher
 		/// <returns>TRUE:拒否モード</returns>
 		public bool IsTalkbackCallingReject(CCallInfo callInfo)
 		{
-			bool b = false;
+			bool isReject = false;
 			if (isTalkbackCalling)
 			{
 				if (IsFlags(Flags_Recving) && IsRecvHighPriority(callInfo, GetRecvCallInfo()))
 				{
 					DBG.MSG("IsTalkbackCallingReject - recv > new call({0})\n", callInfo.SrcID);
-					b = true;
+					isReject = true;
 				}
 				else if (IsFlags(Flags_Sending) && IsRecvLowPriority(GetSendCallInfo(), callInfo))
 				{
 					DBG.MSG("IsTalkbackCallingReject - send > new call({0})\n", callInfo.SrcID);
-					b = true;
+					isReject = true;
 				}
 			}
-			return b;
+			return isReject;
 		}
-		private int GetPriorityLevel(CCallInfo.CallTypes prio)
+		private int GetPriorityLevel(CCallInfo.CallTypes callType)
 		{
 			int level;
-			if (prio == CCallInfo.CallTypes.Group)
+			if (callType == CCallInfo.CallTypes.Group)
 			{
 				level = callPriorityGroup;
 			}
-			else if (prio == CCallInfo.CallTypes.Individual)
+			else if (callType == CCallInfo.CallTypes.Individual)
 			{
 				level = callPriorityIndi;
 			}
-			else if (prio == CCallInfo.CallTypes.Tel)
+			else if (callType == CCallInfo.CallTypes.Tel)
 			{
 				level = callPriorityTel;
 			}
