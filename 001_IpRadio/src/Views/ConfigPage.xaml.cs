@@ -305,8 +305,8 @@ namespace IpRadio.Views
         }
         private void TitleSize(object sender, EventArgs e)
         {
-            float iconWidth = (float)(Width - (ReturnButton.Width * 2));
-            ConfigTitle.WidthRequest = iconWidth;
+            float titleWidth = (float)(Width - (ReturnButton.Width * 2));
+            ConfigTitle.WidthRequest = titleWidth;
         }
         private void RecvTel()
         {

@@ -195,20 +195,20 @@ namespace IpRadio.Views
 
 		private void DisplaySize(object sender, EventArgs e)
 		{
-			var buttonWidth = loginButton.Height;
-			loginButton.CornerRadius = (int)(buttonWidth / 2);
+			var buttonHeight = loginButton.Height;
+			loginButton.CornerRadius = (int)(buttonHeight / 2);
 		}
 
 		private void OnTextChanged(object sender, TextChangedEventArgs e)
 		{
-			bool BtnActiveFlg = false;
+			bool BtnInactiveFlg = false;
 			if ((serveraddr.Text?.Length ?? 0) == 0 
 			 || (username.Text?.Length ?? 0) == 0
 			 || (password.Text?.Length ?? 0) == 0
 			) {
-				BtnActiveFlg = true;
+				BtnInactiveFlg = true;
 			}
-			loginButton.InputTransparent = BtnActiveFlg;
+			loginButton.InputTransparent = BtnInactiveFlg;
 		}
 
 		private void UseLoadFrame(object sender, bool loginProgress)

@@ -50,9 +50,7 @@ namespace IpRadio.Views
 
         private void SetMuteLabel()
         {
-            bool result = (bool)settings.Get(CSettings.Name.master_release, false);
-
-            if (result)
+            if ((bool)settings.Get(CSettings.Name.master_release, false))
             {
                 displayMute.IsVisible = true;
                 displayRecv.WidthRequest = Width - displayMute.Width - 40;

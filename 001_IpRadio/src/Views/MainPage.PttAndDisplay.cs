@@ -14,21 +14,21 @@ namespace IpRadio.Views
         {
             if (0 < this.Height)
             {
-                var half = 1.0;
+                var img_level = 1.0;
                 if (lv > 0)
                 {
-                    if (lv < half / 12) recvGaugeImage.Source = "recv_level1.png";
-                    else if (lv < half / 11) recvGaugeImage.Source = "recv_level2.png";
-                    else if (lv < half / 10) recvGaugeImage.Source = "recv_level3.png";
-                    else if (lv < half / 9) recvGaugeImage.Source = "recv_level4.png";
-                    else if (lv < half / 8) recvGaugeImage.Source = "recv_level5.png";
-                    else if (lv < half / 7) recvGaugeImage.Source = "recv_level6.png";
-                    else if (lv < half / 6) recvGaugeImage.Source = "recv_level7.png";
-                    else if (lv < half / 5) recvGaugeImage.Source = "recv_level8.png";
-                    else if (lv < half / 4) recvGaugeImage.Source = "recv_level9.png";
-                    else if (lv < half / 3) recvGaugeImage.Source = "recv_level10.png";
-                    else if (lv < half / 2) recvGaugeImage.Source = "recv_level11.png";
-                    else if (lv < half / 1) recvGaugeImage.Source = "recv_level12.png";
+                    if (lv < img_level / 12) recvGaugeImage.Source = "recv_level1.png";
+                    else if (lv < img_level / 11) recvGaugeImage.Source = "recv_level2.png";
+                    else if (lv < img_level / 10) recvGaugeImage.Source = "recv_level3.png";
+                    else if (lv < img_level / 9) recvGaugeImage.Source = "recv_level4.png";
+                    else if (lv < img_level / 8) recvGaugeImage.Source = "recv_level5.png";
+                    else if (lv < img_level / 7) recvGaugeImage.Source = "recv_level6.png";
+                    else if (lv < img_level / 6) recvGaugeImage.Source = "recv_level7.png";
+                    else if (lv < img_level / 5) recvGaugeImage.Source = "recv_level8.png";
+                    else if (lv < img_level / 4) recvGaugeImage.Source = "recv_level9.png";
+                    else if (lv < img_level / 3) recvGaugeImage.Source = "recv_level10.png";
+                    else if (lv < img_level / 2) recvGaugeImage.Source = "recv_level11.png";
+                    else if (lv < img_level / 1) recvGaugeImage.Source = "recv_level12.png";
                 }
                 else
                 {
@@ -332,7 +332,6 @@ namespace IpRadio.Views
         {
             // 表示可能領域縦幅　－（Languageラベル＋表示欄ラベル＋間隔） 31% 
             var displaysize = (this.Height - this.upperlabel.Height - this.lowerlabel.Height - 35) * 0.31;
-            var width = this.LabelSize.Width;
             if (this.Display.Height > displaysize)
             {
                 this.Display.HeightRequest = displaysize;
@@ -344,7 +343,6 @@ namespace IpRadio.Views
         {
             // 表示可能領域縦幅　－（Languageラベル＋表示欄ラベル＋間隔） 31% 
             var displaysize = (this.Height - this.upperlabel.Height - this.lowerlabel.Height - 35) * 0.31;
-            var width = this.LabelSize.Width;
             if (this.Display.Height > displaysize)
             {
                 this.Display.HeightRequest = displaysize;

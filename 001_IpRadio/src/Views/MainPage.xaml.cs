@@ -158,9 +158,8 @@ namespace IpRadio.Views
 
         void OnCanvasViewPaintSurface(object sender, SKPaintSurfaceEventArgs e)
         {
-            SKImageInfo valInfo = e.Info;
-            SKSurface valSurface = e.Surface;
-            SKCanvas canvas = valSurface.Canvas;
+            SKImageInfo info = e.Info;
+            SKCanvas canvas = e.Surface.Canvas;
 
             CCallInfo callinfoRecvVoice = cDispatcher.GetRecvVoiceCallInfo();
             CCallInfo callinfoRecvMsg = cDispatcher.GetRecvMsgCallInfo();
@@ -286,20 +285,20 @@ namespace IpRadio.Views
             {
                 strDebug.AppendFormat("\n");
             }
-            string[] n = strDebug.ToString().Split('\n');
-            System.Array.Resize(ref n, n.Length - 1);
+            string[] lines = strDebug.ToString().Split('\n');
+            System.Array.Resize(ref lines, lines.Length - 1);
 
-            SKRect v = default(SKRect);
-            textPaint.MeasureText("A", ref v);
-            float y = v.Height;
-            textPaint.TextSize = 0.8f * valInfo.Height * textPaint.TextSize / (y * n.Length);
-            textPaint.MeasureText("A", ref v);
-            float x = -v.Location.X;
-            float yy = -v.Location.Y;
-            for (int i = 0; i < n.Length; i++)
+            SKRect bounds = default(SKRect);
+            textPaint.MeasureText("A", ref bounds);
+            float y = bounds.Height;
+            textPaint.TextSize = 0.8f * info.Height * textPaint.TextSize / (y * lines.Length);
+            textPaint.MeasureText("A", ref bounds);
+            float x = -bounds.Location.X;
+            float yy = -bounds.Location.Y;
+            for (int i = 0; i < lines.Length; i++)
             {
-                canvas.DrawText(n[i], x, yy, textPaint);
-                yy += valInfo.Height / n.Length;
+                canvas.DrawText(lines[i], x, yy, textPaint);
+                yy += info.Height / lines.Length;
             }
         }
 

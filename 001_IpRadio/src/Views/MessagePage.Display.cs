@@ -15,9 +15,9 @@ namespace IpRadio.Views
         {
             string displayText = " ";
             string textCall = " ";
-            string strMessage;
+            string strRecv;
 
-            strMessage = IpRadio.Properties.Resources.IDS_STRING_RECEIVING;
+            strRecv = IpRadio.Properties.Resources.IDS_STRING_RECEIVING;
 
             if(callInfo.CallType == CCallInfo.CallTypes.Tel)
             {
@@ -28,12 +28,12 @@ namespace IpRadio.Views
                 string title;
                 string name;
 
-                displayText = String.Format("{0} {1:D5}", strMessage, callInfo.DstID);
+                displayText = String.Format("{0} {1:D5}", strRecv, callInfo.DstID);
                 textCall = String.Format("{0:D5}", callInfo.DstID);
 
                 if(callInfo.CallType == CCallInfo.CallTypes.All)
                 {
-                    displayText = strMessage + CSettings.Cmd2String(CSettings.Name.call_type, callInfo.CallType);
+                    displayText = strRecv + CSettings.Cmd2String(CSettings.Name.call_type, callInfo.CallType);
                     textCall = CSettings.Cmd2String(CSettings.Name.call_type, callInfo.CallType);
                 }
 
@@ -50,7 +50,7 @@ namespace IpRadio.Views
                             titleFound = true;
                             if(title != "")
                             {
-                                displayText = strMessage + title;
+                                displayText = strRecv + title;
                                 textCall = title;
                             }
                         }
@@ -65,7 +65,7 @@ namespace IpRadio.Views
                             {
                                 if((title != "") && (title != ""))
                                 {
-                                    displayText = strMessage + title;
+                                    displayText = strRecv + title;
                                     textCall = title;
                                 }
                             }
@@ -108,12 +108,12 @@ namespace IpRadio.Views
 
                 if((callInfo.TelNumber != null) && (callInfo.TelNumber != String.Empty))
                 {
-                    CProvIdListItemList provIdListIndividual;
+                    CProvIdListItemList provIdListTel;
 
-                    cDispatcher.GetProvIdList().GetIdList(CCallInfo.CallTypes.Tel, false, out provIdListIndividual);
-                    if(provIdListIndividual != null)
+                    cDispatcher.GetProvIdList().GetIdList(CCallInfo.CallTypes.Tel, false, out provIdListTel);
+                    if(provIdListTel != null)
                     {
-                        if(provIdListIndividual.Get(callInfo.TelNumber, CProvIdListItem.Item.Name, out name))
+                        if(provIdListTel.Get(callInfo.TelNumber, CProvIdListItem.Item.Name, out name))
                         {
                             if(name != "")
                             {
@@ -143,7 +143,7 @@ namespace IpRadio.Views
             {
                 string name;
 
-                displayText = String.Format("{0} {1:D5}", strMessage, callInfo.SrcID);
+                displayText = String.Format("{0} {1:D5}", strRecv, callInfo.SrcID);
                 textCall = String.Format("{0:D5}", callInfo.SrcID);
 
                 CProvIdListItemList provIdListIndividual;
@@ -155,7 +155,7 @@ namespace IpRadio.Views
                     {
                         if(name != "")
                         {
-                            displayText = strMessage + name;
+                            displayText = strRecv + name;
                             textCall = name;
                         }
                     }
@@ -288,9 +288,7 @@ namespace IpRadio.Views
 
         private void SetMuteLabel()
         {
-            bool result = (bool)settings.Get(CSettings.Name.master_release, false);
-
-            if(result)
+            if((bool)settings.Get(CSettings.Name.master_release, false))
             {
                 displayMute.IsVisible = true;
                 displayRecv.WidthRequest = Width - displayMute.Width - 40;

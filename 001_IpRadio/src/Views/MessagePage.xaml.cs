@@ -325,7 +325,6 @@ namespace IpRadio.Views
 		private void OnSendButtonPressed(object sender, EventArgs e)
 		{
 			bool isRegist				= DispatcherCtrl.IsRegist_Disp();
-			Picker MsgPicker			= this.MessagePicker;
 
 			DispatcherCtrl.RefreshRecvMsg();
 
@@ -394,7 +393,6 @@ namespace IpRadio.Views
 		private void OnSendButtonCanceled(object sender, EventArgs e)
 		{
 			bool			isRegist	= DispatcherCtrl.IsRegist_Disp();
-			Picker			MsgPicker	= this.MessagePicker;
 
 			DispatcherCtrl.SetDispMsgButtonPressed(false);
 
@@ -565,14 +563,13 @@ namespace IpRadio.Views
 		//----------------------------------------------------------------
 		private int TxEnableCheck()
 		{
-			Picker			MsgPicker = this.MessagePicker;		
 			if( DispatcherCtrl.TxEnableCheck() == 0 )
 			{
 				// TX許否されている場合
 				return 0;
 			}
 			// 送信メッセージが未選択の場合
-			if( MsgPicker.SelectedIndex == -1 )
+			if( MessagePicker.SelectedIndex == -1 )
 			{
 				return 0;
 			}
@@ -590,8 +587,6 @@ namespace IpRadio.Views
 		//----------------------------------------------------------------
 		private void MsgButtonImageChange(bool isregist)
 		{
-			Picker			MsgPicker = this.MessagePicker;
-
 			if( TxEnableCheck() == 0 )
 			{
 				if( isregist )
@@ -821,27 +816,27 @@ namespace IpRadio.Views
 		//-------------------------------------------------------------------
 		private void SetSendDisplayInfo(CCallInfo callInfo)
 		{
-			string	dtmf_num	= " ";
+			string	strDispSend	= " ";
 			string	idname;
-			string	num;
+			string	prefix;
 			string	img			= null;
 
-			num = "";
+			prefix = "";
 			if (callInfo.CallType == CCallInfo.CallTypes.Tel)
 			{
-				dtmf_num	= num + callInfo.TelNumber;
+				strDispSend	= prefix + callInfo.TelNumber;
 				img			= "telephone.png";
 
 				CProvIdListItemList	List;
 
-				cDispatcher.GetProvIdList().GetIdList((CCallInfo.CallTypes)callInfo.CallType, false, out List);
+				cDispatcher.GetProvIdList().GetIdList(callInfo.CallType, false, out List);
 				if (List != null)
 				{
 					if (List.Get(callInfo.TelNumber, CProvIdListItem.Item.Name, out idname))
 					{
 						if (idname != "")
 						{
-							dtmf_num = num + idname;
+							strDispSend = prefix + idname;
 						}
 					}
 				}
@@ -856,10 +851,10 @@ namespace IpRadio.Views
 			else if (callInfo.CallType == CCallInfo.CallTypes.All || callInfo.CallType == CCallInfo.CallTypes.Group)
 			{
 				img = "group.png";
-				dtmf_num = String.Format("{0} {1:D5}", num, callInfo.DstID);
+				strDispSend = String.Format("{0} {1:D5}", prefix, callInfo.DstID);
 				if (callInfo.CallType == CCallInfo.CallTypes.All)
 				{
-					dtmf_num = num + CSettings.Cmd2String(CSettings.Name.call_type, callInfo.CallType);
+					strDispSend = prefix + CSettings.Cmd2String(CSettings.Name.call_type, callInfo.CallType);
 				}
 
 				if (callInfo.CallType == CCallInfo.CallTypes.Group)
@@ -867,7 +862,7 @@ namespace IpRadio.Views
 					CProvIdListItemList	List;
 					bool				found = false;
 
-					cDispatcher.GetProvIdList().GetIdList((CCallInfo.CallTypes)callInfo.CallType, false, out List);
+					cDispatcher.GetProvIdList().GetIdList(callInfo.CallType, false, out List);
 					if (List != null)
 					{
 						if (List.Get(callInfo.DstID.ToString(), CProvIdListItem.Item.Name, out idname))
@@ -875,14 +870,14 @@ namespace IpRadio.Views
 							found = true;
 							if (idname != "")
 							{
-								dtmf_num = num + idname;
+								strDispSend = prefix + idname;
 							}
 						}
 					}
 
 					if (!found)
 					{
-						cDispatcher.GetProvIdList().GetIdList((CCallInfo.CallTypes)callInfo.CallType, true, out List);
+						cDispatcher.GetProvIdList().GetIdList(callInfo.CallType, true, out List);
 						if (List != null)
 						{
 							if (List.Get(callInfo.DstID.ToString(), CProvIdListItem.Item.Name, out idname))
@@ -890,7 +885,7 @@ namespace IpRadio.Views
 								img = "talkgroup.png";
 								if (idname != "")
 								{
-									dtmf_num = num + idname;
+									strDispSend = prefix + idname;
 								}
 							}
 						}
@@ -899,40 +894,40 @@ namespace IpRadio.Views
 			}
 			else if (callInfo.CallType == CCallInfo.CallTypes.Individual)
 			{
-				dtmf_num	= String.Format("{0} {1:D5}", num, callInfo.DstID);
+				strDispSend	= String.Format("{0} {1:D5}", prefix, callInfo.DstID);
 				img			= "individual.png";
 
 				CProvIdListItemList	List;
 
-				cDispatcher.GetProvIdList().GetIdList((CCallInfo.CallTypes)callInfo.CallType, true, out List);
+				cDispatcher.GetProvIdList().GetIdList(callInfo.CallType, true, out List);
 				if (List != null)
 				{
 					if (List.Get(callInfo.DstID.ToString(), CProvIdListItem.Item.Name, out idname))
 					{
 						if (idname != "")
 						{
-							dtmf_num = num + idname;
+							strDispSend = prefix + idname;
 						}
 					}
 				}
 			}
 			else
 			{
-				dtmf_num	= String.Format("{0}", Properties.Resources.IDS_STRING_NO_DESTINATION);
+				strDispSend	= String.Format("{0}", Properties.Resources.IDS_STRING_NO_DESTINATION);
 			}
 
 			if (DispatcherCtrl.IsTxInihibit())
 			{
-				dtmf_num	= String.Format("{0} {1}", Properties.Resources.IDS_STRING_TX_INHIBIT, dtmf_num);
+				strDispSend	= String.Format("{0} {1}", Properties.Resources.IDS_STRING_TX_INHIBIT, strDispSend);
 			}
 
 			if (cDispatcher.IsProvisioningApplyFailed)
 			{
-				dtmf_num	= Properties.Resources.IDS_STRING_PROVISIONING_ERROR_DISPLAY;
+				strDispSend	= Properties.Resources.IDS_STRING_PROVISIONING_ERROR_DISPLAY;
 				img			= null;
 			}
 
-			displaySend.Text			= dtmf_num;
+			displaySend.Text			= strDispSend;
 			displayImage.Source			= ImageSource.FromFile(img);
 			SetTxInihibit();
 
