@@ -12,8 +12,8 @@ namespace IpRadio.Droid
     public class MySwitchRenderer : Xamarin.Forms.Platform.Android.SwitchRenderer
     {
         CustomSwitch? view;
-        Xamarin.Forms.Color oleColor;
-        Xamarin.Forms.Color greenColor = new Xamarin.Forms.Color(236, 236, 236);
+        Xamarin.Forms.Color onTrackColor;
+        Xamarin.Forms.Color offThumbColor = new Xamarin.Forms.Color(236, 236, 236);
 
         public MySwitchRenderer(Android.Content.Context context) : base(context)
         {
@@ -29,25 +29,25 @@ namespace IpRadio.Droid
 
             if (view!.SwitchOnColor.R != -1 || view.SwitchOnColor.G != -1 || view.SwitchOnColor.B != -1)
             {
-                oleColor = Xamarin.Forms.Color.FromRgba(view.SwitchOnColor.R, view.SwitchOnColor.G, view.SwitchOnColor.B, 0.3);
+                onTrackColor = Xamarin.Forms.Color.FromRgba(view.SwitchOnColor.R, view.SwitchOnColor.G, view.SwitchOnColor.B, 0.3);
             }
             else
             {
                 view.SwitchOnColor = Xamarin.Forms.Color.Black;
-                oleColor = Xamarin.Forms.Color.FromRgba(0, 0, 0, 0.3);
+                onTrackColor = Xamarin.Forms.Color.FromRgba(0, 0, 0, 0.3);
             }
 
             if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.JellyBean && Control != null)
             {
                 if (Control.Checked)
                 {
-                    Control.TrackDrawable.SetColorFilter(new PorterDuffColorFilter(oleColor.ToAndroid(), PorterDuff.Mode.Src));
+                    Control.TrackDrawable.SetColorFilter(new PorterDuffColorFilter(onTrackColor.ToAndroid(), PorterDuff.Mode.Src));
                     Control.ThumbDrawable.SetColorFilter(new PorterDuffColorFilter(view.SwitchOnColor.ToAndroid(), PorterDuff.Mode.Multiply)); ;
                 }
                 else
                 {
                     Control.TrackDrawable.SetColorFilter(new PorterDuffColorFilter(Android.Graphics.Color.ParseColor("#b9b9b9"), PorterDuff.Mode.Src));
-                    Control.ThumbDrawable.SetColorFilter(new PorterDuffColorFilter(greenColor.ToAndroid(), PorterDuff.Mode.Multiply));
+                    Control.ThumbDrawable.SetColorFilter(new PorterDuffColorFilter(offThumbColor.ToAndroid(), PorterDuff.Mode.Multiply));
                 }
                 Control.CheckedChange += OnCheckedChange;
             }
@@ -62,13 +62,13 @@ namespace IpRadio.Droid
         {
             if (Control.Checked)
             {
-                Control.TrackDrawable.SetColorFilter(new PorterDuffColorFilter(oleColor.ToAndroid(), PorterDuff.Mode.Src));
+                Control.TrackDrawable.SetColorFilter(new PorterDuffColorFilter(onTrackColor.ToAndroid(), PorterDuff.Mode.Src));
                 Control.ThumbDrawable.SetColorFilter(new PorterDuffColorFilter(view.SwitchOnColor.ToAndroid(), PorterDuff.Mode.Multiply)); ;
             }
             else
             {
                 Control.TrackDrawable.SetColorFilter(new PorterDuffColorFilter(Android.Graphics.Color.ParseColor("#b9b9b9"), PorterDuff.Mode.Src));
-                Control.ThumbDrawable.SetColorFilter(new PorterDuffColorFilter(greenColor.ToAndroid(), PorterDuff.Mode.Multiply));
+                Control.ThumbDrawable.SetColorFilter(new PorterDuffColorFilter(offThumbColor.ToAndroid(), PorterDuff.Mode.Multiply));
             }
             Element.IsToggled = Control.Checked;
         }

@@ -26,12 +26,12 @@ namespace IpRadio.Services
                 if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.O) context.StartForegroundService(startServiceIntent);
                 else context.StartService(startServiceIntent);
 
-                var channelResult = LocalBroadcastManager.GetInstance(context);
-                var receiverResult = new ForegroundServiceReceiver(null);
+                var localBroadcastManager = LocalBroadcastManager.GetInstance(context);
+                var receiver = new ForegroundServiceReceiver(null);
                 var intentFilter = new IntentFilter();
                 intentFilter.Priority = (int)IntentFilterPriority.HighPriority;
                 intentFilter.AddAction(ForegroundService.ACTION_SERVICE_STARTED);
-                channelResult.RegisterReceiver(receiverResult, intentFilter);
+                localBroadcastManager.RegisterReceiver(receiver, intentFilter);
             }
         }
 
@@ -63,13 +63,13 @@ namespace IpRadio.Services
             actionNotificationIntent.PutExtra("message", message ?? "");
             if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.O)
             {
-                var stopServicePendingIntent = PendingIntent.GetForegroundService(context, 0, actionNotificationIntent, PendingIntentFlags.Mutable);
-                stopServicePendingIntent.Send();
+                var notificationPendingIntent = PendingIntent.GetForegroundService(context, 0, actionNotificationIntent, PendingIntentFlags.Mutable);
+                notificationPendingIntent.Send();
             }
             else
             {
-                var stopServicePendingIntent = PendingIntent.GetService(context, 0, actionNotificationIntent, PendingIntentFlags.Mutable);
-                stopServicePendingIntent.Send();
+                var notificationPendingIntent = PendingIntent.GetService(context, 0, actionNotificationIntent, PendingIntentFlags.Mutable);
+                notificationPendingIntent.Send();
             }
         }
 

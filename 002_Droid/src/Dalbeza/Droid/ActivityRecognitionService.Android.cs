@@ -173,7 +173,7 @@ internal class ActivityRecognitionService : IActivityRecognitionService
 
         //-------------------------------------------------------------------------------------------------------------------------
         [Obsolete]
-        public DetectedActivitiesIntentService () : base("DetectedActivitiesIS")
+        public DetectedActivitiesIntentService () : base(TAG)
             {
             }
 

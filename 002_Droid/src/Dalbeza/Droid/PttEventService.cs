@@ -19,16 +19,16 @@ namespace Dalbeza.Droid
         {
             add
             {
-                OnKeyEvent2 += value;
+                OnPttButtonEvent += value;
                 keyReceiver.OnKeyEvent += value;
             }
             remove
             {
-                OnKeyEvent2 -= value;
+                OnPttButtonEvent -= value;
                 keyReceiver.OnKeyEvent -= value;
             }
         }
-        public static event EventHandler<PttEventArgs> OnKeyEvent2;
+        public static event EventHandler<PttEventArgs> OnPttButtonEvent;
 
         static public KeyEventActions PrevAction = KeyEventActions.Up;
 
@@ -61,12 +61,12 @@ namespace Dalbeza.Droid
                                     {
                                     var value = new PttEventArgs { keyType = PttEventArgs.KeyType.Ptt };
                                     value.state = ev.Action == KeyEventActions.Down ? PttEventArgs.State.Down : PttEventArgs.State.Up;
-                                    PttEventService.OnKeyEvent2?.Invoke(null, value);
+                                    PttEventService.OnPttButtonEvent?.Invoke(null, value);
                                     }
 								}
 							}
                             break;
-                        case "android.intent.action.MEDIA_BUTTON":
+                        case Intent.ActionMediaButton:
                             {
                                 var ev =(KeyEvent) intent.GetParcelableExtra (Intent.ExtraKeyEvent);
                                 DBG.MSG("{0}\n", ev);
@@ -109,17 +109,15 @@ namespace Dalbeza.Droid
         }
         private bool IsAssignKeyPtt ()
 		{
-			bool ret = false;
-			return ret;
+			return false;
 			}
 
 		public void AssignkeyPtt (string packageName)
 		{
-			var appPackageName = packageName;
 			var appClassName = "Kyocera";
 
 			var intent = new Intent ("com.kyocera.intent.action.assignkey");
-			intent.PutExtra (Intent.ExtraPackageName, appPackageName);
+			intent.PutExtra (Intent.ExtraPackageName, packageName);
 			intent.PutExtra ("assignKeyPtt", appClassName);  
 			Xamarin.Essentials.Platform.AppContext.SendBroadcast (intent);
 			}

@@ -27,8 +27,8 @@ namespace Dalbeza.Droid
             Int64 wifiAnt = 4;
             Int64 cellAnt = 4;
             var cellNetworkType = RssiNetworkType.lte;
-            var flag = false;
-            var flagCell = false;
+            var isWifiAvailable = false;
+            var isCellDataConnected = false;
             try
             {
 
@@ -59,7 +59,7 @@ namespace Dalbeza.Droid
                         {
                             wifiAnt = 0;
                         }
-                        flag = true;
+                        isWifiAvailable = true;
                     }
                 }
             }
@@ -71,7 +71,7 @@ namespace Dalbeza.Droid
             try
                 {
                 var manager = (TelephonyManager)global::Android.App.Application.Context.GetSystemService(Context.TelephonyService);
-                flagCell = (manager.DataState == global::Android.Telephony.DataConnectionStatus.Connected);
+                isCellDataConnected = (manager.DataState == global::Android.Telephony.DataConnectionStatus.Connected);
                 foreach (var cell in manager.AllCellInfo)
                 {
                     if (cell.IsRegistered)
@@ -135,7 +135,7 @@ namespace Dalbeza.Droid
                 if (network == null)
                 {
                     network = conMgr.ActiveNetwork;
-                    if( flag)
+                    if( isWifiAvailable)
                     {
                         rssi = wifiRssi;
                         networkType = RssiNetworkType.wlan;
@@ -144,7 +144,7 @@ namespace Dalbeza.Droid
                         ant = Math.Max(ant, 1);
                         return rssi;
                     }
-                    if( flagCell)
+                    if( isCellDataConnected)
                     {
                         rssi = cellRssi;
                         ant = cellAnt;

@@ -63,14 +63,12 @@ namespace Dalbeza.Droid
             CyviLix.DBG.MSG("VoicePlayerService.MusicMute - mute={0}, unmute={1}\n", mute, unmute);
             try
             {
-                AudioManager am = audioMgr;
-
                 if (audioFocusListener == null)
                 {
                         audioFocusListener = new MyAudioFocusListener();
                 }
 
-                if ((int)Android.OS.Build.VERSION.SdkInt >= 26) // Android 8以上
+                if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.O) // Android 8以上
                 {
                     MusicMute_Android_8plus(mute, unmute);
                 }
@@ -218,7 +216,6 @@ namespace Dalbeza.Droid
         public bool Start()
         {
             bool result = false;
-            var am = audioMgr;
 
             CyviLix.DBG.MSG("VoicePlayerService.Start - called");
 
@@ -230,7 +227,7 @@ namespace Dalbeza.Droid
             state = VoicePlayerState.Starting;
             frameCounter = 0;
 
-            isBluetoothScoAvailableOffCall = am.IsBluetoothScoAvailableOffCall;
+            isBluetoothScoAvailableOffCall = audioMgr.IsBluetoothScoAvailableOffCall;
 
             if (IntervalTimer == null)
             {
@@ -315,7 +312,6 @@ namespace Dalbeza.Droid
         public bool Stop()
         {
             bool result = false;
-            var am = audioMgr;
 
             CyviLix.DBG.MSG("VoicePlayerService.Stop - called");
 
@@ -499,9 +495,7 @@ namespace Dalbeza.Droid
                 isHeadset = false;
                 try
                 {
-                    AudioManager am = audioMgr;
-
-                    am.StopBluetoothSco();
+                    audioMgr.StopBluetoothSco();
                     SetBluetoothPreferred(false);
                 }
                 catch (Exception ex)
@@ -716,8 +710,7 @@ namespace Dalbeza.Droid
 
         public bool IsInCommunication()
         {
-            AudioManager am = audioMgr;
-            return am.Mode == Android.Media.Mode.InCommunication;
+            return audioMgr.Mode == Android.Media.Mode.InCommunication;
         }
     }
 }

@@ -30,7 +30,7 @@ namespace Dalbeza.Droid
                 return 16;
             }
         }
-        int bytesPerPacket
+        int bytesPerSample
         {
             get
             {
@@ -102,7 +102,7 @@ namespace Dalbeza.Droid
                 readTask = CyviLix.KTask.Run("VoiceRecorderService.ReadTask", this.ReadTask, ThreadPriority.Normal);
             }
 
-            BufferByteSize = (int)(sampleRate * bytesPerPacket * targetMeasurementTime / 1000.0f); // 40mSec
+            BufferByteSize = (int)(sampleRate * bytesPerSample * targetMeasurementTime / 1000.0f); // 40mSec
 
             minBufferByteSize = AudioRecord.GetMinBufferSize(sampleRate, ChannelIn.Mono, Android.Media.Encoding.Pcm16bit);
 
@@ -142,8 +142,7 @@ namespace Dalbeza.Droid
             {
                 recorder.StartRecording();
             }
-            var result_state = recorder.RecordingState;
-            if (result_state == RecordState.Recording)
+            if (recorder.RecordingState == RecordState.Recording)
             {
                 isStart = true;
                 result = DalbezaVoiceRecorderState.OK;
