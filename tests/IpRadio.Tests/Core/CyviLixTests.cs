@@ -55,6 +55,7 @@ namespace IpRadio.Tests.Core
                 server.GetStream().ReadExactly(buffer);
                 Assert.Equal("hi", Encoding.ASCII.GetString(buffer));
                 Assert.True(connected);
+                AppFixture.WaitFor(() => sent != -1); // "hi" can arrive before Send returns
                 Assert.Equal(0, sent);
 
                 // 閉じずに捨てる: 10 秒後の再接続は無い
